@@ -1,0 +1,7 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace Rocks.RocksServices;
+
+internal class RocksToken
+{
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace Rocks.ViewModels.Misc;
+
+public class ConvertToClasseContaminante : ConvertToClass<ClasseContaminante>
+{
+    public ConvertToClasseContaminante() : base()
+    {
+    }
+
+    public ConvertToClasseContaminante(Type itemType) : base(itemType)
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace Rocks.ViewModels.Misc;
+
+public class ConvertToContaminante : ConvertToClass<Contaminante>
+{
+    public ConvertToContaminante() : base()
+    {
+    }
+
+    public ConvertToContaminante(Type itemType) : base(itemType)
+    {
+    }
+}

@@ -1,0 +1,16 @@
+namespace Rocks.ViewModels.Misc;
+public class Fattore : IIdClass
+{
+    public Fattore()
+    {
+        
+    }
+
+    public Fattore(int id, string descrizione)
+    {
+        this.ID = id;
+        this.Descrizione = descrizione;
+    }
+    public int ID { get; set; }
+    public string Descrizione { get; set; }
+}

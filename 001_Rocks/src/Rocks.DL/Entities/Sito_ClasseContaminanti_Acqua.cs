@@ -1,0 +1,21 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace Rocks.DL.Entities
+{
+    [Table("Siti_ClassiContaminanti_Acque")]
+    public class Sito_ClasseContaminante_Acqua
+    {
+        [Column("SitoId")]
+        public int SitoId { get; set; }
+        [Column("ClasseContaminanteId")]
+        public int ClasseContaminanteId { get; set; }
+        [ForeignKey("SitoId")]
+        public Sito Sito { get; set; }
+        [ForeignKey("ClasseContaminanteId")]
+        public ClasseContaminante ClasseContaminante { get; set; }
+
+        public Sito_ClasseContaminante_Acqua()
+        {
+        }
+    }
+}

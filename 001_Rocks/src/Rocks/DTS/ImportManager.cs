@@ -1,0 +1,30 @@
+using Rocks.BL;
+using Rocks.DL.Entities;
+using Rocks.DL.Features;
+using Rocks.Entities;
+using Rocks.Exceptions;
+using Rocks.Helpers;
+
+namespace Rocks.DTS
+{
+    public class ImportResultData
+    {
+        public ImportResultData()
+        {
+            Items = new List<ImportResultDataItem>();
+        }
+
+        public List<ImportResultDataItem> Items { get; private set; }
+
+        public class ImportResultDataItem
+        {
+            public ImportResultDataItem()
+            {
+            }
+
+            public int NumRow { get; set; }
+            public Sito Sito { get; set; }
+            public WarningErrorData Validazione { get; set; }
+        }
+    }
+}

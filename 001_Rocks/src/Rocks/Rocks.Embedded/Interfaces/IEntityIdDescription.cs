@@ -1,0 +1,9 @@
+namespace Rocks.Entities
+{
+    public interface IEntityIdDescription
+    {
+        int ID { get; set; }
+        string Descrizione { get; set; }
+        string DescrizioneShort { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Rocks.Utils
+{
+    public interface IErrorHandler
+    {
+        void HandleError(Exception ex);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Rocks.Utils.Interfaces
+{
+    public interface IIdClass
+    {
+        int ID { get; set; }
+    }
+}

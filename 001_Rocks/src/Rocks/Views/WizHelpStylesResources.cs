@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Rocks.Views
+{
+    public class WizHelpStylesResources : UserControl
+    {
+        public WizHelpStylesResources()
+        {
+        }
+    }
+}
