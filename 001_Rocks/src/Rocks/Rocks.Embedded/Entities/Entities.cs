@@ -1,4 +1,3 @@
-using Rocks.Interfaces;
 
 namespace Rocks.Entities;
 
