@@ -1,9 +1,7 @@
 using Rocks.Entities;
-using Rocks.Common.Connectivity.Services.Azure;
 using Rocks.RocksServices;
 using Rocks.Utils.Exceptions;
 using Rocks.Common.Utils;
-using Rocks.DxSystem.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -353,6 +351,20 @@ namespace Rocks.Istat
         public string codProvincia { get; set; }
         public bool IsActsAsRegion { get; set; }
         public int IdRegione { get; set; }
+    }
+
+
+    public class Comune : ITableEntity
+    {
+        public string PartitionKey { get; set; }
+        public string RowKey { get; set; }
+        public DateTimeOffset? Timestamp { get; set; }
+        public ETag ETag { get; set; }
+
+        public int Id { get; set; }
+        public string Descrizione { get; set; }
+        public string codIstat { get; set; }
+        public int IdProvincia { get; set; }
     }
 
 }
