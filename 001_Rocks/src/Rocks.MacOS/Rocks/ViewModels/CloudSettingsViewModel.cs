@@ -3,7 +3,6 @@ using Rocks.BL;
 using Rocks.Common.Utils;
 using Rocks.Entities;
 using Rocks.RocksServices;
-using Rocks.RocksServices.Entities.TempDB;
 using Rocks.Utils;
 using System;
 using System.Threading.Tasks;
