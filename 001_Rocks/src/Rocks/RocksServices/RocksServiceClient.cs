@@ -20,10 +20,6 @@ namespace Rocks.RocksServices
     {
         private const string SettingPrefix = "RocksServices.";
         private const string ClientSecretSettingName = SettingPrefix + "ClientSecret";
-        /// <summary>
-        /// Host di autenticazione (Entra ID); se assente quello pubblico di Azure
-        /// </summary>
-        private const string AuthorityHostSettingName = SettingPrefix + "AuthorityHost";
 
         public enum SourceTypes { Istat, Sin }
 
@@ -89,12 +85,14 @@ namespace Rocks.RocksServices
             return new TableClient(new Uri(serviceUrl), table, CreateCredential(settings, clientSecret), options);
         }
 
+        /// <summary>
+        /// Credenziali Entra ID (client secret); l'host di autenticazione è quello di Azure.Identity (variabile AZURE_AUTHORITY_HOST,
+        /// se assente il cloud pubblico di Azure)
+        /// </summary>
         private TokenCredential CreateCredential(ConnectionSettings settings, string clientSecret)
         {
-            var authorityHost = GetSetting(AuthorityHostSettingName);
             var options = new ClientSecretCredentialOptions
             {
-                AuthorityHost = string.IsNullOrWhiteSpace(authorityHost) ? AzureAuthorityHosts.AzurePublicCloud : new Uri(authorityHost),
                 DisableInstanceDiscovery = true,
                 Transport = new HttpClientTransport(new HttpClientHandler())
             };
