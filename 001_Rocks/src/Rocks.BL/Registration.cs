@@ -1,4 +1,3 @@
-using DevExpress.Xpo;
 using Microsoft.EntityFrameworkCore;
 using Rocks.DL.Entities;
 using Rocks.Utils;

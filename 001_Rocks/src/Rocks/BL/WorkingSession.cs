@@ -1,51 +1,31 @@
-using DevExpress.Mvvm.Native;
-using DevExpress.Xpf.Core.ServerMode;
-using DevExpress.Xpo;
-using DevExpress.Xpo.DB.Helpers;
-using GenericParsing;
 using Microsoft.EntityFrameworkCore;
-using Rocks.DTS.Common;
-using Rocks.DTS.Models;
-using Rocks.DTS.Παλαιοί_Status;
+using Rocks.DL;
 using Rocks.DL.Entities;
 using Rocks.Entities;
 using Rocks.Helpers;
-using Rocks.Io.Query.WordFiles;
-using Rocks.Misc;
-using Rocks.Privacy;
-using Rocks.Report;
-using Rocks.Report.ReportDefinitionListDialog;
-using Rocks.Standard;
-using Rocks.Ubicazioni;
-using Rocks.ViewModels;
-using Rocks.ViewModels.Menu;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
-using System.Windows.Controls;
 using System.Threading.Tasks;
 using EFC = Microsoft.EntityFrameworkCore;
-using Rocks.Io.Browser;
-using Rocks.Exceptions;
 using Newtonsoft.Json;
-using Rocks.Authorization;
-using static Rocks.Misc.Utils;
-using static Rocks.Helpers.SingleSiteUpdateHelper;
-using Rocks.Misc.Cloud.AppCenter;
-using Rocks.Misc.Cloud.Internals;
 
 namespace Rocks.BL
 {
     public class WorkingSession : IWorkingSession
     {
         static WorkingSession _Current;
+        /// <summary>
+        /// Service provider dell'applicazione (impostato dall'App), da cui si ricava la sessione se non ancora creata
+        /// </summary>
+        public static IServiceProvider ServiceProvider { get; set; }
         public static WorkingSession Current
         {
             get
             {
-                if (_Current == null) (System.Windows.Application.Current as App)?.ServiceProvider.GetService(typeof(IWorkingSession));
+                if (_Current == null) ServiceProvider?.GetService(typeof(IWorkingSession));
                 
                 return _Current;
             }

@@ -1,7 +1,6 @@
 using Rocks.Entities;
 using System.Text.Json;
 using System.Threading.Tasks;
-using static Rocks.Misc.Utils;
 
 namespace Rocks.BL
 {

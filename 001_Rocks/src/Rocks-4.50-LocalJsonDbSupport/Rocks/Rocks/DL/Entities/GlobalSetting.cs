@@ -14,6 +14,6 @@ namespace Rocks.DL.Entities
         public string SettingName { get; set; } = null!;
 
         [Column("SettingValue")]
-        public string SettingValue { get; set; } = null!;
+        public string? SettingValue { get; set; }
     }
 }
