@@ -15,7 +15,7 @@ namespace Rocks.DTS
 {
 	partial class ExcelExportImport : IExportImport
 	{
-		public async Task Export(string fileName, IEnumerable<Sito> sites)
+		public async Task Export(string fileName, IEnumerable<BL.Sito> sites)
 		{
 			await Initialize();
 
@@ -32,7 +32,7 @@ namespace Rocks.DTS
 
 			ws = ep.Workbook.Worksheets[0];
 
-			var cdis = ColumnInfos.SelectMany(ci => ci).Where(cdi => !string.IsNullOrWhiteSpace(cdi?.ValidationColumn)).ToArray();
+			var cdis = ColumnInfos.SelectMany(ci => ci.Columns).Where(cdi => cdi.IsMultiselect).ToArray();
 
 			string code = VBA_MultiSelectValidation;
 
@@ -51,7 +51,7 @@ namespace Rocks.DTS
 			code = code.Replace("§§", string.Join("", lineAssignVariables.ToArray()));
 
 			ep.Workbook.CreateVBAProject();
-			ep.Workbook.VbaProject.Modules.Single(cm => cm.Name == "Validation").Code = code;
+			ep.Workbook.VbaProject.Modules.Single(cm => cm.Name == ws.Name).Code = code;
 
 			#endregion
 
@@ -149,7 +149,7 @@ namespace Rocks.DTS
 					if (string.IsNullOrWhiteSpace(col?.Header))
 						continue;
 					ws.Cells[$"{col.Letter}{row}"].Value = col.Header;
-					ws.Cells[$"{col.Letter}{row}"].EntireColumn.Width = 11;
+					ws.Column(ws.Cells[$"{col.Letter}{row}"].Start.Column).Width = 11;
 				}
 			}
 
@@ -162,7 +162,7 @@ namespace Rocks.DTS
 			List<object> multiValues = new List<object>();
 
 			if (sites != null)
-				foreach (Sito site in sites)
+				foreach (BL.Sito site in sites)
 				{
 					OnRefreshProgress(1 + numRecords++, (sites?.Count() ?? 0) + 2);
 					await Task.Delay(5);
@@ -202,7 +202,7 @@ namespace Rocks.DTS
 					ExportSetMultiColumnValues(ws, row, DataTypes.TipologiaAttivitaSemp, new object[] { site.TipologiaAttivitaSemplificata?.Descrizione }, minRowsWithValidation);
 					ExportSetMultiColumnValues(ws, row, DataTypes.TipologiaAttivitaComp, new object[] { site.TipologiaAttivitaCompleta?.Descrizione }, minRowsWithValidation);
 
-					ExportSetSimpleValue(ws, row, DataTypes.DataAggiornamentoSezioneIdentificativa, site.DataAggiornamentoSezioneIdentificativa?.ToString("dd/MM/yyyy"));
+					ExportSetSimpleValue(ws, row, DataTypes.DataAggiornamentoIdent, site.DataAggiornamentoSezioneIdentificativa?.ToString("dd/MM/yyyy"));
 
 					ExportSetSimpleValue(ws, row, DataTypes.NoteIdentificativa, site.NoteIdentificativa);
 
@@ -213,7 +213,7 @@ namespace Rocks.DTS
 					ExportSetMultiColumnValues(ws, row, DataTypes.AppartenenzaSIR, new object[] { site.AppartenenzaSir?.Descrizione }, minRowsWithValidation);
 					ExportSetMultiColumnValues(ws, row, DataTypes.SitoOrfano, new object[] { site.SitoOrfano?.Descrizione }, minRowsWithValidation);
 
-					ExportSetSimpleValue(ws, row, DataTypes.DataAggiornamentoSezioneAmministrativa, site.DataAggiornamentoSezioneAmministrativa?.ToString("dd/MM/yyyy"));
+					ExportSetSimpleValue(ws, row, DataTypes.DataAggiornamentoAmmin, site.DataAggiornamentoSezioneAmministrativa?.ToString("dd/MM/yyyy"));
 
 					ExportSetSimpleValue(ws, row, DataTypes.NoteAmministrativa, site.NoteAmministrativa);
 

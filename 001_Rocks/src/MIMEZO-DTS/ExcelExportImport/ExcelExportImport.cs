@@ -1,9 +1,7 @@
-using DevExpress.Spreadsheet;
 using Microsoft.EntityFrameworkCore;
 using Rocks.BL;
 using Rocks.DL.Entities;
 using Rocks.DTS.Models;
-using Rocks.DTS.Resources;
 using Rocks.Entities;
 using System;
 using System.Collections.Generic;
@@ -33,19 +31,19 @@ namespace Rocks.DTS
                 "Regioni", await WorkingSession.Current.DbContext.Regioni.Cast<IEntityIdDescription>().ToListAsync(), false)));
             ColumnInfos.Add(new ColumnInfo(DataTypes.CodiceRegionale, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Codice Regionale", false)));
             ColumnInfos.Add(new ColumnInfo(DataTypes.Denominazione, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Denominazione", false)));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.IsBozza, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Bozza", false)));
+            ColumnInfos.Add(new ColumnInfo(DataTypes.Bozza, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Bozza", false)));
             ColumnInfos.Add(new ColumnInfo(DataTypes.Punteggio, new List<ColumnInfo.ColumnDataInfo> { new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Punteggio", false),
                                                 new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Punteggio sezione tecnica", false),
                                                 new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Punteggio sezione amministrativa", false) }));
             ColumnInfos.Add(new ColumnInfo(DataTypes.DataCompilazione, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Data compilazione (gg/mm/aaaa)", false)));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.Comuni, new List<ColumnInfo.ColumnDataInfo> { new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Comune 1", false),
+            ColumnInfos.Add(new ColumnInfo(DataTypes.Comune, new List<ColumnInfo.ColumnDataInfo> { new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Comune 1", false),
                                              new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Cod. Istat 1", false),
                                              new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Comune 2", false),
                                              new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Cod. Istat 2", false),
                                              new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Comune 3", false),
                                              new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Cod. Istat 3", false) }));
             ColumnInfos.Add(new ColumnInfo(DataTypes.CoordinateN, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Coordinate N", false)));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.CoordinateE, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Coordinate E", false)));
+            ColumnInfos.Add(new ColumnInfo(DataTypes.coordinateE, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Coordinate E", false)));
             ColumnInfos.Add(new ColumnInfo(DataTypes.SistemaRifCoordinate, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Sistema rif. coordinate", "sistRifCoord", columns[validationColIndex++],
                 "Sistemi rif. coord.", (await Campo.GetFattori(CampoTypes.SistemaRiferimentoCoordinate)).Cast<IEntityIdDescription>().ToList(), false)));
             ColumnInfos.Add(new ColumnInfo(DataTypes.ProprietaSito, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Proprietà del sito", "proprietaSito", columns[validationColIndex++],
@@ -60,8 +58,8 @@ namespace Rocks.DTS
                 "Tipologie attività sintetiche", (await Campo.GetFattori(CampoTypes.TipologieAttivitaSemplificate)).Cast<IEntityIdDescription>().ToList(), false)));
             ColumnInfos.Add(new ColumnInfo(DataTypes.TipologiaAttivitaComp, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Tipologia attività completa", "tipolAttivitaComp", columns[validationColIndex++],
                 "Tipologie attività complete", (await Campo.GetFattori(CampoTypes.TipologieAttivitaComplete)).Cast<IEntityIdDescription>().ToList(), false)));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.DataAggiornamento, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Data aggiornamento sezione identificativa (gg/mm/aaaa)", false)));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.Note, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note sezione identificativa", false)));
+            ColumnInfos.Add(new ColumnInfo(DataTypes.DataAggiornamentoIdent, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Data aggiornamento sezione identificativa (gg/mm/aaaa)", false)));
+            ColumnInfos.Add(new ColumnInfo(DataTypes.NoteIdentificativa, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note sezione identificativa", false)));
             ColumnInfos.Add(new ColumnInfo(DataTypes.Mise, new List<ColumnInfo.ColumnDataInfo> { new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Mise", "mise", columns[validationColIndex++],
                 "Mise", (await Campo.GetFattori(CampoTypes.Mise)).Cast<IEntityIdDescription>().ToList(), false) }));
             ColumnInfos.Add(new ColumnInfo(DataTypes.StatoProcedurale, new List<ColumnInfo.ColumnDataInfo> { new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Stato procedurale", "statiProcedurali",
@@ -73,8 +71,8 @@ namespace Rocks.DTS
                 "Appartenenze SIR", (await Campo.GetFattori(CampoTypes.AppartenenzaSIR)).Cast<IEntityIdDescription>().ToList(), false) }));
             ColumnInfos.Add(new ColumnInfo(DataTypes.SitoOrfano, new List<ColumnInfo.ColumnDataInfo> { new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Sito orfano", "sitiOrfani", columns[validationColIndex++],
                 "Siti orfani", (await Campo.GetFattori(CampoTypes.SitoOrfano)).Cast<IEntityIdDescription>().ToList(), false) }));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.DataAggiornamentoSezAmministrativa, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Data aggiornamento sezione amministrativa (gg/mm/aaaa)", false)));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.NoteSezAmministrativa, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note sezione amministrativa", false)));
+            ColumnInfos.Add(new ColumnInfo(DataTypes.DataAggiornamentoAmmin, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Data aggiornamento sezione amministrativa (gg/mm/aaaa)", false)));
+            ColumnInfos.Add(new ColumnInfo(DataTypes.NoteAmministrativa, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note sezione amministrativa", false)));
             ColumnInfos.Add(new ColumnInfo(DataTypes.SuperficieContaminazione, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Superficie contaminazione", "superficiContaminazione", columns[validationColIndex++],
                         "Superfici Contaminazione", (await Campo.GetFattori(CampoTypes.SuperficieContaminazione)).Cast<IEntityIdDescription>().ToList(), false),
                     new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Superficie contaminazione - Fonte dato",
@@ -95,7 +93,7 @@ namespace Rocks.DTS
                         "Potenziale recupero sito", (await Campo.GetFattori(CampoTypes.PotenzialeRecuperoSito)).Cast<IEntityIdDescription>().ToList(), false),
                     new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Potenziale recupero sito - Fonte dato",
                         "fontiDato", columns[validationColIndex++], "Fonti dati", fontiDato, false, true)));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.NoteSezCaratteristicheSito, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note sezione caratteristiche sito", false)));
+            ColumnInfos.Add(new ColumnInfo(DataTypes.NoteCaratteristicheSito, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note sezione caratteristiche sito", false)));
             ColumnInfos.Add(new ColumnInfo(DataTypes.MatriceContaminante, new[] { new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Matrice contaminante", "matriciContaminante",
                         columns[validationColIndex++], "Matrici contaminante", (await Campo.GetFattori(CampoTypes.MatriceContaminante)).Cast<IEntityIdDescription>().ToList(), true) },
                                                            new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Matrice contaminante - Fonte dato", "fontiDato",
@@ -121,9 +119,9 @@ namespace Rocks.DTS
             ColumnInfos.Add(new ColumnInfo(DataTypes.ContaminantiAcque, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Contaminanti acque", "ContaminAcque", columns[validationColIndex++],
                         "Contaminanti acque", (await Contaminante.GetContaminantiByClasse(null, false, true)).Cast<IEntityIdDescription>().ToList(), true)));
             ColumnInfos.Add(new ColumnInfo(DataTypes.DataAccertamentoMatriceSuolo, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Data accertamento matrice suolo", false)));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.DataAccertamentoMatriceAcque, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Data accertamento matrice acque sotterranee", false)));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.DataAccertamentoMatriceRiporto, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Data accertamento materiali di riporto", false)));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.NoteSezCaratteristichePotenzialeCont, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note caratteristiche potenziale contaminazione", false)));
+            ColumnInfos.Add(new ColumnInfo(DataTypes.DataAccertamentoMatriceAcqua, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Data accertamento matrice acque sotterranee", false)));
+            ColumnInfos.Add(new ColumnInfo(DataTypes.DataAccertamentoMaterialiRiporto, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Data accertamento materiali di riporto", false)));
+            ColumnInfos.Add(new ColumnInfo(DataTypes.NoteCaratteristichePotenziale, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note caratteristiche potenziale contaminazione", false)));
             ColumnInfos.Add(new ColumnInfo(DataTypes.SoggiacenzaFalda, new List<ColumnInfo.ColumnDataInfo> { new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Soggiacenza falda", "soggiacenzaFalda", columns[validationColIndex++],
                         "Soggiacenze falda", (await Campo.GetFattori(CampoTypes.SoggiacenzaFalda)).Cast<IEntityIdDescription>().ToList(), false) },
                                                       new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Soggiacenza falda - Fonte dato", "fontiDato",
@@ -140,7 +138,7 @@ namespace Rocks.DTS
                         "Distanze pozzi sorgenti", (await Campo.GetFattori(CampoTypes.DistanzaPozziSorgenti)).Cast<IEntityIdDescription>().ToList(), false) },
                                                            new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Distanza pozzi sorgenti - Fonte dato", "fontiDato",
                         columns[validationColIndex++], "Fonti dati", fontiDato, false, true)));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.NoteSezBersaglioFalda, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note sezione bersaglio falda", false)));
+            ColumnInfos.Add(new ColumnInfo(DataTypes.NoteBersaglioFalda, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note sezione bersaglio falda", false)));
             ColumnInfos.Add(new ColumnInfo(DataTypes.DistanzaMare, new List<ColumnInfo.ColumnDataInfo> { new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Distanza mare", "distanzeMare", columns[validationColIndex++],
                         "Distanze mare", (await Campo.GetFattori(CampoTypes.DistanzaMare)).Cast<IEntityIdDescription>().ToList(), false) },
                                             new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Distanza mare - Fonte dato", "fontiDato",
@@ -153,7 +151,7 @@ namespace Rocks.DTS
                         "Distanze aree protette", (await Campo.GetFattori(CampoTypes.DistanzaAreeProtette)).Cast<IEntityIdDescription>().ToList(), false) },
                                                            new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Distanza aree protette - Fonte dato", "fontiDato",
                         columns[validationColIndex++], "Fonti dati", fontiDato, false, true)));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.NoteSezAltriBersagli, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note sezione altri bersagli", false)));
+            ColumnInfos.Add(new ColumnInfo(DataTypes.NoteAltriBersagli, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note sezione altri bersagli", false)));
             ColumnInfos.Add(new ColumnInfo(DataTypes.SitoDissestoIdrogeologico, new List<ColumnInfo.ColumnDataInfo> { new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Sito dissesto idrogeologico", "sitoDissestoIdrogeologico",
                         columns[validationColIndex++], "Sito Dissesto Idrogeologico", (await Campo.GetFattori(CampoTypes.SitoDissestoIdrogeologico)).Cast<IEntityIdDescription>().ToList(), false) },
                                                            new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Sito dissesto idrogeologico - Fonte dato", "fontiDato",
@@ -166,7 +164,7 @@ namespace Rocks.DTS
                         columns[validationColIndex++], "Criticità aggiuntive", (await Campo.GetFattori(CampoTypes.CriticitaAggiuntive)).Cast<IEntityIdDescription>().ToList(), true) },
                                                           new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Criticità aggiuntiva - Fonte dato", "fontiDato",
                         columns[validationColIndex++], "Fonti dati", fontiDato, false, true)));
-            ColumnInfos.Add(new ColumnInfo(DataTypes.NoteSezAltreCriticita, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note sezione altre criticità", false)));
+            ColumnInfos.Add(new ColumnInfo(DataTypes.NoteAltreCriticita, new ColumnInfo.ColumnDataInfo(columns[colIndex++], "Note sezione altre criticità", false)));
 
             #endregion
         }

@@ -221,24 +221,6 @@ namespace Rocks.DTS
             }
         }
 
-        public async Task<ImportResultData> Import(string fileName)
-        {
-            using (ExcelPackage package = new ExcelPackage())
-            {
-                await package.LoadAsync(fileName);
-
-                if (package.Workbook.Worksheets.Count > 1)
-                {
-                    var ws = package.Workbook.Worksheets.Single(r => r.Name == "Siti");
-                    return await this.ImportSiti(ws);
-                }
-                else
-                {
-                    throw new Exception("TODO Tipo di file non riconosciuto");
-                }
-            }
-        }
-
         private string ReadString(ExcelRange cell)
         {
             string result = cell.Text;
@@ -285,15 +267,15 @@ namespace Rocks.DTS
                 await Task.Delay(5);
 
                 ws.Cells[$"A{row}"].Value = "Regione";
-                ws.Cells[$"A{row}"].EntireColumn.Width = 15;
+                ws.Column(ws.Cells[$"A{row}"].Start.Column).Width = 15;
                 ws.Cells[$"B{row}"].Value = "Provincia";
-                ws.Cells[$"B{row}"].EntireColumn.Width = 15;
+                ws.Column(ws.Cells[$"B{row}"].Start.Column).Width = 15;
                 ws.Cells[$"C{row}"].Value = "Sigla provincia";
-                ws.Cells[$"C{row}"].EntireColumn.Width = 16;
+                ws.Column(ws.Cells[$"C{row}"].Start.Column).Width = 16;
                 ws.Cells[$"D{row}"].Value = "Comune";
-                ws.Cells[$"D{row}"].EntireColumn.Width = 20;
+                ws.Column(ws.Cells[$"D{row}"].Start.Column).Width = 20;
                 ws.Cells[$"E{row}"].Value = "Codice ISTAT Comune";
-                ws.Cells[$"E{row}"].EntireColumn.Width = 26;
+                ws.Column(ws.Cells[$"E{row}"].Start.Column).Width = 26;
                 ws.Cells[$"{row}:{row}"].Style.WrapText = true;
 
                 if (comuni != null)
@@ -345,9 +327,9 @@ namespace Rocks.DTS
                 await Task.Delay(5);
 
                 ws.Cells[$"A{row}"].Value = "Codice";
-                ws.Cells[$"A{row}"].EntireColumn.Width = 10;
+                ws.Column(ws.Cells[$"A{row}"].Start.Column).Width = 10;
                 ws.Cells[$"B{row}"].Value = "Denominazione";
-                ws.Cells[$"B{row}"].EntireColumn.Width = 50;
+                ws.Column(ws.Cells[$"B{row}"].Start.Column).Width = 50;
                 ws.Cells[$"{row}:{row}"].Style.WrapText = true;
 
                 if (sin != null)

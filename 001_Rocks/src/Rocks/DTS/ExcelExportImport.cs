@@ -1,4 +1,3 @@
-using DevExpress.Mvvm.Native;
 using Microsoft.EntityFrameworkCore;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
@@ -8,6 +7,7 @@ using Rocks.DL.Entities;
 using Rocks.DTS.Models;
 using Rocks.Exceptions;
 using System.Data.Common;
+using System.Globalization;
 using System.Windows;
 using static System.Runtime.InteropServices.JavaScript.JSType;
 
@@ -75,5 +75,121 @@ namespace Rocks.DTS
             NoteAltreCriticita,
             NUM_TYPES
         }
+
+        private static CultureInfo _CultureItalian;
+        private static CultureInfo _CultureAmerican;
+
+        private static bool IsInitializedStatic = false;
+        private bool IsInitialized = false;
+
+        private const string VBA_MultiSelectValidation = @"
+Option Explicit
+
+Private Sub ListBox1_Click()
+
+End Sub
+
+Private Sub Worksheet_Change(ByVal Destination As Range)
+Dim rngDropdown As Range
+Dim oldValue As String
+Dim newValue As String 
+Dim DelimiterType As String
+DelimiterType = ""|""
+ 
+' Esegui lo script solo per le colonne multiselect
+Dim columnIndexes(||) As String
+§§
+If Not IsInArray(CStr(Destination.Column), columnIndexes) Then Exit Sub
+ 
+On Error Resume Next
+Set rngDropdown = Cells.SpecialCells(xlCellTypeAllValidation)
+On Error GoTo exitError
+ 
+If rngDropdown Is Nothing Then GoTo exitError
+ 
+If Intersect(Destination, rngDropdown) Is Nothing Then
+   'do nothing
+Else
+  Application.EnableEvents = False
+  newValue = Destination.Value
+  Application.Undo
+  oldValue = Destination.Value
+  Destination.Value = newValue
+    If oldValue <> """" Then
+    If newValue <> """" Then
+        If oldValue = newValue Or _
+            InStr(1, oldValue, DelimiterType & newValue) Or _
+            InStr(1, oldValue, newValue & Replace(DelimiterType, "" "", """")) Then
+            Destination.Value = oldValue
+                Else
+            Destination.Value = oldValue & DelimiterType & newValue
+        End If
+    End If
+    End If
+End If
+ 
+exitError:
+  Application.EnableEvents = True
+End Sub
+ 
+Private Sub Worksheet_SelectionChange(ByVal Target As Range)
+ 
+End Sub
+
+Private Function IsInArray(ByVal value As String, intArray As Variant) As Boolean
+    IsInArray = (UBound(Filter(intArray, value)) > -1)
+End Function
+
+        ";
+        #endregion
+
+
+        #region Statics
+        private static List<ColumnInfo> ColumnInfos { get; set; }
+
+        private static async Task InitializeStatic()
+        {
+            if (IsInitializedStatic == false)
+            {
+                // Inizializza liste statiche
+
+                IsInitializedStatic = true;
+
+                _CultureItalian = CultureInfo.GetCultureInfo("it-IT");
+                _CultureAmerican = CultureInfo.GetCultureInfo("en-US");
+
+                await InitializeColumnInfos();
+            }
+        }
+
+        private async Task Initialize()
+        {
+            await InitializeStatic();
+
+            if (IsInitialized == false)
+            {
+                IsInitialized = true;
+            }
+        }
+
+        private static string[] ExcelColumns;
+
+        private void SetValidationList(ExcelWorksheet ws, string address, string validationName)
+        {
+            // Validazione a elenco sull'intervallo: i valori ammessi sono quelli del nome definito nel foglio Liste
+            var validation = ws.DataValidations.AddListValidation(address);
+            validation.Formula.ExcelFormula = validationName;
+            validation.ShowErrorMessage = true;
+        }
+        #endregion
+
+        #region Public Event
+        public event ExportImportHandler RefreshProgress;
+        private void OnRefreshProgress(int currentRecord, int numRecords)
+        {
+            if (RefreshProgress != null)
+                RefreshProgress(this, new ExportImportEventArgs(currentRecord, numRecords));
+        }
+        #endregion
     }
 }

@@ -1265,7 +1265,7 @@ namespace Rocks.ViewModels
                     {
                         await Task.Run(() =>
                         {
-                            Compression.CompressDirectory(Logger.Current.LogFolder, dialog.FileName);
+                            Rocks.Helpers.Compression.CompressDirectory(Logger.Current.LogFolder, dialog.FileName);
                         });
                     }
                     MessageBoxService.Show("I file di log sono stati salvati correttamente.", "", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -1383,7 +1383,7 @@ namespace Rocks.ViewModels
                     {
                         await Task.Run(() =>
                         {
-                            Compression.CompressFile(WorkingSession.Current.GetDbFullPath(), dialog.FileName);
+                            Rocks.Helpers.Compression.CompressFile(WorkingSession.Current.GetDbFullPath(), dialog.FileName);
                         });
                     }
                     MessageBoxService.Show("Il file di DB è stato salvato correttamente.", "", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -7,6 +7,12 @@ namespace Rocks.Helpers
     {
         public static void CompressDirectory(string directoryPath, string compressedFile)
         {
+            //Archivio già esistente, elimina il file
+            if (File.Exists(compressedFile))
+            {
+                File.Delete(compressedFile);
+            }
+
             ZipFile.CreateFromDirectory(directoryPath, compressedFile);
         }
 
