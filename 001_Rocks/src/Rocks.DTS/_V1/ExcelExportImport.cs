@@ -3,7 +3,6 @@ using Rocks.BL;
 using Rocks.DL.Entities;
 using Rocks.DTS.Models;
 using Rocks.Entities;
-using Rocks.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -61,7 +61,7 @@ namespace Rocks.DTS
                     var val = ImportGetSimpleValue(worksheet, numRow, DataTypes.Regione);
                     if (!string.IsNullOrWhiteSpace(val?.ToString()))
                     {
-                        var regione = (await BL.Regione.GetRegioniAsync()).FirstOrDefault(r => r.Denominazione.Trim().Equals(val.ToString().Trim(), StringComparison.OrdinalIgnoreCase));
+                        var regione = (await BL.Regione.GetRegioniAsync()).FirstOrDefault(r => r.Descrizione.Trim().Equals(val.ToString().Trim(), StringComparison.OrdinalIgnoreCase));
                         if (regione == null)
                             await row1.Validazione.AddErrorInfoOr(CampoTypes.Regione, true, $"Valore '{val.Header}' non valido.");
                         else

@@ -320,7 +320,7 @@ namespace Rocks.ViewModels
             dlg.OverwritePrompt = true;
             dlg.AddExtension = true;
             dlg.Title = "Esportazione dell'elenco dei siti";
-            dlg.DefaultExt = ".xlsx";
+            dlg.DefaultExt = ".xlsm";
             dlg.Filter = "Files Excel con macro|*.xlsm";
 
             // Show save file dialog box

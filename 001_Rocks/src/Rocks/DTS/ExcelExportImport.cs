@@ -5,7 +5,6 @@ using Rocks.BL;
 using Rocks.DL;
 using Rocks.DL.Entities;
 using Rocks.DTS.Models;
-using Rocks.Exceptions;
 using System.Data.Common;
 using System.Globalization;
 using System.Windows;
@@ -141,7 +140,6 @@ Private Function IsInArray(ByVal value As String, intArray As Variant) As Boolea
 End Function
 
         ";
-        #endregion
 
 
         #region Statics

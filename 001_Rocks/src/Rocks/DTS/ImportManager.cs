@@ -1,8 +1,6 @@
 using Rocks.BL;
 using Rocks.DL.Entities;
-using Rocks.DL.Features;
 using Rocks.Entities;
-using Rocks.Exceptions;
 using Rocks.Helpers;
 
 namespace Rocks.DTS
@@ -23,7 +21,7 @@ namespace Rocks.DTS
             }
 
             public int NumRow { get; set; }
-            public Sito Sito { get; set; }
+            public BL.Sito Sito { get; set; }
             public WarningErrorData Validazione { get; set; }
         }
     }

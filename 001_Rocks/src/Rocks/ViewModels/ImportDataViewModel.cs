@@ -164,7 +164,7 @@ namespace Rocks.ViewModels
             set => SetProperty(ref _SelectedFileMessage, value, nameof(SelectedFileMessage));
         }
         private string _SelectedFileMessage;
-        private Sito[] ElencoSiti { get; set; }
+        private BL.Sito[] ElencoSiti { get; set; }
         private ImportResultData.ImportResultDataItem[] ImportResultDataItems { get; set; }
         public int NumSitiDb
         {
@@ -360,7 +360,7 @@ namespace Rocks.ViewModels
                 var result = await importer.Import(SelectedFile);
                 await SetProgress(1, 1);
 
-                Sito[] importedSites = result.Items.Select(r => r.Sito).ToArray();
+                BL.Sito[] importedSites = result.Items.Select(r => r.Sito).ToArray();
                 importedSites = importedSites.Where(r => WorkingSession.Current.Regione.Equals(r.Regione)).ToArray();
                 if (!importedSites.Any())
                 {
@@ -496,7 +496,7 @@ namespace Rocks.ViewModels
                     var siteDbItems = await SitoBL.Current.GetSites(WorkingSession.Current.Regione.Id, false);
                     maxSites += siteDbItems.Count();
 
-                    foreach (Sito siteDb in siteDbItems)
+                    foreach (BL.Sito siteDb in siteDbItems)
                     {
                         await SetProgress(current++, maxSites);
                         if (!sites.Any(r => r.Sito.CodiceRegionale?.Trim() == siteDb.CodiceRegionale?.Trim()))

@@ -1,6 +1,3 @@
-using Rocks.Models;
-using Rocks.Resources;
-using Rocks.ViewModels;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -1,7 +1,6 @@
 using Rocks.BL;
 using Rocks.DL;
 using Rocks.DL.Entities;
-using Rocks.Exceptions;
 
 namespace Rocks.DTS.Models
 {
