@@ -30,7 +30,7 @@ namespace Rocks.DTS
 			if (ep.Workbook.Worksheets.Count == 0)
 				ep.Workbook.Worksheets.Add("Siti");
 
-			ws = ep.Workbook.Worksheets[0];
+			ws = ep.Workbook.Worksheets.First();
 
 			var cdis = ColumnInfos.SelectMany(ci => ci.Columns).Where(cdi => cdi.IsMultiselect).ToArray();
 
@@ -60,7 +60,7 @@ namespace Rocks.DTS
 			const int minRowsWithValidation = 100;
 
 			ep.Workbook.Worksheets.Add("Liste");
-			ExcelWorksheet wsl = ep.Workbook.Worksheets[1];
+			ExcelWorksheet wsl = ep.Workbook.Worksheets["Liste"];
 			wsl.Hidden = eWorkSheetHidden.Hidden;
 
 			List<string> validationListsDone = new List<string>();

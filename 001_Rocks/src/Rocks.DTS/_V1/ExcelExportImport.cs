@@ -258,7 +258,7 @@ namespace Rocks.DTS
                 {
                     package.Workbook.Worksheets.Add("Comuni");
                 }
-                var ws = package.Workbook.Worksheets[0];
+                var ws = package.Workbook.Worksheets.First();
 
                 int row = 1;
                 this.OnRefreshProgress(1, (comuni?.Count() ?? 0) + 2);
@@ -318,7 +318,7 @@ namespace Rocks.DTS
                 {
                     package.Workbook.Worksheets.Add("Sin");
                 }
-                var ws = package.Workbook.Worksheets[0];
+                var ws = package.Workbook.Worksheets.First();
 
                 int row = 1;
                 this.OnRefreshProgress(1, (sin?.Count() ?? 0) + 2);
