@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.Mvvm.IMessageBoxService, its Show extension overloads and the message-box service a view
+// Stand-in for DevExpress.Mvvm.IMessageBoxService, its Show overloads (MessageBoxServicePlatformExtensions) and the message-box service a view
 // registers (DevExpress MVVM Framework): shows the message with System.Windows.MessageBox on the UI thread.
 using System.Windows;
 
@@ -9,7 +9,7 @@ namespace DevExpress.Mvvm
         MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult);
     }
 
-    public static class MessageBoxServiceExtensions
+    public static class MessageBoxServicePlatformExtensions
     {
         public static MessageBoxResult Show(this IMessageBoxService service, string messageBoxText)
         {

@@ -1,8 +1,4 @@
-using DevExpress.Mvvm.POCO;
 using Rocks.Entities;
-using Rocks.Entities.Cloud;
-using Rocks.Io.Query2.Documents;
-using Rocks.Resources;
 
 namespace Rocks.ViewModels
 {

@@ -1,0 +1,70 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace Rocks.Views
+{
+    /// <summary>
+    /// Finestra di attesa mostrata mentre il lavoro è in corso: si chiude con Dispose.
+    /// </summary>
+    public class RocksSplashScreen : IDisposable
+    {
+        public enum SplashScreenTypes
+        {
+            Wait
+        }
+
+        private Window _Window;
+
+        public RocksSplashScreen(SplashScreenTypes type)
+        {
+            Application.Current?.Dispatcher.Invoke(() =>
+            {
+                _Window = new Window()
+                {
+                    Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? Application.Current.MainWindow,
+                    WindowStyle = WindowStyle.None,
+                    ResizeMode = ResizeMode.NoResize,
+                    SizeToContent = SizeToContent.WidthAndHeight,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                    ShowInTaskbar = false,
+                    Topmost = true,
+                    Content = new Border()
+                    {
+                        Padding = new Thickness(30, 20, 30, 20),
+                        Child = new StackPanel()
+                        {
+                            Children =
+                            {
+                                new TextBlock() { Text = "Attendere prego...", FontSize = 16, Margin = new Thickness(0, 0, 0, 10) },
+                                new ProgressBar() { IsIndeterminate = true, Width = 220, Height = 14 }
+                            }
+                        }
+                    }
+                };
+                if (_Window.Owner == null || !_Window.Owner.IsLoaded)
+                {
+                    _Window.Owner = null;
+                    _Window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                }
+                Mouse.OverrideCursor = Cursors.Wait;
+                _Window.Show();
+            });
+        }
+
+        public void Dispose()
+        {
+            Application.Current?.Dispatcher.Invoke(() =>
+            {
+                if (_Window != null)
+                {
+                    _Window.Close();
+                    _Window = null;
+                    Mouse.OverrideCursor = null;
+                }
+            });
+        }
+    }
+}
