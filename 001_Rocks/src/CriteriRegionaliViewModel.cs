@@ -261,6 +261,8 @@ namespace Rocks.ViewModels
                     impostazioni.UtilizzaDefault = true;
 
                     await new CriteriRegionali().Save(impostazioni);
+                    await WorkingSession.Current.DbContext.SaveChangesAsync();
+                    await SitoBL.Current.AggiornaValoriNormalizzazionePunteggio(true);
 
                     var siti = await SitoBL.Current.GetSites(WorkingSession.Current.Regione.Id, true);
 

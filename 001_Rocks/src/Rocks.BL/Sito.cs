@@ -20,8 +20,8 @@ namespace Rocks.BL
             UsiRisorsaIdrica = new List<Fattore>();
             DistanzaCentroAbitato = new List<Fattore>();
             CriticitaAggiuntive = new List<Fattore>();
-            ContaminantiAcqua = new List<Contaminante>();
-            ContaminantiTerreno = new List<Contaminante>();
+            ContaminantiAcqua = new List<DL.Entities.Contaminante>();
+            ContaminantiTerreno = new List<DL.Entities.Contaminante>();
             ClassiContaminantiAcqua = new List<ClasseContaminante>();
             ClassiContaminantiTerreno = new List<ClasseContaminante>();
             Comuni = new List<Comune>();
@@ -342,11 +342,11 @@ namespace Rocks.BL
         /// <summary>
         /// Codifica che identifica i contaminanti rilevati nell'acqua
         /// </summary>
-        public List<Contaminante> ContaminantiAcqua { get; set; }
+        public List<DL.Entities.Contaminante> ContaminantiAcqua { get; set; }
         /// <summary>
         /// Codifica che identifica i contaminanti rilevati nel terreno
         /// </summary>
-        public List<Contaminante> ContaminantiTerreno { get; set; }
+        public List<DL.Entities.Contaminante> ContaminantiTerreno { get; set; }
         /// <summary>
         /// Codifica che identifica le classi di contaminanti rilevati nell'acqua
         /// </summary>

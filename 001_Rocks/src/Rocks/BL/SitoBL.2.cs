@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CriteriRegionali;
 using Rocks.DL.Entities;
-using Rocks.DL.Logged;
 using Rocks.Entities;
 
 namespace Rocks.BL
@@ -12,13 +10,13 @@ namespace Rocks.BL
     partial class SitoBL
     {
 
-        public async Task CalcolaPunteggi(Sito sito)
+        public async Task CalcolaAggiornaPunteggio(Sito sito)
         {
             if (!sito.IsDraft && !sito.IsDisabledSelections)
             {
                 double punteggioTecnico = 0;
                 double punteggioAmministrativo = 0;
-                DatiImpostazioni datiImpostazioni = await new CriteriRegionali.CriteriRegionali().Get();
+                CriteriRegionali.DatiImpostazioni datiImpostazioni = await new CriteriRegionali().Get();
                 if(datiImpostazioni != null && !datiImpostazioni.NonAssegnarePunteggio)
                 {
                     foreach (int campoId in datiImpostazioni.ElencoCriteri.Where(r => r.CampoId != null).Select(r => (int)r.CampoId).Distinct())
@@ -27,19 +25,19 @@ namespace Rocks.BL
                         switch ((CampoTypes)campoId)
                         {
                             case CampoTypes.Mise:
-                                punteggioAmministrativo += (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.IsForMise)?.Peso ?? 0) * (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.IsForMise)?.Punteggio ?? 0);
+                                punteggioAmministrativo += (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.CampoId == campoId)?.Peso ?? 0) * (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.FattoreId == sito.Mise?.ID)?.Punteggio ?? 0);
                                 break;
                             case CampoTypes.AppartenenzaSIN:
-                                punteggioAmministrativo += (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.IsForAppartenenzaSIN)?.Peso ?? 0) * (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.IsForAppartenenzaSIN)?.Punteggio ?? 0);
+                                punteggioAmministrativo += (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.CampoId == campoId)?.Peso ?? 0) * (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.FattoreId == sito.AppartenenzaSin?.ID)?.Punteggio ?? 0);
                                 break;
                             case CampoTypes.AppartenenzaSIR:
-                                punteggioAmministrativo += (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.IsForAppartenenzaSIR)?.Peso ?? 0) * (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.IsForAppartenenzaSIR)?.Punteggio ?? 0);
+                                punteggioAmministrativo += (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.CampoId == campoId)?.Peso ?? 0) * (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.FattoreId == sito.AppartenenzaSir?.ID)?.Punteggio ?? 0);
                                 break;
                             case CampoTypes.SitoOrfano:
-                                punteggioAmministrativo += (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.IsForOrfano)?.Peso ?? 0) * (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.IsForOrfano)?.Punteggio ?? 0);
+                                punteggioAmministrativo += (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.CampoId == campoId)?.Peso ?? 0) * (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.FattoreId == sito.SitoOrfano?.ID)?.Punteggio ?? 0);
                                 break;
                             case CampoTypes.StatoProcedurale:
-                                punteggioAmministrativo += (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.IsForStatoProcedurale)?.Peso ?? 0) * (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.IsForStatoProcedurale)?.Punteggio ?? 0);
+                                punteggioAmministrativo += (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.CampoId == campoId)?.Peso ?? 0) * (datiImpostazioni.ElencoCriteri.FirstOrDefault(r => r.FattoreId == sito.StatoProcedurale?.ID)?.Punteggio ?? 0);
                                 break;
                         }
                     }

@@ -14,12 +14,12 @@ namespace Rocks.BL
             List<string> errs = new List<string>();
 
 
-            List<Sito> sites = await WorkingSession.Current.DbContext.Siti.Include(r => r.Comuni).Include(r => r.RilascioInquinanti).Include(r => r.MatriciContaminante).Include(r => r.AltreMatrici).Include(r => r.UsiRisorsaIdrica).Include(r => r.DistanzeCentroAbitato).Include(r => r.CriticitaAggiuntive).Where(r => !siteId.HasValue || r.ID == siteId.Value).ToListAsync();
-            foreach (Sito sito in sites)
+            List<DL.Entities.Sito> sites = await WorkingSession.Current.DbContext.Siti.Include(r => r.Comuni).Include(r => r.RilascioInquinanti).Include(r => r.MatriciContaminante).Include(r => r.AltreMatrici).Include(r => r.UsiRisorsaIdrica).Include(r => r.DistanzeCentroAbitato).Include(r => r.CriticitaAggiuntive).Where(r => !siteId.HasValue || r.ID == siteId.Value).ToListAsync();
+            foreach (DL.Entities.Sito sito in sites)
             {
                 string siteNameOrCode = sito.CodiceRegionale ?? sito.Denominazione ?? "sito senza nome";
 
-                Regione? reg = await WorkingSession.Current.DbContext.Regioni.FirstOrDefaultAsync(r => r.ID == (sito.IdRegione ?? -1));
+                DL.Entities.Regione? reg = await WorkingSession.Current.DbContext.Regioni.FirstOrDefaultAsync(r => r.ID == (sito.IdRegione ?? -1));
                 if (reg == null)
                 {
                     errs.Add($"{siteNameOrCode}: Regione non valida");
@@ -96,7 +96,7 @@ namespace Rocks.BL
                         foreach (Sito_Comune comwSite in sito.Comuni)
                         {
                             Comune com = await Comune.GetComuneAsync(comwSite.ComuneId);
-                            coms.Add(com);
+                            if (com != null) coms.Add(com);
                         }
                     }
 
@@ -119,7 +119,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.SistemaDiRiferimentoCoordinateId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.SistemaDiRiferimentoCoordinate), sito.SistemaDiRiferimentoCoordinateId.Value) == null)
+                if (sito.SistemaDiRiferimentoCoordinateId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.SistemaRiferimentoCoordinate), sito.SistemaDiRiferimentoCoordinateId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: il sistema di riferimento coordinate non è valido");
                     if (doFix)
@@ -137,7 +137,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.TipoDiSoggettoId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.TipoDiSoggetto), sito.TipoDiSoggettoId.Value) == null)
+                if (sito.TipoDiSoggettoId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.TipoSoggetto), sito.TipoDiSoggettoId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: il tipo di soggetto non è valido");
                     if (doFix)
@@ -147,7 +147,7 @@ namespace Rocks.BL
                 }
 
 
-                if (sito.RuoloDiSoggettoId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.RuoloDiSoggetto), sito.RuoloDiSoggettoId.Value) == null)
+                if (sito.RuoloDiSoggettoId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.RuoloSoggetto), sito.RuoloDiSoggettoId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: il ruolo di soggetto non è valido");
                     if (doFix)
@@ -167,7 +167,7 @@ namespace Rocks.BL
                 }
 
 
-                if (sito.TipologiaAttivitaSemplificataId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.TipologiaAttivitaSemplificata), sito.TipologiaAttivitaSemplificataId.Value) == null)
+                if (sito.TipologiaAttivitaSemplificataId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.TipologieAttivitaSemplificate), sito.TipologiaAttivitaSemplificataId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la tipologia attività semplificata non è valida");
                     if (doFix)
@@ -177,7 +177,7 @@ namespace Rocks.BL
                 }
 
 
-                if (sito.TipologiaAttivitaCompletaId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.TipologiaAttivitaCompleta), sito.TipologiaAttivitaCompletaId.Value) == null)
+                if (sito.TipologiaAttivitaCompletaId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.TipologieAttivitaComplete), sito.TipologiaAttivitaCompletaId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la tipologia attività completa non è valida");
                     if (doFix)
@@ -205,7 +205,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.AppartenenzaSinId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.AppartenenzaSin), sito.AppartenenzaSinId.Value) == null)
+                if (sito.AppartenenzaSinId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.AppartenenzaSIN), sito.AppartenenzaSinId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: l'appartenenza SIN non è valida");
                     if (doFix)
@@ -224,7 +224,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.AppartenenzaSirId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.AppartenenzaSir), sito.AppartenenzaSirId.Value) == null)
+                if (sito.AppartenenzaSirId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.AppartenenzaSIR), sito.AppartenenzaSirId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: l'appartenenza SIR non è valida");
                     if (doFix)

@@ -50,10 +50,10 @@ namespace Rocks.BL
                         RegioneId = c.Provincia.Regione.Id,
                     });
 
-            foreach (Contaminante cont in site.ContaminantiAcqua)
+            foreach (DL.Entities.Contaminante cont in site.ContaminantiAcqua)
                 siteDb.ContaminantiAcqua.Add(new Sito_Contaminante_Acqua() { ContaminanteId = cont.ID });
 
-            foreach (Contaminante cont in site.ContaminantiTerreno)
+            foreach (DL.Entities.Contaminante cont in site.ContaminantiTerreno)
                 siteDb.ContaminantiTerreno.Add(new Sito_Contaminante_Terreno() { ContaminanteId = cont.ID });
 
             foreach (ClasseContaminante cont in site.ClassiContaminantiAcqua)

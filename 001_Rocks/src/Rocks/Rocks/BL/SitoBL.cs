@@ -117,7 +117,7 @@ namespace Rocks.BL
                 catch (Exception ex)
                 {
                     WorkingSession.Current.ResetDbContext();
-                    Logger.Current.Log($"{nameof(Rocks)}.{nameof(Rocks.BL)}.{nameof(Insert)}", ex, Logger.LogTypes.Fatal);
+                    Logger.Current.Log($"{nameof(Rocks)}.{nameof(Rocks.BL)}.{nameof(Insert)}", ex, Logger.LogTypes.Critical);
                     throw;
                 }
                 site.ID = sitoDb.ID;
@@ -238,7 +238,7 @@ namespace Rocks.BL
                 catch (Exception ex)
                 {
                     WorkingSession.Current.ResetDbContext();
-                    Logger.Current.Log($"{nameof(Rocks)}.{nameof(Rocks.BL)}.{nameof(Update)}", ex, Logger.LogTypes.Fatal);
+                    Logger.Current.Log($"{nameof(Rocks)}.{nameof(Rocks.BL)}.{nameof(Update)}", ex, Logger.LogTypes.Critical);
                     throw;
                 }
             }
