@@ -7,6 +7,8 @@ using DevExpress.Mvvm;
 
 using Rocks.Common.Utils;
 using Rocks.RocksServices;
+using Rocks.Utils;
+using Rocks.Views;
 using static Rocks.RocksServices.Functions;
 
 namespace Rocks.ViewModels
