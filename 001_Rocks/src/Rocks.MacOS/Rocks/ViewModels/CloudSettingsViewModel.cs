@@ -4,6 +4,7 @@ using Rocks.Common.Utils;
 using Rocks.Entities;
 using Rocks.RocksServices;
 using Rocks.Utils;
+using Rocks.Views;
 using System;
 using System.Threading.Tasks;
 using System.Windows;
