@@ -46,7 +46,7 @@ app.MapPost("/api/CheckRegistration", (CheckRegistrationRequest request) =>
 });
 
 app.MapPost("/api/BroadcastMessages", (BroadcastMessagesRequest request) =>
-    new BroadcastMessagesResponse(JsonSerializer.Deserialize<List<string>>(File.ReadAllText(messagesFile))!));
+    JsonSerializer.Deserialize<BroadcastMessagesResponse>(File.ReadAllText(messagesFile))!);
 
 app.MapGet("/api/Ping", () => "pong");
 
