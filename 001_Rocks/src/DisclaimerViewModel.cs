@@ -3,7 +3,6 @@ using Rocks.BL;
 using System;
 using Rocks.Utils;
 using System.Windows.Input;
-using DevExpress.Mvvm.Native;
 using System.Threading.Tasks;
 
 namespace Rocks.ViewModels

@@ -10,7 +10,6 @@ using System.Windows.Markup;
 using DevExpress.Data.Async.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Rocks.BL;
-using Rocks.BL.Classes;
 using Rocks.DL.Entities;
 using Rocks.ViewModels;
 
@@ -43,7 +42,7 @@ internal class MainViewComuniConverter : MarkupExtension, IValueConverter
         {
             var rowVersion = i.OriginalRow;
 
-            if (rowVersion is vSito sito)
+            if (rowVersion is Rocks.DL.Entities.Sito sito)
             {
                 List<ComuneClass> serieComuni = [];
 
@@ -52,7 +51,7 @@ internal class MainViewComuniConverter : MarkupExtension, IValueConverter
                 {
                     foreach (var sitoComune in comuni)
                     {
-                        var comune = Comune.GetComune(sitoComune.ComuneId);
+                        var comune = Rocks.BL.Comune.GetComune(sitoComune.ComuneId);
 
                         if (comune != null)
                         {

@@ -9,6 +9,7 @@ using DevExpress.Mvvm;
 using Rocks.Common.Utils;
 using Rocks.Entities;
 using Rocks.Utils;
+using Rocks.Views;
 
 namespace Rocks.ViewModels
 {

@@ -46,7 +46,7 @@ namespace Rocks.Views.Converters
                     {
                         foreach (Sito_AltraMatrice st in fat)
                         {
-                            Fattore f = Campo.GetFattore(CampoTypes.AltraMatrice, st.AltraMatriceId);
+                            Fattore f = Rocks.BL.Campo.GetFattore(CampoTypes.AltraMatrice, st.AltraMatriceId);
                             if (f != null)
                                 items.Add(new ItemClass(f.Descrizione ?? ""));
                         }

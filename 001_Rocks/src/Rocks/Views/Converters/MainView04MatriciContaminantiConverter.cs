@@ -46,7 +46,7 @@ namespace Rocks.Views.Converters
                     {
                         foreach (Sito_MatriceContaminante st in fat)
                         {
-                            Fattore f = Campo.GetFattore(CampoTypes.MatriceContaminante, st.MatriceContaminanteId);
+                            Fattore f = Rocks.BL.Campo.GetFattore(CampoTypes.MatriceContaminante, st.MatriceContaminanteId);
                             if (f != null)
                                 items.Add(new ItemClass(f.Descrizione ?? ""));
                         }
