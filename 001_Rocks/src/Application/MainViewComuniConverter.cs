@@ -12,6 +12,8 @@ using Microsoft.EntityFrameworkCore;
 using Rocks.BL;
 using Rocks.DL.Entities;
 using Rocks.ViewModels;
+using vSito = Rocks.DL.Entities.Sito;
+using Comune = Rocks.BL.Comune;
 
 #endregion
 
@@ -42,7 +44,7 @@ internal class MainViewComuniConverter : MarkupExtension, IValueConverter
         {
             var rowVersion = i.OriginalRow;
 
-            if (rowVersion is Rocks.DL.Entities.Sito sito)
+            if (rowVersion is vSito sito)
             {
                 List<ComuneClass> serieComuni = [];
 
@@ -51,7 +53,7 @@ internal class MainViewComuniConverter : MarkupExtension, IValueConverter
                 {
                     foreach (var sitoComune in comuni)
                     {
-                        var comune = Rocks.BL.Comune.GetComune(sitoComune.ComuneId);
+                        var comune = Comune.GetComune(sitoComune.ComuneId);
 
                         if (comune != null)
                         {

@@ -8,6 +8,7 @@ using DevExpress.Mvvm;
 
 using Rocks.BL;
 using Rocks.Common.Utils;
+using Rocks.Utils;
 
 namespace Rocks.ViewModels
 {

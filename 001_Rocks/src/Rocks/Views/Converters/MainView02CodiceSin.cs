@@ -5,6 +5,7 @@ using Rocks.BL;
 using Rocks.DL.Entities;
 using Rocks.Entities;
 using Rocks.ViewModels;
+using Sito = Rocks.DL.Entities.Sito;
 
 namespace Rocks.Views.Converters
 {

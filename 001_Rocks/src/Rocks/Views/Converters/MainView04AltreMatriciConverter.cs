@@ -6,6 +6,8 @@ using Rocks.BL;
 using Rocks.DL.Entities;
 using Rocks.Entities;
 using Rocks.ViewModels;
+using Sito = Rocks.DL.Entities.Sito;
+using Campo = Rocks.BL.Campo;
 
 namespace Rocks.Views.Converters
 {
@@ -46,7 +48,7 @@ namespace Rocks.Views.Converters
                     {
                         foreach (Sito_AltraMatrice st in fat)
                         {
-                            Fattore f = Rocks.BL.Campo.GetFattore(CampoTypes.AltraMatrice, st.AltraMatriceId);
+                            Fattore f = Campo.GetFattore(CampoTypes.AltraMatrice, st.AltraMatriceId);
                             if (f != null)
                                 items.Add(new ItemClass(f.Descrizione ?? ""));
                         }
