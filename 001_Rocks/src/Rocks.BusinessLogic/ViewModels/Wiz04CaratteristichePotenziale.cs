@@ -1,14 +1,10 @@
-using DevExpress.Xpo;
 using Rocks.Entities;
 using Rocks.Extensions;
 using Rocks.Helpers;
-using Rocks.Resources;
 using Rocks.Utils;
-using Rocks.Utils.Comparers;
 using Rocks.Utils.Interfaces;
 using Rocks.ViewModels.Models;
 using Rocks.Views;
-using Rocks.Views.Converters.MainView04;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

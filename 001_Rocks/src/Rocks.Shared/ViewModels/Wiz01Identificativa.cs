@@ -2,7 +2,6 @@ using DevExpress.Mvvm;
 using Rocks.BL;
 using Rocks.DL.Entities;
 using Rocks.Entities;
-using Rocks.Lib;
 using Rocks.Views;
 using System;
 using System.Collections.Generic;
@@ -10,6 +9,9 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Regione = Rocks.BL.Regione;
+using Provincia = Rocks.BL.Provincia;
+using Comune = Rocks.BL.Comune;
 
 namespace Rocks.ViewModels
 {

@@ -1,6 +1,6 @@
 using System;
 
-namespace Rocks.ViewModels.Misc;
+namespace Rocks.ViewModels.Models;
 
 public class ConvertToContaminante : ConvertToClass<Contaminante>
 {

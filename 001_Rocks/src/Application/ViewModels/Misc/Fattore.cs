@@ -1,4 +1,6 @@
-namespace Rocks.ViewModels.Misc;
+using Rocks.Utils.Interfaces;
+
+namespace Rocks.ViewModels.Models;
 public class Fattore : IIdClass
 {
     public Fattore()

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
+using Rocks.Utils.Interfaces;
 
-namespace Rocks.ViewModels.Misc;
+namespace Rocks.ViewModels.Models;
 
 public class IdEqualityComparer : IEqualityComparer<IIdClass>
 {

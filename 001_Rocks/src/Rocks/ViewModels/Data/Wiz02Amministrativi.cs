@@ -4,6 +4,7 @@ using Rocks.Entities;
 using Rocks.Exceptions;
 using Rocks.Helpers;
 using Rocks.Views;
+using Campo = Rocks.BL.Campo;
 
 namespace Rocks.ViewModels
 {

@@ -14,6 +14,7 @@ using Rocks.Common.Utils;
 using Rocks.Entities;
 using Rocks.Utils;
 using Rocks.Utils.Exceptions;
+using Rocks.Views;
 
 namespace Rocks.ViewModels
 {
@@ -468,7 +469,7 @@ namespace Rocks.ViewModels
                         }
                         catch (Exception ex)
                         {
-                            Logger.Current.Log("Wizard.Save - Insert", ex);
+                            Logger.Current.Log("Wizard.Save - Insert", ex, Logger.LogTypes.Error);
                             throw new MsgException("Si è verificato un errore durante il salvataggio dei dati.");
                         }
 
@@ -487,7 +488,7 @@ namespace Rocks.ViewModels
                         }
                         catch (Exception ex)
                         {
-                            Logger.Current.Log("Wizard.Save - Update", ex);
+                            Logger.Current.Log("Wizard.Save - Update", ex, Logger.LogTypes.Error);
                             throw new MsgException("Si è verificato un errore durante il salvataggio dei dati.");
                         }
                     }
@@ -522,7 +523,7 @@ namespace Rocks.ViewModels
                             // ma non è stato possibile aggiornare il contenuto dalla maschera
                             // e quindi verrà chiusa in seguito all'OK ricevuto alla successiva msg.
                             closeWizard = true;
-                            Logger.Current.Log("Wizard.Save - ResetToSiteId", ex);
+                            Logger.Current.Log("Wizard.Save - ResetToSiteId", ex, Logger.LogTypes.Error);
                             throw new MsgException("Salvataggio eseguito, ma si è verificato un errore nella rilettura dei dati. " +
                                                    "La schermata del sito attualmente visualizzato verrà chiusa.");
                         }
@@ -547,7 +548,7 @@ namespace Rocks.ViewModels
             }
             catch (Exception ex)
             {
-                Logger.Current.Log("Wizard.Save", ex);
+                Logger.Current.Log("Wizard.Save", ex, Logger.LogTypes.Error);
                 MessageBoxService.Show("Si è verificato un errore durante il salvataggio dei dati.");
             }
 
@@ -632,6 +633,7 @@ namespace Rocks.ViewModels
                 if (value != this._CurrentHelpPage)
                 {
                     this.SetProperty(ref this._CurrentHelpPage, value, nameof(this.CurrentHelpPage));
+                    TaskUtilities.FireAndForgetSafeAsync(LoadDocLines(), this);
                 }
             }
         }
@@ -652,6 +654,15 @@ namespace Rocks.ViewModels
         public WizHelpViewModel()
         {
 
+        }
+
+        /// <summary>
+        /// Carica le righe della guida con i campi della sezione corrente dell'assistente
+        /// </summary>
+        private async Task LoadDocLines()
+        {
+            var campi = await BL.Campo.GetCampiSezione(this.CurrentHelpPage);
+            this.DocLines = campi.Select(r => new WizHelpDocLineInfo(r.Intestazione, r.DescrizioneSing)).ToList();
         }
     }
 }

@@ -1,0 +1,17 @@
+namespace Rocks.ViewModels
+{
+    /// <summary>
+    /// Riga della guida dell'assistente: intestazione del campo e relativa descrizione
+    /// </summary>
+    public class WizHelpDocLineInfo
+    {
+        public WizHelpDocLineInfo(string titolo, string testo)
+        {
+            Titolo = titolo;
+            Testo = testo;
+        }
+
+        public string Titolo { get; }
+        public string Testo { get; }
+    }
+}

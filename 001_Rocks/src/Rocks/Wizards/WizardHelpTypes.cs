@@ -1,0 +1,10 @@
+namespace Rocks.Wizards
+{
+    /// <summary>
+    /// Pagine della guida dell'assistente
+    /// </summary>
+    public enum WizardHelpTypes
+    {
+        NONE = 0
+    }
+}
