@@ -31,6 +31,11 @@ namespace Rocks.DL.Entities
         public double Peso { get; set; }
         [Column("Punteggio")]
         public double Punteggio { get; set; }
+        /// <summary>
+        /// Vero se il valore richiede l'indicazione del SIN di appartenenza (Appartenenza SIN: "Sì")
+        /// </summary>
+        [Column("IsCodiceSin")]
+        public bool IsCodiceSin { get; set; }
 
         public List<Fattore_Tag> Tags { get; set; } = new();
     }

@@ -1,7 +1,6 @@
 using Rocks.BL;
 using Rocks.DL.Entities;
 using Rocks.Entities;
-using Rocks.Exceptions;
 using Rocks.Helpers;
 using Rocks.Views;
 using Campo = Rocks.BL.Campo;
