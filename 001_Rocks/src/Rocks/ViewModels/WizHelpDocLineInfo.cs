@@ -1,7 +1,7 @@
 namespace Rocks.ViewModels
 {
     /// <summary>
-    /// Riga della guida dell'assistente: intestazione del campo e relativa descrizione
+    /// Riga della guida dell'assistente: intestazione del campo e valori ammessi
     /// </summary>
     public class WizHelpDocLineInfo
     {

@@ -109,6 +109,7 @@ namespace Rocks.ViewModels
             if (this.IsHelpShown && selectedTab != null)
             {
                 this.WizHelp.CurrentHelpPage = selectedTab.WizardHelpPage;
+                TaskUtilities.FireAndForgetSafeAsync(this.WizHelp.LoadDocLines(), this);
             }
         }
 
@@ -140,6 +141,7 @@ namespace Rocks.ViewModels
         private void WizPage_RequestShowHelp(object sender, Int32 wizardHelpPage)
         {
             WizHelp.CurrentHelpPage = wizardHelpPage;
+            TaskUtilities.FireAndForgetSafeAsync(WizHelp.LoadDocLines(), this);
             this.IsHelpShown = true;
         }
 
@@ -633,7 +635,6 @@ namespace Rocks.ViewModels
                 if (value != this._CurrentHelpPage)
                 {
                     this.SetProperty(ref this._CurrentHelpPage, value, nameof(this.CurrentHelpPage));
-                    TaskUtilities.FireAndForgetSafeAsync(LoadDocLines(), this);
                 }
             }
         }
@@ -657,12 +658,19 @@ namespace Rocks.ViewModels
         }
 
         /// <summary>
-        /// Carica le righe della guida con i campi della sezione corrente dell'assistente
+        /// Carica le righe della guida: i campi della sezione corrente dell'assistente con i valori ammessi
         /// </summary>
-        private async Task LoadDocLines()
+        public async Task LoadDocLines()
         {
-            var campi = await BL.Campo.GetCampiSezione(this.CurrentHelpPage);
-            this.DocLines = campi.Select(r => new WizHelpDocLineInfo(r.Intestazione, r.DescrizioneSing)).ToList();
+            var righe = new List<WizHelpDocLineInfo>();
+            foreach (var campo in await BL.Campo.GetCampiSezione(this.CurrentHelpPage))
+            {
+                var valori = (await BL.Campo.GetFattori((CampoTypes)campo.ID)).Select(r => r.Descrizione).ToList();
+                var testo = valori.Count > 0 ? "Valori ammessi: " + string.Join("; ", valori) : null;
+                if (campo.IsFonteDatoRequired) testo = (testo == null ? "" : testo + Environment.NewLine) + "Indicare la fonte del dato.";
+                righe.Add(new WizHelpDocLineInfo(campo.Intestazione, testo));
+            }
+            this.DocLines = righe;
         }
     }
 }
