@@ -14,6 +14,7 @@ using Rocks.Common.Utils;
 using Rocks.Entities;
 using Rocks.Utils;
 using Rocks.Utils.Exceptions;
+using Rocks.Views;
 
 namespace Rocks.ViewModels
 {
@@ -108,6 +109,7 @@ namespace Rocks.ViewModels
             if (this.IsHelpShown && selectedTab != null)
             {
                 this.WizHelp.CurrentHelpPage = selectedTab.WizardHelpPage;
+                TaskUtilities.FireAndForgetSafeAsync(this.WizHelp.LoadDocLines(), this);
             }
         }
 
@@ -139,6 +141,7 @@ namespace Rocks.ViewModels
         private void WizPage_RequestShowHelp(object sender, Int32 wizardHelpPage)
         {
             WizHelp.CurrentHelpPage = wizardHelpPage;
+            TaskUtilities.FireAndForgetSafeAsync(WizHelp.LoadDocLines(), this);
             this.IsHelpShown = true;
         }
 
@@ -468,7 +471,7 @@ namespace Rocks.ViewModels
                         }
                         catch (Exception ex)
                         {
-                            Logger.Current.Log("Wizard.Save - Insert", ex);
+                            Logger.Current.Log("Wizard.Save - Insert", ex, Logger.LogTypes.Error);
                             throw new MsgException("Si è verificato un errore durante il salvataggio dei dati.");
                         }
 
@@ -487,7 +490,7 @@ namespace Rocks.ViewModels
                         }
                         catch (Exception ex)
                         {
-                            Logger.Current.Log("Wizard.Save - Update", ex);
+                            Logger.Current.Log("Wizard.Save - Update", ex, Logger.LogTypes.Error);
                             throw new MsgException("Si è verificato un errore durante il salvataggio dei dati.");
                         }
                     }
@@ -522,7 +525,7 @@ namespace Rocks.ViewModels
                             // ma non è stato possibile aggiornare il contenuto dalla maschera
                             // e quindi verrà chiusa in seguito all'OK ricevuto alla successiva msg.
                             closeWizard = true;
-                            Logger.Current.Log("Wizard.Save - ResetToSiteId", ex);
+                            Logger.Current.Log("Wizard.Save - ResetToSiteId", ex, Logger.LogTypes.Error);
                             throw new MsgException("Salvataggio eseguito, ma si è verificato un errore nella rilettura dei dati. " +
                                                    "La schermata del sito attualmente visualizzato verrà chiusa.");
                         }
@@ -547,7 +550,7 @@ namespace Rocks.ViewModels
             }
             catch (Exception ex)
             {
-                Logger.Current.Log("Wizard.Save", ex);
+                Logger.Current.Log("Wizard.Save", ex, Logger.LogTypes.Error);
                 MessageBoxService.Show("Si è verificato un errore durante il salvataggio dei dati.");
             }
 
@@ -652,6 +655,22 @@ namespace Rocks.ViewModels
         public WizHelpViewModel()
         {
 
+        }
+
+        /// <summary>
+        /// Carica le righe della guida: i campi della sezione corrente dell'assistente con i valori ammessi
+        /// </summary>
+        public async Task LoadDocLines()
+        {
+            var righe = new List<WizHelpDocLineInfo>();
+            foreach (var campo in await BL.Campo.GetCampiSezione(this.CurrentHelpPage))
+            {
+                var valori = (await BL.Campo.GetFattori((CampoTypes)campo.ID)).Select(r => r.Descrizione).ToList();
+                var testo = valori.Count > 0 ? "Valori ammessi: " + string.Join("; ", valori) : null;
+                if (campo.IsFonteDatoRequired) testo = (testo == null ? "" : testo + Environment.NewLine) + "Indicare la fonte del dato.";
+                righe.Add(new WizHelpDocLineInfo(campo.Intestazione, testo));
+            }
+            this.DocLines = righe;
         }
     }
 }
