@@ -33,23 +33,25 @@ if ! answers https://127.0.0.1:10002/devstoreaccount1/Tables; then
     echo $! > "$RUN/azurite.pid"
 fi
 
-# Cloud functions + token endpoint
+wait_for() {
+    for i in $(seq 1 60); do
+        for url in "$@"; do answers "$url" || { sleep 1; continue 2; }; done
+        return 0
+    done
+    echo "stand-ins did not answer ($*); logs in $RUN" >&2
+    exit 1
+}
+wait_for https://127.0.0.1:10002/devstoreaccount1/Tables
+
+# Cloud functions + token endpoint; at start it makes and fills the ISTAT/SIN tables missing in Azurite
 if ! answers http://127.0.0.1:7071/api/Ping; then
     dotnet build CloudServer/CloudServer.csproj -c Release -nologo -v q > "$RUN/cloudserver-build.log" 2>&1
     nohup dotnet CloudServer/bin/Release/net10.0/CloudServer.dll --contentRoot "$STUBS/CloudServer" \
         --urls "http://127.0.0.1:7071;https://127.0.0.1:7443" \
         --Kestrel:Certificates:Default:Path="$RUN/cert.pem" --Kestrel:Certificates:Default:KeyPath="$RUN/key.pem" \
-        --RegistrationsFile="$RUN/registrations.json" > "$RUN/cloudserver.log" 2>&1 &
+        --RegistrationsFile="$RUN/registrations.json" --SeedTables=https://127.0.0.1:10002/devstoreaccount1 > "$RUN/cloudserver.log" 2>&1 &
     echo $! > "$RUN/cloudserver.pid"
 fi
 
-for i in $(seq 1 60); do
-    if answers https://127.0.0.1:10002/devstoreaccount1/Tables && answers http://127.0.0.1:7071/api/Ping \
-        && answers https://127.0.0.1:7443/; then
-        echo "stand-ins ready (Azurite tables https://127.0.0.1:10002/devstoreaccount1, functions http://127.0.0.1:7071/api, sign-in https://127.0.0.1:7443)"
-        exit 0
-    fi
-    sleep 1
-done
-echo "stand-ins did not answer; logs in $RUN" >&2
-exit 1
+wait_for http://127.0.0.1:7071/api/Ping https://127.0.0.1:7443/
+echo "stand-ins ready (Azurite tables https://127.0.0.1:10002/devstoreaccount1, functions http://127.0.0.1:7071/api, sign-in https://127.0.0.1:7443)"

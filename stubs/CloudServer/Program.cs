@@ -5,8 +5,11 @@
 // - the Entra ID sign-in: the client-credentials token endpoint ({tenant}/oauth2/v2.0/token) that Azure.Identity calls
 //   through its authority host; it accepts only the client of appsettings.json and issues a token that Azurite
 //   (--oauth basic) accepts for Table Storage.
+// At start, with --SeedTables=<Azurite table endpoint>, it makes the ISTAT/SIN tables (Regioni, Province, Comuni, Stats, Sin)
+// that do not exist yet in the Azurite stand-in and fills them with the program's reference geography and SIN.
 using System.Text;
 using System.Text.Json;
+using Azure.Data.Tables;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
@@ -68,7 +71,42 @@ app.MapPost("/{tenant}/oauth2/v2.0/token", (string tenant, HttpRequest http) =>
     return Results.Json(new { token_type = "Bearer", expires_in = 3600, ext_expires_in = 3600, access_token = token });
 });
 
+if (!string.IsNullOrEmpty(config["SeedTables"]))
+    await SeedTables(new Uri(config["SeedTables"]!), Path.GetFullPath(config["ReferenceDataFile"]!, app.Environment.ContentRootPath));
+
 app.Run();
+
+static async Task SeedTables(Uri endpoint, string referenceDataFile)
+{
+    // Azurite's well-known development account
+    var service = new TableServiceClient(endpoint, new TableSharedKeyCredential("devstoreaccount1",
+        "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw=="));
+    var existing = service.Query().Select(t => t.Name).ToHashSet();
+    var data = JsonDocument.Parse(File.ReadAllText(referenceDataFile)).RootElement;
+
+    async Task Fill(string table, IEnumerable<TableEntity> entities)
+    {
+        if (existing.Contains(table)) return;
+        var client = service.GetTableClient(table);
+        await client.CreateAsync();
+        foreach (var entity in entities)
+            await client.AddEntityAsync(entity);
+    }
+    IEnumerable<TableEntity> Items(string name, Func<JsonElement, TableEntity> toEntity) => data.GetProperty(name).EnumerateArray().Select(toEntity).ToList();
+
+    await Fill("Regioni", Items("Regioni", r => new TableEntity("IT", r.GetProperty("CloudId").ToString())
+        { ["Id"] = r.GetProperty("CloudId").GetInt32(), ["Descrizione"] = r.GetProperty("Nome").GetString(), ["IsHasActingProvinces"] = r.GetProperty("IsHasActingProvinces").GetBoolean() }));
+    await Fill("Province", Items("Province", p => new TableEntity("IT", p.GetProperty("CloudId").ToString())
+        { ["Id"] = p.GetProperty("CloudId").GetInt32(), ["Descrizione"] = p.GetProperty("Nome").GetString(), ["codProvincia"] = p.GetProperty("Sigla").GetString(),
+          ["IsActsAsRegion"] = p.GetProperty("IsActsAsRegion").GetBoolean(), ["IdRegione"] = p.GetProperty("IdRegione").GetInt32() }));
+    await Fill("Comuni", Items("Comuni", c => new TableEntity("IT", c.GetProperty("CloudId").ToString())
+        { ["Id"] = c.GetProperty("CloudId").GetInt32(), ["Descrizione"] = c.GetProperty("Nome").GetString(), ["codIstat"] = c.GetProperty("CodiceIstat").GetString(),
+          ["IdProvincia"] = c.GetProperty("IdProvincia").GetInt32() }));
+    await Fill("Sin", Items("Sin", s => new TableEntity("IT", s.GetProperty("Codice").GetString())
+        { ["Codice"] = s.GetProperty("Codice").GetString(), ["Denominazione"] = s.GetProperty("Denominazione").GetString() }));
+    var now = DateTimeOffset.UtcNow;
+    await Fill("Stats", new[] { new TableEntity("IT", "Stats") { ["LastUpdateRegioni"] = now, ["LastUpdateProvince"] = now, ["LastUpdateComuni"] = now } });
+}
 
 record RegisterRequest(string? Nome, string? Cognome, string? Professione, string? Societa, string? CategoriaAttivita, string? Email, string? AccessCode);
 record RegisterResponse(bool Result, string? Message);
