@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Rocks.DL.Entities;
-using Rocks.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

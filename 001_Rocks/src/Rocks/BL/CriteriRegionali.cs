@@ -1,4 +1,5 @@
 using Rocks.DL.Entities;
+using Rocks.Entities;
 
 using Microsoft.EntityFrameworkCore;
 

@@ -1,7 +1,3 @@
-using DevExpress.Mvvm;
-using DevExpress.Mvvm.Native;
-using DevExpress.Xpo;
-using DevExpress.Xpo.DB.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Rocks.Common;
