@@ -4,12 +4,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rocks.Utils;
+using Rocks.Views;
 using System.Collections.ObjectModel;
-using DevExpress.Mvvm.POCO;
 using System.Windows.Input;
-using DevExpress.Mvvm.Native;
 using System.Threading.Tasks;
-using DevExpress.Data.Filtering;
 using Microsoft.EntityFrameworkCore;
 
 namespace Rocks.ViewModels
