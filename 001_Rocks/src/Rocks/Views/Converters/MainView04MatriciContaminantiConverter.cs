@@ -4,6 +4,8 @@ using Rocks.BL;
 using Rocks.DL.Entities;
 using Rocks.Entities;
 using Rocks.ViewModels;
+using Sito = Rocks.DL.Entities.Sito;
+using Campo = Rocks.BL.Campo;
 
 namespace Rocks.Views.Converters
 {
