@@ -415,7 +415,7 @@ namespace Rocks.BL
         {
             var result = new NormalizzazionePunteggio { IdRegione = idRegione, IdProvincia = idProvincia };
 
-            //Parte tecnica: campi a scelta singola, a somma (max 15 punti) e a massimo
+            //Parte tecnica: campi a scelta singola e a massimo (uso risorsa idrica, distanza centro abitato), poi campi a somma (max 15 punti)
             var campiSingoli = new[] { CampoTypes.SuperficieContaminazione, CampoTypes.EventoInquinante, CampoTypes.UsoEffettivoSuolo, CampoTypes.AccessibilitaSito, CampoTypes.PotenzialeRecuperoSito,
                                        CampoTypes.ComplessitaContaminazione, CampoTypes.SoggiacenzaFalda, CampoTypes.PresenzaImpermeabili, CampoTypes.DistanzaPozziSorgenti, CampoTypes.DistanzaMare,
                                        CampoTypes.DistanzaAreeProtette, CampoTypes.SitoDissestoIdrogeologico, CampoTypes.DiffusioneContaminazione, CampoTypes.UsoRisorsaIdrica, CampoTypes.DistanzaCentroAbitato };
