@@ -45,12 +45,9 @@ public class SitoTests
             DistanzaPozziSorgenti = await F(CampoTypes.DistanzaPozziSorgenti), DistanzaMare = await F(CampoTypes.DistanzaMare),
             DistanzaAreeProtette = await F(CampoTypes.DistanzaAreeProtette), SitoDissestoIdrogeologico = await F(CampoTypes.SitoDissestoIdrogeologico),
             DiffusioneContaminazione = await F(CampoTypes.DiffusioneContaminazione),
-            FonteDatoSuperficieContaminazione = fonte, FonteDatoEventoInquinante = fonte, FonteDatoUsoEffettivoSuolo = fonte, FonteDatoAccessibilitaSito = fonte,
-            FonteDatoPotenzialeRecuperoSito = fonte, FonteDatoRilascioInquinante = fonte, FonteDatoMatriceContaminante = fonte, FonteDatoComplessitaContaminazione = fonte,
-            FonteDatoSoggiacenzaFalda = fonte, FonteDatoPresenzaImpermeabili = fonte, FonteDatoUsoRisorsaIdrica = fonte, FonteDatoDistanzaPozziSorgenti = fonte,
-            FonteDatoDistanzaMare = fonte, FonteDatoDistanzaCentroAbitato = fonte, FonteDatoDistanzaAreeProtette = fonte, FonteDatoSitoDissestoIdrogeologico = fonte,
-            FonteDatoDiffusioneContaminazione = fonte,
         };
+        foreach (var p in typeof(Sito).GetProperties().Where(p => p.Name.StartsWith("FonteDato")))
+            p.SetValue(sito, fonte);
         sito.Comuni.Add(await Comune.GetComuneAsync(15146));
         sito.RilasciInquinanti.Add(await F(CampoTypes.RilascioInquinanti));
         sito.MatriciContaminante.Add(await F(CampoTypes.MatriceContaminante));
@@ -113,7 +110,7 @@ public class SitoTests
         Assert.Equal(amministrativo, salvato.PunteggioAmministrativo);
         Assert.Equal(tecnico + amministrativo, salvato.Punteggio);
         Assert.InRange(salvato.PunteggioNormalizzato, 0, 100);
-        Assert.Equal(100, salvato.PunteggioFonteDato6 + salvato.PunteggioFonteDato1); // sito specifico o non indicata
+        Assert.Equal(100, salvato.PunteggioFonteDato1); // fonte dato: sito specifico per tutti i campi
         Assert.Equal(1, salvato.RankRegione);
     }
 
