@@ -10,7 +10,7 @@ namespace Rocks.RocksServices
     /// </summary>
     public class Functions
     {
-        private static readonly JsonSerializerOptions _JsonOptions = new JsonSerializerOptions();
+        private static readonly JsonSerializerOptions _JsonOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
         private readonly RocksServiceClient.ConnectionSettings _Settings;
         private readonly ProxySettings _ProxySettings;
 
