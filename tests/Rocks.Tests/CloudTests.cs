@@ -14,10 +14,11 @@ public class CloudTests
         var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         cloud.DataAvailable += async (sender, e) =>
         {
-            lock (data)
+            data.Add(e.Data);
+            if (data.Count == events)
             {
-                data.Add(e.Data);
-                if (data.Count == events) done.TrySetResult();
+                await cloud.End(); // inside the handler: the queue takes no further function
+                done.TrySetResult();
             }
         };
         await cloud.Start();
