@@ -4,6 +4,7 @@ using Rocks.BL;
 using Rocks.DL.Entities;
 using Rocks.DTS.Models;
 using Rocks.Entities;
+using Campo = Rocks.BL.Campo;
 using Rocks.Utils;
 using System;
 using System.Collections.Generic;

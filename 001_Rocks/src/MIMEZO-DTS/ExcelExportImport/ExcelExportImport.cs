@@ -3,6 +3,8 @@ using Rocks.BL;
 using Rocks.DL.Entities;
 using Rocks.DTS.Models;
 using Rocks.Entities;
+using Campo = Rocks.BL.Campo;
+using Contaminante = Rocks.BL.Contaminante;
 using System;
 using System.Collections.Generic;
 using System.Linq;
