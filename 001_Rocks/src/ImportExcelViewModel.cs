@@ -47,15 +47,15 @@ public class ImportExcelViewModel : BaseRocksViewModel
       switch (CurrentWizardPage)
       {
         case 2:
-          FireAndForgetSafeAsync(SetWizardPage2(), this);
+          TaskUtilities.FireAndForgetSafeAsync(SetWizardPage2(), this);
           break;
 
         case 3:
-          FireAndForgetSafeAsync(SetWizardPage3(), this);
+          TaskUtilities.FireAndForgetSafeAsync(SetWizardPage3(), this);
           break;
 
         case 4:
-          FireAndForgetSafeAsync(SetWizardPage4(), this);
+          TaskUtilities.FireAndForgetSafeAsync(SetWizardPage4(), this);
           break;
       }
     }
@@ -77,7 +77,7 @@ public class ImportExcelViewModel : BaseRocksViewModel
 
   private void WizardFinish()
   {
-    FireAndForgetSafeAsync(this.ExecuteImport(), this);
+    TaskUtilities.FireAndForgetSafeAsync(this.ExecuteImport(), this);
   }
 
   public int CurrentWizardPage
@@ -313,7 +313,7 @@ public class ImportExcelViewModel : BaseRocksViewModel
     this.CurrentWizardPage = 1;
     this.ProcessCurrentWizardPage();
 
-    FireAndForgetSafeAsync(this.SetWizardPage1(), this);
+    TaskUtilities.FireAndForgetSafeAsync(this.SetWizardPage1(), this);
   }
 
   private async Task SetWizardPage1()
@@ -356,7 +356,7 @@ public class ImportExcelViewModel : BaseRocksViewModel
 
   private void LoadSelectedExcel()
   {
-    FireAndForgetSafeAsync(this.LoadSelectedExcelAsync(), this);
+    TaskUtilities.FireAndForgetSafeAsync(this.LoadSelectedExcelAsync(), this);
   }
 
   private async Task LoadSelectedExcelAsync()
@@ -546,7 +546,7 @@ public class ImportExcelViewModel : BaseRocksViewModel
 
   private void Importer_RefreshProgress(object sender, ExportImportEventArgs e)
   {
-    FireAndForgetSafeAsync(this.Importer_RefreshProgressAsync(sender, e), this);
+    TaskUtilities.FireAndForgetSafeAsync(this.Importer_RefreshProgressAsync(sender, e), this);
   }
 
   private async Task Importer_RefreshProgressAsync(object sender, ExportImportEventArgs e)

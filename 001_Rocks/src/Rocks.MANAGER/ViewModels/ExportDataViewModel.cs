@@ -2,7 +2,6 @@ using Rocks.BL;
 using Rocks.DTS;
 using Rocks.DTS.Models;
 using Rocks.Utils;
-using DevExpress.Mvvm.Native;
 using Ookii.Dialogs.Wpf;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using Rocks.BL;
 using Rocks.DTS;
 using Rocks.Utils;
-using DevExpress.Mvvm.Native;
 using Ookii.Dialogs.Wpf;
 using System;
 using System.Collections.Generic;
