@@ -595,7 +595,7 @@ public class ImportExcelViewModel : BaseRocksViewModel
       await this.SetProgress(current, maxSites);
       if (ImportDeleteExistingSites)
       {
-        var sitesDb = await BL.SitoBL.Current.GetSites(BL.WorkingSession.Current.Regione.Id, includeStazioni: false);
+        var sitesDb = await BL.SitoBL.Current.GetSites(BL.WorkingSession.Current.Regione.Id, discardDrafts: false);
 
         maxSites = maxSites + sitesDb.Count();
         foreach (var siteDb in sitesDb)
