@@ -10,9 +10,10 @@ using System.Windows.Markup;
 using DevExpress.Data.Async.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Rocks.BL;
-using Rocks.BL.Classes;
 using Rocks.DL.Entities;
 using Rocks.ViewModels;
+using vSito = Rocks.DL.Entities.Sito;
+using Comune = Rocks.BL.Comune;
 
 #endregion
 
