@@ -34,7 +34,7 @@ namespace Rocks.DTS
 
 			var cdis = ColumnInfos.SelectMany(ci => ci.Columns).Where(cdi => cdi.IsMultiselect).ToArray();
 
-			string code = VBA_MultiSelectValidation;
+			string code = VBA_MultiSelectValidation.ReplaceLineEndings("\r\n");
 
 			code = code.Replace("||", cdis.Length.ToString());
 
