@@ -3,6 +3,7 @@ using Rocks.DL;
 using Rocks.DL.Entities;
 using Rocks.Entities;
 using Rocks.Helpers;
+using Rocks.Report;
 using System;
 using System.Collections.Generic;
 using System.Linq;
