@@ -1,11 +1,53 @@
 using System.IO.Compression;
+using System.Security.Cryptography;
+using Rocks.BL;
 using Rocks.Common.Utils;
+using Rocks.DTS;
 using Xunit;
 
 namespace Rocks.Tests;
 
 public class DataFileTests
 {
+    [Fact]
+    public async Task DataFile_ImportGivesTheExportedSites_DamagedFileIsRefused()
+    {
+        using var db = await TestDb.CreateAsync();
+        var siti = new[] { await ExcelTests.NewSito(0), await ExcelTests.NewSito(1) };
+        var file = Path.ChangeExtension(db.FilePath, ".rck");
+        try
+        {
+            await new DataExportImport().Export(file, siti);
+            var result = await new DataExportImport().Import(file);
+            Assert.Equal(siti.Select(ExcelTests.Values), result.Items.Select(i => ExcelTests.Values(i.Sito)));
+
+            var bytes = File.ReadAllBytes(file);
+            bytes[bytes.Length / 2] ^= 0x01;
+            File.WriteAllBytes(file, bytes);
+            await Assert.ThrowsAnyAsync<CryptographicException>(() => new DataExportImport().Import(file));
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public async Task ExportDb_ZipHoldsTheDatabaseFile()
+    {
+        using var db = await TestDb.CreateAsync();
+        var zipPath = Path.ChangeExtension(db.FilePath, ".zip");
+        try
+        {
+            Rocks.Helpers.Compression.CompressFile(WorkingSession.Current.GetDbFullPath(), zipPath);
+
+            using var zip = ZipFile.OpenRead(zipPath);
+            var entry = Assert.Single(zip.Entries);
+            Assert.Equal(Path.GetFileName(db.FilePath), entry.FullName);
+            using var content = new MemoryStream();
+            entry.Open().CopyTo(content);
+            Assert.Equal(File.ReadAllBytes(db.FilePath), content.ToArray());
+        }
+        finally { File.Delete(zipPath); }
+    }
+
     [Fact]
     public void ExportLog_ZipHoldsTheLogFiles_AndReplacesAnExistingZip()
     {

@@ -1,5 +1,6 @@
 using Azure.Identity;
 using Rocks.DTS.Models;
+using Rocks.Report;
 using System.Net.Http;
 using System.Text.Json;
 
