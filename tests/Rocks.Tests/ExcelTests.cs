@@ -63,6 +63,13 @@ public class ExcelTests
             Assert.Equal(new[] { 2, 3 }, result.Items.Select(i => i.NumRow));
             Assert.All(result.Items, i => Assert.False(i.Validazione.IsError));
             Assert.Equal(siti.Select(Values), result.Items.Select(i => Values(i.Sito)));
+
+            // loaded as the import panel does it
+            WorkingSession.Current.ResetDbContext();
+            foreach (var item in result.Items)
+                Assert.True((await SitoBL.Current.Insert(item.Sito, false)).IsOk);
+            var saved = (await SitoBL.Current.GetSites(3)).OrderBy(s => s.CodiceRegionale);
+            Assert.Equal(siti.Select(Values), saved.Select(Values));
         }
         finally { File.Delete(file); }
     }
