@@ -124,6 +124,7 @@ namespace Rocks.ViewModels
                 if (_Regione?.Id != value?.Id)
                 {
                     SetProperty(ref _Regione, value, () => Regione);
+                    IsDirtyData = true;
                     Provincia = null;
 
                     ComuniSito.Where(r => !r.Provincia.Regione.Equals(value)).ToList().ForEach(r => ComuniSito.Remove(r));
@@ -233,6 +234,7 @@ namespace Rocks.ViewModels
             set
             {
                 SetProperty(ref _DataCompilazione, value, () => DataCompilazione);
+                IsDirtyData = true;
             }
         }
 
@@ -480,6 +482,7 @@ namespace Rocks.ViewModels
             set
             {
                 SetProperty(ref _DataAggiornamentoSezione, value, () => DataAggiornamentoSezione);
+                IsDirtyData = true;
             }
         }
 
@@ -516,6 +519,7 @@ namespace Rocks.ViewModels
         public void DeleteComune(int comuneId)
         {
             ComuniSito.Remove(ComuniSito.Single(r => r.Id == comuneId));
+            IsDirtyData = true;
         }
 
         public ICommand AddComuneCommand
@@ -539,6 +543,7 @@ namespace Rocks.ViewModels
                 }
             }
             ComuniSito.Add(Comune);
+            IsDirtyData = true;
         }
 
         #endregion

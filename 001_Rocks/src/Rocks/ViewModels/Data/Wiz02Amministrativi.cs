@@ -172,7 +172,7 @@ namespace Rocks.ViewModels
     public DateTime? DataAggiornamentoSezione
     {
       get => _DataAggiornamentoSezione;
-      set => SetProperty(ref _DataAggiornamentoSezione, value);
+      set { SetProperty(ref _DataAggiornamentoSezione, value); IsDirtyData = true; }
     }
 
     private string _Note;
