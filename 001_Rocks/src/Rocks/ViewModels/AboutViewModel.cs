@@ -29,7 +29,7 @@ namespace Rocks.ViewModels
 
         public string Versione
         {
-            get { return "Versione " + (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version?.ToString(3); }
+            get { return (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version?.ToString(3); }
         }
 
         #endregion
