@@ -22,9 +22,9 @@ namespace Rocks.Views
         {
             Application.Current?.Dispatcher.Invoke(() =>
             {
+                var owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? Application.Current.MainWindow;
                 _Window = new Window()
                 {
-                    Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? Application.Current.MainWindow,
                     WindowStyle = WindowStyle.None,
                     ResizeMode = ResizeMode.NoResize,
                     SizeToContent = SizeToContent.WidthAndHeight,
@@ -44,9 +44,12 @@ namespace Rocks.Views
                         }
                     }
                 };
-                if (_Window.Owner == null || !_Window.Owner.IsLoaded)
+                if (owner != null && owner.IsLoaded)
                 {
-                    _Window.Owner = null;
+                    _Window.Owner = owner;
+                }
+                else
+                {
                     _Window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                 }
                 Mouse.OverrideCursor = Cursors.Wait;
