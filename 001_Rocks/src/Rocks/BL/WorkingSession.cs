@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Rocks.DL;
 using Rocks.DL.Entities;
+using Rocks.DTS.Models;
 using Rocks.Entities;
 using Rocks.Helpers;
 using Rocks.Report;
