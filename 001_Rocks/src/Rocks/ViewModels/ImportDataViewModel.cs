@@ -515,7 +515,7 @@ namespace Rocks.ViewModels
                     {
                         await SitoBL.Current.Insert(site.Sito, false);
                     }
-                    else
+                    else if (!IsImportNewOnly)
                     {
                         site.Sito.ID = idSitoSelected.Value;
                         await SitoBL.Current.Update(site.Sito, false);
