@@ -30,22 +30,33 @@ public class DataFileTests
     }
 
     [Fact]
-    public async Task ExportDb_ZipHoldsTheDatabaseFile()
+    public async Task ExportDb_WhileTheSessionIsOpen_ZipHoldsTheSavedSites()
     {
         using var db = await TestDb.CreateAsync();
+        var siti = new[] { await ExcelTests.NewSito(0), await ExcelTests.NewSito(1) };
+        foreach (var sito in siti)
+            Assert.True((await SitoBL.Current.Insert(sito)).IsOk);
         var zipPath = Path.ChangeExtension(db.FilePath, ".zip");
+        var extracted = Path.ChangeExtension(db.FilePath, ".extracted");
         try
         {
             Rocks.Helpers.Compression.CompressFile(WorkingSession.Current.GetDbFullPath(), zipPath);
 
-            using var zip = ZipFile.OpenRead(zipPath);
-            var entry = Assert.Single(zip.Entries);
-            Assert.Equal(Path.GetFileName(db.FilePath), entry.FullName);
-            using var content = new MemoryStream();
-            entry.Open().CopyTo(content);
-            Assert.Equal(File.ReadAllBytes(db.FilePath), content.ToArray());
+            using (var zip = ZipFile.OpenRead(zipPath))
+            {
+                var entry = Assert.Single(zip.Entries);
+                Assert.Equal(Path.GetFileName(db.FilePath), entry.FullName);
+                entry.ExtractToFile(Path.Combine(Directory.CreateDirectory(extracted).FullName, entry.FullName));
+            }
+            using var copy = await TestDb.OpenAsync(Path.Combine(extracted, Path.GetFileName(db.FilePath)));
+            var saved = (await SitoBL.Current.GetSites(3)).OrderBy(s => s.CodiceRegionale);
+            Assert.Equal(siti.Select(s => s.CodiceRegionale), saved.Select(s => s.CodiceRegionale));
         }
-        finally { File.Delete(zipPath); }
+        finally
+        {
+            File.Delete(zipPath);
+            if (Directory.Exists(extracted)) Directory.Delete(extracted, true);
+        }
     }
 
     [Fact]

@@ -24,9 +24,13 @@ public sealed class TestDb : IDisposable
         FilePath = filePath;
     }
 
-    public static async Task<TestDb> CreateAsync(string userName = "tester")
+    public static Task<TestDb> CreateAsync(string userName = "tester") =>
+        OpenAsync(Path.Combine(Path.GetTempPath(), "rocks-test-" + Guid.NewGuid().ToString("N") + ".db"), userName);
+
+    /// <summary>The program started on the given database file.</summary>
+    public static async Task<TestDb> OpenAsync(string filePath, string userName = "tester")
     {
-        var db = new TestDb(Path.Combine(Path.GetTempPath(), "rocks-test-" + Guid.NewGuid().ToString("N") + ".db"));
+        var db = new TestDb(filePath);
         await db.OpenSessionAsync(userName);
         return db;
     }
@@ -41,7 +45,7 @@ public sealed class TestDb : IDisposable
     }
 
     public RocksDbContext NewContext() =>
-        new(new DbContextOptionsBuilder<RocksDbContext>().UseSqlite("Data Source=" + FilePath).Options);
+        new(new DbContextOptionsBuilder<RocksDbContext>().UseSqlite("Data Source=" + FilePath + ";Pooling=False").Options);
 
     public void Dispose()
     {

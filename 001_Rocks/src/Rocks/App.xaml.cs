@@ -24,7 +24,7 @@ namespace Rocks
                 Directory.CreateDirectory(dbFolder);
 
                 var services = new ServiceCollection();
-                services.AddDbContext<RocksDbContext>(options => options.UseSqlite("Data Source=" + Path.Combine(dbFolder, "Rocks.db")), ServiceLifetime.Singleton);
+                services.AddDbContext<RocksDbContext>(options => options.UseSqlite("Data Source=" + Path.Combine(dbFolder, "Rocks.db") + ";Pooling=False"), ServiceLifetime.Singleton);
                 services.AddSingleton<IIdentity>(WindowsIdentity.GetCurrent());
                 services.AddSingleton<ICloudIntegration, CloudIntegration>();
                 services.AddSingleton<IWorkingSession, WorkingSession>();
