@@ -450,6 +450,7 @@ namespace Rocks.ViewModels
                 NumSitiDb = await WorkingSession.Current.DbContext.Siti.Where(r => r.IdRegione == regioneId).CountAsync();
                 ShowAddSitesMode = false;
                 ShowReplaceSitesMode = NumSitiDb > 0;
+                IsImportNewOnly = false;
             }
         }
         private async Task SetWizardPage4()
