@@ -361,7 +361,7 @@ namespace Rocks.ViewModels
         private async Task _SelectWorkingRegione_ClosePanelAsync()
         {
             IsSelectWorkingRegioneVisible = false;
-            await RegioneSelected_Int(WorkingSession.Current?.Regione?.Id ?? -1, true);
+            await RegioneSelected_Int(WorkingSession.Current?.Regione?.Id ?? -1, true, true);
             await ProvinciaSelected_Int(WorkingSession.Current?.Provincia?.Id ?? -1, true);
             await ComuneSelected_Int(WorkingSession.Current?.Comune?.Id ?? -1, true);
             SetRegioneProvinciaSelectionTexts();
