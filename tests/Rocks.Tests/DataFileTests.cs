@@ -38,6 +38,7 @@ public class DataFileTests
             Assert.True((await SitoBL.Current.Insert(sito)).IsOk);
         var zipPath = Path.ChangeExtension(db.FilePath, ".zip");
         var extracted = Path.ChangeExtension(db.FilePath, ".extracted");
+        var copyPath = Path.Combine(extracted, Path.GetFileName(db.FilePath));
         try
         {
             Rocks.Helpers.Compression.CompressFile(WorkingSession.Current.GetDbFullPath(), zipPath);
@@ -46,9 +47,10 @@ public class DataFileTests
             {
                 var entry = Assert.Single(zip.Entries);
                 Assert.Equal(Path.GetFileName(db.FilePath), entry.FullName);
-                entry.ExtractToFile(Path.Combine(Directory.CreateDirectory(extracted).FullName, entry.FullName));
+                Directory.CreateDirectory(extracted);
+                entry.ExtractToFile(copyPath);
             }
-            using var copy = await TestDb.OpenAsync(Path.Combine(extracted, Path.GetFileName(db.FilePath)));
+            using var copy = await TestDb.OpenAsync(copyPath);
             var saved = (await SitoBL.Current.GetSites(3)).OrderBy(s => s.CodiceRegionale);
             Assert.Equal(siti.Select(s => s.CodiceRegionale), saved.Select(s => s.CodiceRegionale));
         }

@@ -50,7 +50,6 @@ public sealed class TestDb : IDisposable
     public void Dispose()
     {
         DbContext?.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         File.Delete(FilePath);
     }
 }
