@@ -24,4 +24,16 @@ public class LoggerTests
         Assert.Contains(lines, l => l.Contains(";Critical;1;System.Exception;b " + marker));
         Assert.Equal("Data/ora;IdCorr1;IdCorr2;Tipo log;Livello;Tipo eccezione;Messaggio", File.ReadLines(logger.LogFile).First());
     }
+
+    [Fact]
+    public void Log_FromSeveralThreadsAtOnce_KeepsEveryEntry()
+    {
+        var logger = Logger.Current;
+        var marker = Guid.NewGuid().ToString();
+
+        Parallel.For(0, 200, new ParallelOptions { MaxDegreeOfParallelism = 8 }, i => logger.Log($"parallelo {marker} {i};", Logger.LogTypes.Info));
+
+        var lines = File.ReadAllLines(logger.LogFile).Where(l => l.Contains(marker)).ToArray();
+        Assert.All(Enumerable.Range(0, 200), i => Assert.Single(lines, l => l.EndsWith($";Info;;;parallelo {marker} {i};")));
+    }
 }

@@ -7,6 +7,7 @@ namespace Rocks.Common.Utils;
 public class Logger
 {
     private static Logger? _Current;
+    private static readonly object _LogLock = new();
 
     public static Logger Current
     {
@@ -39,6 +40,7 @@ public class Logger
     private void CheckLogFile()
     {
         DateTime currentDate = DateTime.Now;
+        lock (_LogLock)
         if (!LogFileCheckedDate.HasValue || LogFileCheckedDate.Value.Date != currentDate.Date)
         {
             LogFile = Path.Combine(LogFolder, "Log_" + currentDate.ToString("yyyyMMdd") + ".txt");
@@ -84,6 +86,7 @@ public class Logger
             }
         }
 
+        lock (_LogLock)
         using (StreamWriter writer = new StreamWriter(LogFile, true))
         {
             if (!string.IsNullOrWhiteSpace(message))
