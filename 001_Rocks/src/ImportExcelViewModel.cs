@@ -390,6 +390,7 @@ public class ImportExcelViewModel : BaseRocksViewModel
 
       Sito[] elencoSiti = result.Items.Select(r => r.Sito).ToArray();
       elencoSiti = elencoSiti.Where(r => BL.WorkingSession.Current.Regione.Equals(r.Regione)).ToArray();
+      result.Items.RemoveAll(r => !elencoSiti.Contains(r.Sito));
       if (elencoSiti.Length == 0)
       {
         await this.SetProgress(0, 0);

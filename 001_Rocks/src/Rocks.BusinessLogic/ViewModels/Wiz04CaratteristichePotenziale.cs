@@ -367,7 +367,7 @@ namespace Rocks.ViewModels
                 // Mappo quelli precedentemente selezionati per reimpostare la selezione
                 List<Contaminante> selectedContaminanti = SelectedContaminantiTerreni?.ToList() ?? new List<Contaminante>();
 
-                var result = await BL.Contaminante.GetContaminantiByClasse(newItemsTyped.Select(r => r.ID).ToArray(), true, false);
+                var result = await BL.Contaminante.GetContaminantiByClasse((SelectedClassiContaminantiTerreni?.ToList() ?? newItemsTyped).Select(r => r.ID).ToArray(), true, false);
                 ContaminantiTerreni = new ObservableCollection<Contaminante>((from r in result
                                                                                orderby r.IdClasse, r.Nome
                                                                                select new Contaminante(r.ID, r.Nome)).ToList());
@@ -710,7 +710,7 @@ namespace Rocks.ViewModels
                 // Mappo quelli precedentemente selezionati per reimpostare la selezione
                 List<Contaminante> selectedContaminanti = SelectedContaminantiAcque?.ToList() ?? new List<Contaminante>();
                 
-                var result = await BL.Contaminante.GetContaminantiByClasse(newItemsTyped.Select(r => r.ID).ToArray(), false, true);
+                var result = await BL.Contaminante.GetContaminantiByClasse((SelectedClassiContaminantiAcque?.ToList() ?? newItemsTyped).Select(r => r.ID).ToArray(), false, true);
                 ContaminantiAcque = new ObservableCollection<Contaminante>((from r in result
                                                                              orderby r.IdClasse, r.Nome
                                                                              select new Contaminante(r.ID, r.Nome)).ToList());

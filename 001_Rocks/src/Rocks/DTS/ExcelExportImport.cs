@@ -136,7 +136,7 @@ Private Sub Worksheet_SelectionChange(ByVal Target As Range)
 End Sub
 
 Private Function IsInArray(ByVal value As String, intArray As Variant) As Boolean
-    IsInArray = (UBound(Filter(intArray, value)) > -1)
+    IsInArray = (InStr(1, ""|"" & Join(intArray, ""|"") & ""|"", ""|"" & value & ""|"") > 0)
 End Function
 
         ";

@@ -362,6 +362,7 @@ namespace Rocks.ViewModels
 
                 BL.Sito[] importedSites = result.Items.Select(r => r.Sito).ToArray();
                 importedSites = importedSites.Where(r => WorkingSession.Current.Regione.Equals(r.Regione)).ToArray();
+                result.Items.RemoveAll(r => !importedSites.Contains(r.Sito));
                 if (!importedSites.Any())
                 {
                     await SetProgress(0, 0);
