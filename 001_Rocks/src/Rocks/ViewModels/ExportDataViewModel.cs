@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using System.Windows.Media.TextFormatting;
+using DevExpress.Mvvm;
 
 namespace Rocks.ViewModels
 {
@@ -27,7 +27,7 @@ namespace Rocks.ViewModels
 
             public void HandleError(Exception ex)
             {
-                DevExpress.Mvvm.MessageBoxServicePlatformExtensions.Show(_ViewModel.MessageBoxService, "Si è verificato un errore durante l'esecuzione dell'operazione richiesta.", "", MessageBoxButton.OK, MessageBoxImage.Error);
+                _ViewModel.MessageBoxService.Show("Si è verificato un errore durante l'esecuzione dell'operazione richiesta.", "", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -400,9 +400,9 @@ namespace Rocks.ViewModels
                 // Aggiornamento barra di avanzamento
                 await SetProgress(0, 1);
 
-                // Creazione dell'oggetto Importer
-                IExportImport importer = (this.DataType == DataTypes.Excel ? new ExcelExportImport() : new DataExportImport());
-                importer.RefreshProgress += Importer_RefreshProgress;
+                // Creazione dell'oggetto Exporter
+                IExportImport exporter = (this.DataType == DataTypes.Excel ? new ExcelExportImport() : new DataExportImport());
+                exporter.RefreshProgress += Exporter_RefreshProgress;
 
                 // Caricamento dei siti da esportare
                 List<BL.Sito> siti = new List<BL.Sito>();
@@ -411,16 +411,16 @@ namespace Rocks.ViewModels
 
 
                 // Generazione del file
-                await importer.Export(this.SelectedFile, siti);
+                await exporter.Export(this.SelectedFile, siti);
 
                 // Aggiornamento barra di avanzamento
                 await SetProgress(0, 0);
 
                 // Visualizzazione del messaggio di avvenuto salvataggio
                 if(this.DataType == DataTypes.Excel)
-                    DevExpress.Mvvm.MessageBoxServicePlatformExtensions.Show(this.MessageBoxService, "Il file Excel è stato salvato correttamente.", "", MessageBoxButton.OK, MessageBoxImage.Information);
+                    this.MessageBoxService.Show("Il file Excel è stato salvato correttamente.", "", MessageBoxButton.OK, MessageBoxImage.Information);
                 else
-                    DevExpress.Mvvm.MessageBoxServicePlatformExtensions.Show(this.MessageBoxService, "Il file dati è stato salvato correttamente.", "", MessageBoxButton.OK, MessageBoxImage.Information);
+                    this.MessageBoxService.Show("Il file dati è stato salvato correttamente.", "", MessageBoxButton.OK, MessageBoxImage.Information);
 
                 // Chiusura
                 OnClosePanel();
@@ -430,9 +430,9 @@ namespace Rocks.ViewModels
                 await SetProgress(0, 0);
 
                 if (this.DataType == DataTypes.Excel)
-                    DevExpress.Mvvm.MessageBoxServicePlatformExtensions.Show(this.MessageBoxService, "Si è verificato un errore durante il salvataggio del file Excel. Verificare se il file Excel è già utilizzato da un'altra applicazione.", "", MessageBoxButton.OK, MessageBoxImage.Error);
+                    this.MessageBoxService.Show("Si è verificato un errore durante il salvataggio del file Excel. Verificare se il file Excel è già utilizzato da un'altra applicazione.", "", MessageBoxButton.OK, MessageBoxImage.Error);
                 else
-                    DevExpress.Mvvm.MessageBoxServicePlatformExtensions.Show(this.MessageBoxService, "Si è verificato un errore durante il salvataggio del file dati. Verificare se il file è già utilizzato da un'altra applicazione.", "", MessageBoxButton.OK, MessageBoxImage.Error);
+                    this.MessageBoxService.Show("Si è verificato un errore durante il salvataggio del file dati. Verificare se il file è già utilizzato da un'altra applicazione.", "", MessageBoxButton.OK, MessageBoxImage.Error);
 
             }
             catch(Exception)
@@ -440,16 +440,16 @@ namespace Rocks.ViewModels
                 await SetProgress(0, 0);
 
                 if (this.DataType == DataTypes.Excel)
-                    DevExpress.Mvvm.MessageBoxServicePlatformExtensions.Show(this.MessageBoxService, "Si è verificato un errore durante il salvataggio del file Excel.", "", MessageBoxButton.OK, MessageBoxImage.Error);
+                    this.MessageBoxService.Show("Si è verificato un errore durante il salvataggio del file Excel.", "", MessageBoxButton.OK, MessageBoxImage.Error);
                 else
-                    DevExpress.Mvvm.MessageBoxServicePlatformExtensions.Show(this.MessageBoxService, "Si è verificato un errore durante il salvataggio del file dati.", "", MessageBoxButton.OK, MessageBoxImage.Error);
+                    this.MessageBoxService.Show("Si è verificato un errore durante il salvataggio del file dati.", "", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         #endregion
 
         #region Progress
 
-        private void Importer_RefreshProgress(object sender, ExportImportEventArgs e)
+        private void Exporter_RefreshProgress(object sender, ExportImportEventArgs e)
         {
             SetProgress(e.CurrentRecord, e.NumRecords);
         }

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using System.Windows.Media.TextFormatting;
+using DevExpress.Mvvm;
 
 namespace Rocks.ViewModels
 {
@@ -26,7 +26,7 @@ namespace Rocks.ViewModels
 
             public void HandleError(Exception ex)
             {
-                DevExpress.Mvvm.MessageBoxServicePlatformExtensions.Show(_ViewModel.MessageBoxService, "Si è verificato un errore durante l'esecuzione dell'operazione richiesta.", "", MessageBoxButton.OK, MessageBoxImage.Error);
+                _ViewModel.MessageBoxService.Show("Si è verificato un errore durante l'esecuzione dell'operazione richiesta.", "", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         #endregion
@@ -367,9 +367,9 @@ namespace Rocks.ViewModels
                 // Aggiornamento barra di avanzamento
                 await SetProgress(0, 1);
 
-                // Creazione dell'oggetto Importer
-                ExcelExportImport importer = new ExcelExportImport();
-                importer.RefreshProgress += Importer_RefreshProgress;
+                // Creazione dell'oggetto Exporter
+                ExcelExportImport exporter = new ExcelExportImport();
+                exporter.RefreshProgress += Exporter_RefreshProgress;
 
                 // Caricamento dei siti da esportare
                 List<BL.Sito> siti = new List<BL.Sito>();
@@ -378,13 +378,13 @@ namespace Rocks.ViewModels
 
 
                 // Generazione del file Excel
-                await importer.Export(this.SelectedFile, siti);
+                await exporter.Export(this.SelectedFile, siti);
 
                 // Aggiornamento barra di avanzamento
                 await SetProgress(0, 0);
 
                 // Visualizzazione del messaggio di avvenuto salvataggio
-                DevExpress.Mvvm.MessageBoxServicePlatformExtensions.Show(this.MessageBoxService, "Il file Excel è stato salvato correttamente.", "", MessageBoxButton.OK, MessageBoxImage.Information);
+                this.MessageBoxService.Show("Il file Excel è stato salvato correttamente.", "", MessageBoxButton.OK, MessageBoxImage.Information);
 
                 // Chiusura
                 OnClosePanel();
@@ -393,21 +393,21 @@ namespace Rocks.ViewModels
             {
                 await SetProgress(0, 0);
                 
-                DevExpress.Mvvm.MessageBoxServicePlatformExtensions.Show(this.MessageBoxService, "Si è verificato un errore durante il salvataggio del file Excel. Verificare se il file Excel è già utilizzato da un'altra applicazione.", "", MessageBoxButton.OK, MessageBoxImage.Error);
+                this.MessageBoxService.Show("Si è verificato un errore durante il salvataggio del file Excel. Verificare se il file Excel è già utilizzato da un'altra applicazione.", "", MessageBoxButton.OK, MessageBoxImage.Error);
 
             }
             catch(Exception)
             {
                 await SetProgress(0, 0);
                 
-                DevExpress.Mvvm.MessageBoxServicePlatformExtensions.Show(this.MessageBoxService, "Si è verificato un errore durante il salvataggio del file Excel.", "", MessageBoxButton.OK, MessageBoxImage.Error);
+                this.MessageBoxService.Show("Si è verificato un errore durante il salvataggio del file Excel.", "", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         #endregion
 
         #region Progress
 
-        private void Importer_RefreshProgress(object sender, ExportImportEventArgs e)
+        private void Exporter_RefreshProgress(object sender, ExportImportEventArgs e)
         {
             SetProgress(e.CurrentRecord, e.NumRecords);
         }

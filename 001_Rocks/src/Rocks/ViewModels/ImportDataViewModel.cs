@@ -352,7 +352,7 @@ namespace Rocks.ViewModels
             SelectedErrorMessages = new string[] { };
 
             await SetProgress(0, 0);
-            IExportImport importer = DataType == DataTypes.Excel ? new ExcelExportImport() : (IExportImport)new DataExportImport();
+            IExportImport importer = DataType == DataTypes.Excel ? new ExcelExportImport() : new DataExportImport();
             importer.RefreshProgress += Importer_RefreshProgress;
 
             try
@@ -383,8 +383,7 @@ namespace Rocks.ViewModels
                 int count = 0;
                 foreach (var resultItem in result.Items)
                 {
-                    int number = count++;
-                    await SetProgress(number, result.Items.Count);
+                    await SetProgress(count++, result.Items.Count);
 
                     var sito = resultItem.Sito;
                     var sitoValidation = await SitoBL.Current.CheckWarningsOrErrors(sito, true);

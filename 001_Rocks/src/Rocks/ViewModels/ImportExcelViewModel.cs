@@ -6,7 +6,6 @@ using Rocks.DTS;
 using Rocks.Utils;
 using Rocks.Entities;
 using Microsoft.EntityFrameworkCore;
-using static Rocks.Utils.TaskUtilities;
 using System.Windows;
 using System.Windows.Input;
 
@@ -530,11 +529,9 @@ public class ImportExcelViewModel : BaseRocksViewModel
     }
     else
     {
-      var numSitiDb = await BL.WorkingSession.Current.DbContext.Siti
+      this.NumSitiDb = await BL.WorkingSession.Current.DbContext.Siti
                                   .Where(r => r.IdRegione == regioneId)
                                   .CountAsync();
-
-      this.NumSitiDb = numSitiDb;
       this.ShowAddSitesMode = false;
       this.ShowReplaceSitesMode = (this.NumSitiDb > 0);
     }

@@ -1334,14 +1334,14 @@ namespace Rocks.ViewModels
 
         private async Task OpenTechnicalGuideAsync()
         {
-            string manualUrl = RocksServiceClient.Current.GetConnectionSettings()?.TechnicalGuideUrl ?? "";
-            if (string.IsNullOrWhiteSpace(manualUrl))
+            string technicalGuideUrl = RocksServiceClient.Current.GetConnectionSettings()?.TechnicalGuideUrl ?? "";
+            if (string.IsNullOrWhiteSpace(technicalGuideUrl))
             {
                 MessageBoxService.Show("Il manuale non è stato configurato correttamente. Correggere la configurazione, e provare nuovamente ad aprire il manuale.", "", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             else
             {
-                Process.Start(new ProcessStartInfo(manualUrl) { UseShellExecute = true, Verb = "open" });
+                Process.Start(new ProcessStartInfo(technicalGuideUrl) { UseShellExecute = true, Verb = "open" });
             }
         }
 
