@@ -28,7 +28,7 @@ namespace Rocks.ViewModels
         /// </summary>
         /// <param name="page">pagina del wizard</param>
         /// <param name="section">riferimento alla sezione del wizard</param>
-        /// <param name="result">etichetta da impostare</param>
+        /// <param name="result">esito del salvataggio da cui leggere errori, bozze e mancanti della sezione</param>
         public void SetWizardTabErrorStatus(PageViewModel page, int section, SaveResult? result = null)
         {
             page.IsError = result?.GetIsErrors(section) == true;
@@ -45,7 +45,7 @@ namespace Rocks.ViewModels
         }
 
         /// <summary>
-        /// Metodo di utilità per il calcolo dello stato di validità di un graggruppamento di campo del wizard
+        /// Metodo di utilità per il calcolo dello stato di validità di un raggruppamento di campi del wizard
         /// </summary>
         public FieldValidationData? SetWizardFieldErrorStatus(FieldValidationData? field, CampoTypes campoType1, CampoTypes? campoType2 = null, CampoTypes? campoType3 = null, SaveResult? result = null)
         {

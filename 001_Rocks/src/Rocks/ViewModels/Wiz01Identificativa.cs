@@ -194,8 +194,8 @@ namespace Rocks.ViewModels
             if (_Provincia != null)
             {
 
-                var clleg = await Comune.GetComuniAsync(_Provincia.Id);
-                clleg.OrderBy(r => r.Descrizione).ToList().ForEach(r => Comuni.Add(r));
+                var comuni = await Comune.GetComuniAsync(_Provincia.Id);
+                comuni.OrderBy(r => r.Descrizione).ToList().ForEach(r => Comuni.Add(r));
             }
 
         }

@@ -21,9 +21,9 @@ namespace Rocks.ViewModels
       _static_AppartenenzeSir = await Campo.GetFattori(CampoTypes.AppartenenzaSIR);
       _static_SitiOrfani = await Campo.GetFattori(CampoTypes.SitoOrfano);
 
-      var tsin = await SitoBL.Current.GetSin();
+      var elencoSin = await SitoBL.Current.GetSin();
 
-      AppartenenzaSinCodiciSin = tsin
+      AppartenenzaSinCodiciSin = elencoSin
         .Where(r => !r.IsDisabled)
         .OrderBy(r => r.Denominazione)
         .Select(r => new SinData(r.ID, r.Codice, $"{r.Codice}: {r.Denominazione}"))

@@ -51,13 +51,13 @@ namespace Rocks.ViewModels
     public List<DL.Entities.Fattore>? FontiDati { get; private set; }
 
     private DL.Entities.Fattore? _SoggiacenzaFalda;
-    public new DL.Entities.Fattore? SoggiacenzaFalda { get => _SoggiacenzaFalda; set { if (value != _SoggiacenzaFalda) { SetProperty(ref _SoggiacenzaFalda, value); IsDirtyData = true; } } }
+    public DL.Entities.Fattore? SoggiacenzaFalda { get => _SoggiacenzaFalda; set { if (value != _SoggiacenzaFalda) { SetProperty(ref _SoggiacenzaFalda, value); IsDirtyData = true; } } }
 
     private DL.Entities.Fattore? _PresenzaImpermeabili;
-    public new DL.Entities.Fattore? PresenzaImpermeabili { get => _PresenzaImpermeabili; set { if (value != _PresenzaImpermeabili) { SetProperty(ref _PresenzaImpermeabili, value); IsDirtyData = true; } } }
+    public DL.Entities.Fattore? PresenzaImpermeabili { get => _PresenzaImpermeabili; set { if (value != _PresenzaImpermeabili) { SetProperty(ref _PresenzaImpermeabili, value); IsDirtyData = true; } } }
 
     private DL.Entities.Fattore? _DistanzaPozziSorgenti;
-    public new DL.Entities.Fattore? DistanzaPozziSorgenti { get => _DistanzaPozziSorgenti; set { if (value != _DistanzaPozziSorgenti) { SetProperty(ref _DistanzaPozziSorgenti, value); IsDirtyData = true; } } }
+    public DL.Entities.Fattore? DistanzaPozziSorgenti { get => _DistanzaPozziSorgenti; set { if (value != _DistanzaPozziSorgenti) { SetProperty(ref _DistanzaPozziSorgenti, value); IsDirtyData = true; } } }
 
     private DL.Entities.Fattore? _FonteDatoSoggiacenzaFalda;
     public DL.Entities.Fattore? FonteDatoSoggiacenzaFalda { get => _FonteDatoSoggiacenzaFalda; set { if (value != _FonteDatoSoggiacenzaFalda) { SetProperty(ref _FonteDatoSoggiacenzaFalda, value); IsDirtyData = true; } } }
@@ -72,7 +72,7 @@ namespace Rocks.ViewModels
     public DL.Entities.Fattore? FonteDatoDistanzaPozziSorgenti { get => _FonteDatoDistanzaPozziSorgenti; set { if (value != _FonteDatoDistanzaPozziSorgenti) { SetProperty(ref _FonteDatoDistanzaPozziSorgenti, value); IsDirtyData = true; } } }
 
     private string? _Note;
-    public new string? Note { get => _Note; set { if (value != _Note) { SetProperty(ref _Note, value); IsDirtyData = true; } } }
+    public string? Note { get => _Note; set { if (value != _Note) { SetProperty(ref _Note, value); IsDirtyData = true; } } }
 
 
     private FieldValidationData? _ValidatorSoggiacenzaFalda;

@@ -57,13 +57,13 @@ namespace Rocks.ViewModels
     public DL.Entities.Fattore? FonteDatoDistanzaAreeProtette { get => _FonteDatoDistanzaAreeProtette; set { if (value != _FonteDatoDistanzaAreeProtette) { SetProperty(ref _FonteDatoDistanzaAreeProtette, value); IsDirtyData = true; } } }
 
     private DL.Entities.Fattore? _DistanzaMare;
-    public new DL.Entities.Fattore? DistanzaMare { get => _DistanzaMare; set { if (value != _DistanzaMare) { SetProperty(ref _DistanzaMare, value); IsDirtyData = true; } } }
+    public DL.Entities.Fattore? DistanzaMare { get => _DistanzaMare; set { if (value != _DistanzaMare) { SetProperty(ref _DistanzaMare, value); IsDirtyData = true; } } }
 
     private DL.Entities.Fattore? _DistanzaAreeProtette;
-    public new DL.Entities.Fattore? DistanzaAreeProtette { get => _DistanzaAreeProtette; set { if (value != _DistanzaAreeProtette) { SetProperty(ref _DistanzaAreeProtette, value); IsDirtyData = true; } } }
+    public DL.Entities.Fattore? DistanzaAreeProtette { get => _DistanzaAreeProtette; set { if (value != _DistanzaAreeProtette) { SetProperty(ref _DistanzaAreeProtette, value); IsDirtyData = true; } } }
 
     private ObservableCollection<Fattore>? _SelectedDistanzeCentroAbitato;
-    public new ObservableCollection<Fattore>? SelectedDistanzeCentroAbitato
+    public ObservableCollection<Fattore>? SelectedDistanzeCentroAbitato
     {
       get => _SelectedDistanzeCentroAbitato;
       set
@@ -112,7 +112,7 @@ namespace Rocks.ViewModels
     }
 
     private string? _Note;
-    public new string? Note { get => _Note; set { if (value != _Note) { SetProperty(ref _Note, value); IsDirtyData = true; } } }
+    public string? Note { get => _Note; set { if (value != _Note) { SetProperty(ref _Note, value); IsDirtyData = true; } } }
     private FieldValidationData? _ValidatorDistanzaMare;
     public FieldValidationData? ValidatorDistanzaMare { get => _ValidatorDistanzaMare; set => SetProperty(ref _ValidatorDistanzaMare, value); }
     private FieldValidationData? _ValidatorDistanzaCentroAbitato;

@@ -144,23 +144,23 @@ namespace Rocks.ViewModels
                         _SelectedCriticitaAggiuntive.CollectionChanged -= CriticitaAggiuntive_CollectionChanged;                        
                     }                
                     
-                    IList<Models.Fattore> Items1 = null;
-                    IList<Models.Fattore> Items2 = null;
+                    IList<Models.Fattore> oldItems = null;
+                    IList<Models.Fattore> newItems = null;
                     if (_SelectedCriticitaAggiuntive != null && value != null)
                     {
-                        Items1 = _SelectedCriticitaAggiuntive;
-                        Items2 = value;
+                        oldItems = _SelectedCriticitaAggiuntive;
+                        newItems = value;
                     }
                     else if (_SelectedCriticitaAggiuntive == null)
                     {
-                        Items2 = value.ToList();
+                        newItems = value.ToList();
                     }
                     else if (value == null)
                     {
-                        Items1 = _SelectedCriticitaAggiuntive.ToList();
+                        oldItems = _SelectedCriticitaAggiuntive.ToList();
                     }
 
-                    if (this.IsCollectionChanged(Items1, Items2))
+                    if (this.IsCollectionChanged(oldItems, newItems))
                     {
                         SetProperty(ref _SelectedCriticitaAggiuntive, value);
 
@@ -169,7 +169,7 @@ namespace Rocks.ViewModels
                             _SelectedCriticitaAggiuntive.CollectionChanged += CriticitaAggiuntive_CollectionChanged;
                         }
                         IsDirtyData = true;
-                        CriticitaAggiuntive_SelectedItemsChanged(Items1, Items2);
+                        CriticitaAggiuntive_SelectedItemsChanged(oldItems, newItems);
                     }
                 }
             }

@@ -298,9 +298,6 @@ namespace Rocks.ViewModels
             CaratteristichePotenziale.DataAccertamentoMatriceAcqua = sitoObj.DataAccertamentoMatriceAcqua;
             CaratteristichePotenziale.DataAccertamentoMaterialiRiporto = sitoObj.DataAccertamentoMaterialiRiporto;
             CaratteristichePotenziale.Note = sitoObj.NoteCaratteristichePotenziale;
-            CaratteristichePotenziale.DataAccertamentoMatriceSuolo = sitoObj.DataAccertamentoMatriceSuolo;
-            CaratteristichePotenziale.DataAccertamentoMatriceAcqua = sitoObj.DataAccertamentoMatriceAcqua;
-            CaratteristichePotenziale.DataAccertamentoMaterialiRiporto = sitoObj.DataAccertamentoMaterialiRiporto;
 
             //imposto i dati di bersaglio falda
             BersaglioFalda.SoggiacenzaFalda = sitoObj.SoggiacenzaFalda;
@@ -563,20 +560,20 @@ namespace Rocks.ViewModels
 
         public async Task SetErrors(SaveResult result = null)
         {
-            var page0Vm = Pages.Single(r => r.Type == PageType.Wiz01Identificativa);
-            SetWizardTabErrorStatus(page0Vm, 1, result);
-            page0Vm = Pages.Single(r => r.Type == PageType.Wiz02Amministrativi);
-            SetWizardTabErrorStatus(page0Vm, 2, result);
-            page0Vm = Pages.Single(r => r.Type == PageType.Wiz03CaratteristicheSito);
-            SetWizardTabErrorStatus(page0Vm, 3, result);
-            page0Vm = Pages.Single(r => r.Type == PageType.Wiz04CaratteristichePotenziale);
-            SetWizardTabErrorStatus(page0Vm, 4, result);
-            page0Vm = Pages.Single(r => r.Type == PageType.Wiz05BersaglioFalda);
-            SetWizardTabErrorStatus(page0Vm, 5, result);
-            page0Vm = Pages.Single(r => r.Type == PageType.Wiz06AltriBersagli);
-            SetWizardTabErrorStatus(page0Vm, 6, result);
-            page0Vm = Pages.Single(r => r.Type == PageType.Wiz07AltreCriticita);
-            SetWizardTabErrorStatus(page0Vm, 7, result);
+            var pageVm = Pages.Single(r => r.Type == PageType.Wiz01Identificativa);
+            SetWizardTabErrorStatus(pageVm, 1, result);
+            pageVm = Pages.Single(r => r.Type == PageType.Wiz02Amministrativi);
+            SetWizardTabErrorStatus(pageVm, 2, result);
+            pageVm = Pages.Single(r => r.Type == PageType.Wiz03CaratteristicheSito);
+            SetWizardTabErrorStatus(pageVm, 3, result);
+            pageVm = Pages.Single(r => r.Type == PageType.Wiz04CaratteristichePotenziale);
+            SetWizardTabErrorStatus(pageVm, 4, result);
+            pageVm = Pages.Single(r => r.Type == PageType.Wiz05BersaglioFalda);
+            SetWizardTabErrorStatus(pageVm, 5, result);
+            pageVm = Pages.Single(r => r.Type == PageType.Wiz06AltriBersagli);
+            SetWizardTabErrorStatus(pageVm, 6, result);
+            pageVm = Pages.Single(r => r.Type == PageType.Wiz07AltreCriticita);
+            SetWizardTabErrorStatus(pageVm, 7, result);
 
             await Identificativa.SetErrors(result);
             await Amministrativi.SetErrors(result);
