@@ -56,22 +56,22 @@ namespace Rocks.BL
                 if (sito.Comuni != null)
                 {
                     List<Sito_Comune> invalidComuni = new List<Sito_Comune>();
-                    foreach (Sito_Comune comwSite in sito.Comuni)
+                    foreach (Sito_Comune sitoComune in sito.Comuni)
                     {
                         bool invalid = false;
-                        Comune? com = await Comune.GetComuneAsync(comwSite.ComuneId);
+                        Comune? com = await Comune.GetComuneAsync(sitoComune.ComuneId);
                         if (com == null)
                         {
                             invalid = true;
                         }
-                        else if (comwSite.ProvinciaId != com.Provincia.Id || comwSite.RegioneId != com.Provincia.Regione.Id || (reg != null && comwSite.RegioneId != reg.ID))
+                        else if (sitoComune.ProvinciaId != com.Provincia.Id || sitoComune.RegioneId != com.Provincia.Regione.Id || (reg != null && sitoComune.RegioneId != reg.ID))
                         {
                             invalid = true;
                         }
 
                         if (invalid)
                         {
-                            invalidComuni.Add(comwSite);
+                            invalidComuni.Add(sitoComune);
                         }
 
                     }
@@ -93,9 +93,9 @@ namespace Rocks.BL
 
                     if (sito.Comuni != null)
                     {
-                        foreach (Sito_Comune comwSite in sito.Comuni)
+                        foreach (Sito_Comune sitoComune in sito.Comuni)
                         {
-                            Comune com = await Comune.GetComuneAsync(comwSite.ComuneId);
+                            Comune com = await Comune.GetComuneAsync(sitoComune.ComuneId);
                             if (com != null) coms.Add(com);
                         }
                     }
@@ -111,15 +111,15 @@ namespace Rocks.BL
                             }
 
                             IList<Provincia> provs = await Provincia.GetProvinceAsync(reg.ID);
-                            Provincia k = provs.Where(r => r.IsActsAsRegione).First();
-                            IList<Comune> ws = await Comune.GetComuniAsync(k.Id);
-                            Comune comFirst = ws.First();
-                            sito.Comuni.Add(new Sito_Comune { ComuneId = comFirst.Id, ProvinciaId = k.Id, RegioneId = reg.ID });
+                            Provincia provinciaCompetenza = provs.Where(r => r.IsActsAsRegione).First();
+                            IList<Comune> comuni = await Comune.GetComuniAsync(provinciaCompetenza.Id);
+                            Comune comFirst = comuni.First();
+                            sito.Comuni.Add(new Sito_Comune { ComuneId = comFirst.Id, ProvinciaId = provinciaCompetenza.Id, RegioneId = reg.ID });
                         }
                     }
                 }
 
-                if (sito.SistemaDiRiferimentoCoordinateId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.SistemaRiferimentoCoordinate), sito.SistemaDiRiferimentoCoordinateId.Value) == null)
+                if (sito.SistemaDiRiferimentoCoordinateId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.SistemaRiferimentoCoordinate, sito.SistemaDiRiferimentoCoordinateId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: il sistema di riferimento coordinate non è valido");
                     if (doFix)
@@ -128,7 +128,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.ProprietaSitoId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.ProprietaSito), sito.ProprietaSitoId.Value) == null)
+                if (sito.ProprietaSitoId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.ProprietaSito, sito.ProprietaSitoId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la proprietà del sito non è valida");
                     if (doFix)
@@ -137,7 +137,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.TipoDiSoggettoId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.TipoSoggetto), sito.TipoDiSoggettoId.Value) == null)
+                if (sito.TipoDiSoggettoId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.TipoSoggetto, sito.TipoDiSoggettoId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: il tipo di soggetto non è valido");
                     if (doFix)
@@ -147,7 +147,7 @@ namespace Rocks.BL
                 }
 
 
-                if (sito.RuoloDiSoggettoId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.RuoloSoggetto), sito.RuoloDiSoggettoId.Value) == null)
+                if (sito.RuoloDiSoggettoId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.RuoloSoggetto, sito.RuoloDiSoggettoId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: il ruolo di soggetto non è valido");
                     if (doFix)
@@ -157,7 +157,7 @@ namespace Rocks.BL
                 }
 
 
-                if (sito.FonteFinanziamentoId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteFinanziamento), sito.FonteFinanziamentoId.Value) == null)
+                if (sito.FonteFinanziamentoId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteFinanziamento, sito.FonteFinanziamentoId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte di finanziamento non è valida");
                     if (doFix)
@@ -167,7 +167,7 @@ namespace Rocks.BL
                 }
 
 
-                if (sito.TipologiaAttivitaSemplificataId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.TipologieAttivitaSemplificate), sito.TipologiaAttivitaSemplificataId.Value) == null)
+                if (sito.TipologiaAttivitaSemplificataId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.TipologieAttivitaSemplificate, sito.TipologiaAttivitaSemplificataId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la tipologia attività semplificata non è valida");
                     if (doFix)
@@ -177,7 +177,7 @@ namespace Rocks.BL
                 }
 
 
-                if (sito.TipologiaAttivitaCompletaId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.TipologieAttivitaComplete), sito.TipologiaAttivitaCompletaId.Value) == null)
+                if (sito.TipologiaAttivitaCompletaId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.TipologieAttivitaComplete, sito.TipologiaAttivitaCompletaId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la tipologia attività completa non è valida");
                     if (doFix)
@@ -187,7 +187,7 @@ namespace Rocks.BL
                 }
 
 
-                if (sito.MiseId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.Mise), sito.MiseId.Value) == null)
+                if (sito.MiseId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.Mise, sito.MiseId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: il Mise non è valido");
                     if (doFix)
@@ -196,7 +196,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.StatoProceduraleId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.StatoProcedurale), sito.StatoProceduraleId.Value) == null)
+                if (sito.StatoProceduraleId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.StatoProcedurale, sito.StatoProceduraleId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: lo stato procedurale non è valido");
                     if (doFix)
@@ -205,7 +205,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.AppartenenzaSinId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.AppartenenzaSIN), sito.AppartenenzaSinId.Value) == null)
+                if (sito.AppartenenzaSinId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.AppartenenzaSIN, sito.AppartenenzaSinId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: l'appartenenza SIN non è valida");
                     if (doFix)
@@ -224,7 +224,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.AppartenenzaSirId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.AppartenenzaSIR), sito.AppartenenzaSirId.Value) == null)
+                if (sito.AppartenenzaSirId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.AppartenenzaSIR, sito.AppartenenzaSirId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: l'appartenenza SIR non è valida");
                     if (doFix)
@@ -233,7 +233,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.SitoOrfanoId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.SitoOrfano), sito.SitoOrfanoId.Value) == null)
+                if (sito.SitoOrfanoId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.SitoOrfano, sito.SitoOrfanoId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: il sito orfano non è valido");
                     if (doFix)
@@ -242,7 +242,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.SuperficieContaminazioneId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.SuperficieContaminazione), sito.SuperficieContaminazioneId.Value) == null)
+                if (sito.SuperficieContaminazioneId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.SuperficieContaminazione, sito.SuperficieContaminazioneId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la superficie contaminazione non è valida");
                     if (doFix)
@@ -250,7 +250,7 @@ namespace Rocks.BL
                         sito.SuperficieContaminazioneId = null;
                     }
                 }
-                if (sito.FonteDatoSuperficieContaminazione.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoSuperficieContaminazione.Value) == null)
+                if (sito.FonteDatoSuperficieContaminazione.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoSuperficieContaminazione.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato della superficie contaminazione non è valida");
                     if (doFix)
@@ -259,7 +259,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.EventoInquinanteId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.EventoInquinante), sito.EventoInquinanteId.Value) == null)
+                if (sito.EventoInquinanteId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.EventoInquinante, sito.EventoInquinanteId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: l'evento inquinante non è valido");
                     if (doFix)
@@ -267,7 +267,7 @@ namespace Rocks.BL
                         sito.EventoInquinanteId = null;
                     }
                 }
-                if (sito.FonteDatoEventoInquinante.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoEventoInquinante.Value) == null)
+                if (sito.FonteDatoEventoInquinante.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoEventoInquinante.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato dell'evento inquinante non è valida");
                     if (doFix)
@@ -276,7 +276,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.UsoEffettivoSuoloId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.UsoEffettivoSuolo), sito.UsoEffettivoSuoloId.Value) == null)
+                if (sito.UsoEffettivoSuoloId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.UsoEffettivoSuolo, sito.UsoEffettivoSuoloId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: l'uso effettivo del suolo non è valido");
                     if (doFix)
@@ -284,7 +284,7 @@ namespace Rocks.BL
                         sito.UsoEffettivoSuoloId = null;
                     }
                 }
-                if (sito.FonteDatoUsoEffettivoSuolo.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoUsoEffettivoSuolo.Value) == null)
+                if (sito.FonteDatoUsoEffettivoSuolo.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoUsoEffettivoSuolo.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato dell'uso effettivo del suolo non è valida");
                     if (doFix)
@@ -293,7 +293,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.AccessibilitaSitoId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.AccessibilitaSito), sito.AccessibilitaSitoId.Value) == null)
+                if (sito.AccessibilitaSitoId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.AccessibilitaSito, sito.AccessibilitaSitoId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: l'accessibilità del sito non è valida");
                     if (doFix)
@@ -302,7 +302,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.PotenzialeRecuperoSitoId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.PotenzialeRecuperoSito), sito.PotenzialeRecuperoSitoId.Value) == null)
+                if (sito.PotenzialeRecuperoSitoId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.PotenzialeRecuperoSito, sito.PotenzialeRecuperoSitoId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: il potenziale recupero del sito non è valido");
                     if (doFix)
@@ -310,7 +310,7 @@ namespace Rocks.BL
                         sito.PotenzialeRecuperoSitoId = null;
                     }
                 }
-                if (sito.FonteDatoAccessibilitaSito.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoAccessibilitaSito.Value) == null)
+                if (sito.FonteDatoAccessibilitaSito.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoAccessibilitaSito.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato dell'accessibilità del sito non è valida");
                     if (doFix)
@@ -318,7 +318,7 @@ namespace Rocks.BL
                         sito.FonteDatoAccessibilitaSito = null;
                     }
                 }
-                if (sito.FonteDatoPotenzialeRecuperoSito.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoPotenzialeRecuperoSito.Value) == null)
+                if (sito.FonteDatoPotenzialeRecuperoSito.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoPotenzialeRecuperoSito.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato del potenziale recupero del sito non è valida");
                     if (doFix)
@@ -330,25 +330,25 @@ namespace Rocks.BL
 
                 if (sito.RilascioInquinanti != null)
                 {
-                    List<Sito_RilascioInquinanti> invalidRIs = new List<Sito_RilascioInquinanti>();
+                    List<Sito_RilascioInquinanti> invalidRilasci = new List<Sito_RilascioInquinanti>();
                     foreach (Sito_RilascioInquinanti si in sito.RilascioInquinanti)
                     {
-                        if (await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.RilascioInquinanti), si?.RilascioInquinantiId) == null)
+                        if (await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.RilascioInquinanti, si?.RilascioInquinantiId) == null)
                         {
-                            invalidRIs.Add(si);
+                            invalidRilasci.Add(si);
                         }
                     }
 
-                    if (invalidRIs.Any())
+                    if (invalidRilasci.Any())
                     {
                         errs.Add($"{siteNameOrCode}: il rilascio inquinanti non è valido");
                         if (doFix)
                         {
-                            invalidRIs.ForEach(r => sito.RilascioInquinanti.Remove(r));
+                            invalidRilasci.ForEach(r => sito.RilascioInquinanti.Remove(r));
                         }
                     }
                 }
-                if (sito.FonteDatoRilascioInquinante.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoRilascioInquinante.Value) == null)
+                if (sito.FonteDatoRilascioInquinante.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoRilascioInquinante.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato del rilascio inquinanti non è valida");
                     if (doFix)
@@ -360,25 +360,25 @@ namespace Rocks.BL
 
                 if (sito.MatriciContaminante != null)
                 {
-                    List<Sito_MatriceContaminante> invalidRIs = new List<Sito_MatriceContaminante>();
+                    List<Sito_MatriceContaminante> invalidMatrici = new List<Sito_MatriceContaminante>();
                     foreach (Sito_MatriceContaminante si in sito.MatriciContaminante)
                     {
-                        if (await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.MatriceContaminante), si?.MatriceContaminanteId) == null)
+                        if (await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.MatriceContaminante, si?.MatriceContaminanteId) == null)
                         {
-                            invalidRIs.Add(si);
+                            invalidMatrici.Add(si);
                         }
                     }
 
-                    if (invalidRIs.Any())
+                    if (invalidMatrici.Any())
                     {
                         errs.Add($"{siteNameOrCode}: la matrice contaminante non valida");
                         if (doFix)
                         {
-                            invalidRIs.ForEach(r => sito.MatriciContaminante.Remove(r));
+                            invalidMatrici.ForEach(r => sito.MatriciContaminante.Remove(r));
                         }
                     }
                 }
-                if (sito.FonteDatoMatriceContaminante.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoMatriceContaminante.Value) == null)
+                if (sito.FonteDatoMatriceContaminante.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoMatriceContaminante.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato della matrice contaminante non è valida");
                     if (doFix)
@@ -391,25 +391,25 @@ namespace Rocks.BL
 
                 if (sito.AltreMatrici != null)
                 {
-                    List<Sito_AltraMatrice> invalidRIs = new List<Sito_AltraMatrice>();
+                    List<Sito_AltraMatrice> invalidAltreMatrici = new List<Sito_AltraMatrice>();
                     foreach (Sito_AltraMatrice si in sito.AltreMatrici)
                     {
-                        if (await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.AltraMatrice), si?.AltraMatriceId) == null)
+                        if (await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.AltraMatrice, si?.AltraMatriceId) == null)
                         {
-                            invalidRIs.Add(si);
+                            invalidAltreMatrici.Add(si);
                         }
                     }
 
-                    if (invalidRIs.Any())
+                    if (invalidAltreMatrici.Any())
                     {
                         errs.Add($"{siteNameOrCode}: le altre matrici non sono valide");
                         if (doFix)
                         {
-                            invalidRIs.ForEach(r => sito.AltreMatrici.Remove(r));
+                            invalidAltreMatrici.ForEach(r => sito.AltreMatrici.Remove(r));
                         }
                     }
                 }
-                if (sito.FonteDatoAltraMatrice.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoAltraMatrice.Value) == null)
+                if (sito.FonteDatoAltraMatrice.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoAltraMatrice.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato delle altre matrici non è valida");
                     if (doFix)
@@ -418,7 +418,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.ComplessitaContaminazioneId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.ComplessitaContaminazione), sito.ComplessitaContaminazioneId.Value) == null)
+                if (sito.ComplessitaContaminazioneId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.ComplessitaContaminazione, sito.ComplessitaContaminazioneId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la complessità contaminazione non è valida");
                     if (doFix)
@@ -426,7 +426,7 @@ namespace Rocks.BL
                         sito.ComplessitaContaminazioneId = null;
                     }
                 }
-                if (sito.FonteDatoComplessitaContaminazione.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoComplessitaContaminazione.Value) == null)
+                if (sito.FonteDatoComplessitaContaminazione.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoComplessitaContaminazione.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato della complessità contaminazione non è valida");
                     if (doFix)
@@ -434,7 +434,7 @@ namespace Rocks.BL
                         sito.FonteDatoComplessitaContaminazione = null;
                     }
                 }
-                if (sito.SoggiacenzaFaldaId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.SoggiacenzaFalda), sito.SoggiacenzaFaldaId.Value) == null)
+                if (sito.SoggiacenzaFaldaId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.SoggiacenzaFalda, sito.SoggiacenzaFaldaId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la soggiacenza falda non è valida");
                     if (doFix)
@@ -442,7 +442,7 @@ namespace Rocks.BL
                         sito.SoggiacenzaFaldaId = null;
                     }
                 }
-                if (sito.FonteDatoSoggiacenzaFalda.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoSoggiacenzaFalda.Value) == null)
+                if (sito.FonteDatoSoggiacenzaFalda.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoSoggiacenzaFalda.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato della soggiacenza falda non è valida");
                     if (doFix)
@@ -451,7 +451,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.PresenzaImpermeabiliId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.PresenzaImpermeabili), sito.PresenzaImpermeabiliId.Value) == null)
+                if (sito.PresenzaImpermeabiliId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.PresenzaImpermeabili, sito.PresenzaImpermeabiliId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la presenza impermeabili non è valida");
                     if (doFix)
@@ -459,7 +459,7 @@ namespace Rocks.BL
                         sito.PresenzaImpermeabiliId = null;
                     }
                 }
-                if (sito.FonteDatoPresenzaImpermeabili.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoPresenzaImpermeabili.Value) == null)
+                if (sito.FonteDatoPresenzaImpermeabili.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoPresenzaImpermeabili.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato della presenza impermeabili non è valida");
                     if (doFix)
@@ -471,25 +471,25 @@ namespace Rocks.BL
 
                 if (sito.UsiRisorsaIdrica != null)
                 {
-                    List<Sito_UsoRisorsaIdrica> invalidRIs = new List<Sito_UsoRisorsaIdrica>();
+                    List<Sito_UsoRisorsaIdrica> invalidUsiRisorsaIdrica = new List<Sito_UsoRisorsaIdrica>();
                     foreach (Sito_UsoRisorsaIdrica si in sito.UsiRisorsaIdrica)
                     {
-                        if (await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.UsoRisorsaIdrica), si?.UsoRisorsaIdricaId) == null)
+                        if (await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.UsoRisorsaIdrica, si?.UsoRisorsaIdricaId) == null)
                         {
-                            invalidRIs.Add(si);
+                            invalidUsiRisorsaIdrica.Add(si);
                         }
                     }
 
-                    if (invalidRIs.Any())
+                    if (invalidUsiRisorsaIdrica.Any())
                     {
                         errs.Add($"{siteNameOrCode}: l'uso della risorsa idrica non è valida");
                         if (doFix)
                         {
-                            invalidRIs.ForEach(r => sito.UsiRisorsaIdrica.Remove(r));
+                            invalidUsiRisorsaIdrica.ForEach(r => sito.UsiRisorsaIdrica.Remove(r));
                         }
                     }
                 }
-                if (sito.FonteDatoUsoRisorsaIdrica.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoUsoRisorsaIdrica.Value) == null)
+                if (sito.FonteDatoUsoRisorsaIdrica.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoUsoRisorsaIdrica.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato dell'uso della risorsa idrica non è valida");
                     if (doFix)
@@ -498,7 +498,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.DistanzaPozziSorgentiId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.DistanzaPozziSorgenti), sito.DistanzaPozziSorgentiId.Value) == null)
+                if (sito.DistanzaPozziSorgentiId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.DistanzaPozziSorgenti, sito.DistanzaPozziSorgentiId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la distanza da pozzi e sorgenti non è valida");
                     if (doFix)
@@ -506,7 +506,7 @@ namespace Rocks.BL
                         sito.DistanzaPozziSorgentiId = null;
                     }
                 }
-                if (sito.FonteDatoDistanzaPozziSorgenti.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoDistanzaPozziSorgenti.Value) == null)
+                if (sito.FonteDatoDistanzaPozziSorgenti.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoDistanzaPozziSorgenti.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato della distanza da pozzi e sorgenti non è valida");
                     if (doFix)
@@ -515,7 +515,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.DistanzaMareId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.DistanzaMare), sito.DistanzaMareId.Value) == null)
+                if (sito.DistanzaMareId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.DistanzaMare, sito.DistanzaMareId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la distanza dal mare non è valida");
                     if (doFix)
@@ -523,7 +523,7 @@ namespace Rocks.BL
                         sito.DistanzaMareId = null;
                     }
                 }
-                if (sito.FonteDatoDistanzaMare.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoDistanzaMare.Value) == null)
+                if (sito.FonteDatoDistanzaMare.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoDistanzaMare.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato della distanza dal mare non è valida");
                     if (doFix)
@@ -535,25 +535,25 @@ namespace Rocks.BL
 
                 if (sito.DistanzeCentroAbitato != null)
                 {
-                    List<Sito_DistanzaCentroAbitato> invalidRIs = new List<Sito_DistanzaCentroAbitato>();
+                    List<Sito_DistanzaCentroAbitato> invalidDistanzeCentroAbitato = new List<Sito_DistanzaCentroAbitato>();
                     foreach (Sito_DistanzaCentroAbitato si in sito.DistanzeCentroAbitato)
                     {
-                        if (await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.DistanzaCentroAbitato), si?.DistanzaCentroAbitatoId) == null)
+                        if (await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.DistanzaCentroAbitato, si?.DistanzaCentroAbitatoId) == null)
                         {
-                            invalidRIs.Add(si);
+                            invalidDistanzeCentroAbitato.Add(si);
                         }
                     }
 
-                    if (invalidRIs.Any())
+                    if (invalidDistanzeCentroAbitato.Any())
                     {
                         errs.Add($"{siteNameOrCode}: la distanza dal centro abitato non è valida");
                         if (doFix)
                         {
-                            invalidRIs.ForEach(r => sito.DistanzeCentroAbitato.Remove(r));
+                            invalidDistanzeCentroAbitato.ForEach(r => sito.DistanzeCentroAbitato.Remove(r));
                         }
                     }
                 }
-                if (sito.FonteDatoDistanzaCentroAbitato.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoDistanzaCentroAbitato.Value) == null)
+                if (sito.FonteDatoDistanzaCentroAbitato.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoDistanzaCentroAbitato.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato della distanza dal centro abitato non è valida");
                     if (doFix)
@@ -562,7 +562,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.DistanzaAreeProtetteId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.DistanzaAreeProtette), sito.DistanzaAreeProtetteId.Value) == null)
+                if (sito.DistanzaAreeProtetteId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.DistanzaAreeProtette, sito.DistanzaAreeProtetteId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la distanza da aree protette non è valida");
                     if (doFix)
@@ -570,7 +570,7 @@ namespace Rocks.BL
                         sito.DistanzaAreeProtetteId = null;
                     }
                 }
-                if (sito.FonteDatoDistanzaAreeProtette.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoDistanzaAreeProtette.Value) == null)
+                if (sito.FonteDatoDistanzaAreeProtette.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoDistanzaAreeProtette.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato della distanza da aree protette non è valida");
                     if (doFix)
@@ -579,7 +579,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.SitoDissestoIdrogeologicoId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.SitoDissestoIdrogeologico), sito.SitoDissestoIdrogeologicoId.Value) == null)
+                if (sito.SitoDissestoIdrogeologicoId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.SitoDissestoIdrogeologico, sito.SitoDissestoIdrogeologicoId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: il sito dissesto idrogeologico non è valido");
                     if (doFix)
@@ -587,7 +587,7 @@ namespace Rocks.BL
                         sito.SitoDissestoIdrogeologicoId = null;
                     }
                 }
-                if (sito.FonteDatoSitoDissestoIdrogeologico.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoSitoDissestoIdrogeologico.Value) == null)
+                if (sito.FonteDatoSitoDissestoIdrogeologico.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoSitoDissestoIdrogeologico.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato del sito dissesto idrogeologico non è valida");
                     if (doFix)
@@ -596,7 +596,7 @@ namespace Rocks.BL
                     }
                 }
 
-                if (sito.DiffusioneContaminazioneId.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.DiffusioneContaminazione), sito.DiffusioneContaminazioneId.Value) == null)
+                if (sito.DiffusioneContaminazioneId.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.DiffusioneContaminazione, sito.DiffusioneContaminazioneId.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la diffusione contaminazione non è valida");
                     if (doFix)
@@ -604,7 +604,7 @@ namespace Rocks.BL
                         sito.DiffusioneContaminazioneId = null;
                     }
                 }
-                if (sito.FonteDatoDiffusioneContaminazione.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoDiffusioneContaminazione.Value) == null)
+                if (sito.FonteDatoDiffusioneContaminazione.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoDiffusioneContaminazione.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato della diffusione contaminazione non è valida");
                     if (doFix)
@@ -616,25 +616,25 @@ namespace Rocks.BL
 
                 if (sito.CriticitaAggiuntive != null)
                 {
-                    List<Sito_CriticitaAggiuntiva> invalidRIs = new List<Sito_CriticitaAggiuntiva>();
+                    List<Sito_CriticitaAggiuntiva> invalidCriticita = new List<Sito_CriticitaAggiuntiva>();
                     foreach (Sito_CriticitaAggiuntiva si in sito.CriticitaAggiuntive)
                     {
-                        if (await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.CriticitaAggiuntive), si?.CriticitaAggiuntivaId) == null)
+                        if (await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.CriticitaAggiuntive, si?.CriticitaAggiuntivaId) == null)
                         {
-                            invalidRIs.Add(si);
+                            invalidCriticita.Add(si);
                         }
                     }
 
-                    if (invalidRIs.Any())
+                    if (invalidCriticita.Any())
                     {
                         errs.Add($"{siteNameOrCode}: le criticità aggiuntive non sono valide");
                         if (doFix)
                         {
-                            invalidRIs.ForEach(r => sito.CriticitaAggiuntive.Remove(r));
+                            invalidCriticita.ForEach(r => sito.CriticitaAggiuntive.Remove(r));
                         }
                     }
                 }
-                if (sito.FonteDatoCriticitaAggiuntive.HasValue && await Campo.GetFattoreAsync((Rocks.Entities.CampoTypes.FonteDato), sito.FonteDatoCriticitaAggiuntive.Value) == null)
+                if (sito.FonteDatoCriticitaAggiuntive.HasValue && await Campo.GetFattoreAsync(Rocks.Entities.CampoTypes.FonteDato, sito.FonteDatoCriticitaAggiuntive.Value) == null)
                 {
                     errs.Add($"{siteNameOrCode}: la fonte dato delle criticità aggiuntive non è valida");
                     if (doFix)
@@ -648,8 +648,8 @@ namespace Rocks.BL
 
             if (!siteId.HasValue)
             {
-                List<int> testSiteIds = await WorkingSession.Current.DbContext.Sito_AltreMatrici.Select(r => r.SitoId).Distinct().ToListAsync();
-                foreach (int testSiteId in testSiteIds)
+                List<int> altreMatriciSiteIds = await WorkingSession.Current.DbContext.Sito_AltreMatrici.Select(r => r.SitoId).Distinct().ToListAsync();
+                foreach (int testSiteId in altreMatriciSiteIds)
                 {
                     if (!await WorkingSession.Current.DbContext.Siti.Where(r => r.ID == testSiteId).AnyAsync())
                     {
@@ -661,8 +661,8 @@ namespace Rocks.BL
                     }
                 }
 
-                List<int> testSiteIds3 = await WorkingSession.Current.DbContext.Sito_Comuni.Select(r => r.SitoId).Distinct().ToListAsync();
-                foreach (int testSiteId in testSiteIds3)
+                List<int> comuniSiteIds = await WorkingSession.Current.DbContext.Sito_Comuni.Select(r => r.SitoId).Distinct().ToListAsync();
+                foreach (int testSiteId in comuniSiteIds)
                 {
                     if (!await WorkingSession.Current.DbContext.Siti.Where(r => r.ID == testSiteId).AnyAsync())
                     {
@@ -674,8 +674,8 @@ namespace Rocks.BL
                     }
                 }
 
-                List<int> testSiteIds4 = await WorkingSession.Current.DbContext.Sito_CriticitaAggiuntive.Select(r => r.SitoId).Distinct().ToListAsync();
-                foreach (int testSiteId in testSiteIds4)
+                List<int> criticitaSiteIds = await WorkingSession.Current.DbContext.Sito_CriticitaAggiuntive.Select(r => r.SitoId).Distinct().ToListAsync();
+                foreach (int testSiteId in criticitaSiteIds)
                 {
                     if (!await WorkingSession.Current.DbContext.Siti.Where(r => r.ID == testSiteId).AnyAsync())
                     {
@@ -687,8 +687,8 @@ namespace Rocks.BL
                     }
                 }
 
-                List<int> testSiteIds5 = await WorkingSession.Current.DbContext.Sito_DistanzeCentroAbitato.Select(r => r.SitoId).Distinct().ToListAsync();
-                foreach (int testSiteId in testSiteIds5)
+                List<int> distanzeSiteIds = await WorkingSession.Current.DbContext.Sito_DistanzeCentroAbitato.Select(r => r.SitoId).Distinct().ToListAsync();
+                foreach (int testSiteId in distanzeSiteIds)
                 {
                     if (!await WorkingSession.Current.DbContext.Siti.Where(r => r.ID == testSiteId).AnyAsync())
                     {
@@ -700,8 +700,8 @@ namespace Rocks.BL
                     }
                 }
 
-                List<int> testSiteIds6 = await WorkingSession.Current.DbContext.Sito_MatriciContaminante.Select(r => r.SitoId).Distinct().ToListAsync();
-                foreach (int testSiteId in testSiteIds6)
+                List<int> matriciSiteIds = await WorkingSession.Current.DbContext.Sito_MatriciContaminante.Select(r => r.SitoId).Distinct().ToListAsync();
+                foreach (int testSiteId in matriciSiteIds)
                 {
                     if (!await WorkingSession.Current.DbContext.Siti.Where(r => r.ID == testSiteId).AnyAsync())
                     {
@@ -713,8 +713,8 @@ namespace Rocks.BL
                     }
                 }
 
-                List<int> testSiteIds7 = await WorkingSession.Current.DbContext.Sito_RilascioInquinanti.Select(r => r.SitoId).Distinct().ToListAsync();
-                foreach (int testSiteId in testSiteIds7)
+                List<int> rilasciSiteIds = await WorkingSession.Current.DbContext.Sito_RilascioInquinanti.Select(r => r.SitoId).Distinct().ToListAsync();
+                foreach (int testSiteId in rilasciSiteIds)
                 {
                     if (!await WorkingSession.Current.DbContext.Siti.Where(r => r.ID == testSiteId).AnyAsync())
                     {

@@ -55,8 +55,8 @@ namespace Rocks.BL
                 if (Math.Abs((DateTime.Now - settingDate).TotalMinutes) < 20)
                     return null;
 
-                var sito_max_last_modified = await WorkingSession.Current.DbContext.Regioni.Select(r => r.LastModified).OrderByDescending(r => r).FirstOrDefaultAsync();
-                if (sito_max_last_modified < cloudDataLastUpdate)
+                var regioni_max_last_modified = await WorkingSession.Current.DbContext.Regioni.Select(r => r.LastModified).OrderByDescending(r => r).FirstOrDefaultAsync();
+                if (regioni_max_last_modified < cloudDataLastUpdate)
                 {
                     var istatClient = new Istat.IstatClient();
                     var cloudItemsReg = istatClient.GetRegioni();
@@ -287,17 +287,17 @@ namespace Rocks.BL
                                 dbItemCom.IsDisabled = true;
                                 disabled_idsCom.Add(dbItemCom.ID);
 
-                                var dbItemCom2 = new DL.Entities.Comune();
-                                await WorkingSession.Current.DbContext.Comuni.AddAsync(dbItemCom2);
+                                var dbItemComNew = new DL.Entities.Comune();
+                                await WorkingSession.Current.DbContext.Comuni.AddAsync(dbItemComNew);
 
-                                dbItemCom2.ID = ++maxIdForComuni;
-                                dbItemCom2.CloudId = cloudItemCom.Id;
-                                dbItemCom2.LastModified = cloudItemCom.Timestamp?.DateTime ?? DateTime.Now;
-                                dbItemCom2.Nome = cloudItemCom.Descrizione?.Trim();
-                                dbItemCom2.CodiceIstat = cloudItemCom.codIstat?.Trim();
-                                dbItemCom2.IdProvincia = provincia.ID;
+                                dbItemComNew.ID = ++maxIdForComuni;
+                                dbItemComNew.CloudId = cloudItemCom.Id;
+                                dbItemComNew.LastModified = cloudItemCom.Timestamp?.DateTime ?? DateTime.Now;
+                                dbItemComNew.Nome = cloudItemCom.Descrizione?.Trim();
+                                dbItemComNew.CodiceIstat = cloudItemCom.codIstat?.Trim();
+                                dbItemComNew.IdProvincia = provincia.ID;
 
-                                synced_idsCom.Add(dbItemCom2.ID);
+                                synced_idsCom.Add(dbItemComNew.ID);
 
                                 isDataChanged = true;
                             }
@@ -409,8 +409,8 @@ namespace Rocks.BL
                     return null;
 
                 var sinItems = await SitoBL.Current.GetSin();
-                var sito_max_last_modified = sinItems.OrderByDescending(r => r.LastModified).Select(r => r.LastModified).FirstOrDefault();
-                if (sito_max_last_modified > cloudDataLastUpdate)
+                var sin_max_last_modified = sinItems.OrderByDescending(r => r.LastModified).Select(r => r.LastModified).FirstOrDefault();
+                if (sin_max_last_modified > cloudDataLastUpdate)
                 {
                     return null;
                 }
@@ -524,9 +524,9 @@ namespace Rocks.BL
                     await SitoBL.Current.Update(sito, true);
                 }
 
-                foreach (var affected_idsk in affected_sites.Where(r => r.Regione != null).Select(r => r.Regione!.ID))
+                foreach (var idRegione in affected_sites.Where(r => r.Regione != null).Select(r => r.Regione!.ID))
                 {
-                    await SitoBL.Current.RecalculateRegionalRanking(affected_idsk);
+                    await SitoBL.Current.RecalculateRegionalRanking(idRegione);
                 }
             }
 

@@ -62,19 +62,19 @@ namespace Rocks.BL
             }
             else
             {
-                var campiSezione2 = await Campo.GetCampiSezione(SezioneTypes.Pendenza);
-                foreach (DL.Entities.Campo campo in campiSezione2)
+                var campiAmministrativi = await Campo.GetCampiSezione(SezioneTypes.Amministrativa);
+                foreach (DL.Entities.Campo campo in campiAmministrativi)
                 {
                     var fattori = await Campo.GetFattori((Rocks.Entities.CampoTypes)campo.ID);
                     if (fattori.Any())
                     {
-                        double intPeso = 0;
+                        double peso = 0;
                         if (impostazioni.NonAssegnarePunteggio == false)
                         {
-                            intPeso = impostazioni.ElencoCriteri.Where(r => r.CampoId == campo.ID).Select(r => r.Peso.GetValueOrDefault()).FirstOrDefault();
+                            peso = impostazioni.ElencoCriteri.Where(r => r.CampoId == campo.ID).Select(r => r.Peso.GetValueOrDefault()).FirstOrDefault();
                         }
 
-                        await this.SetPeso(campo, intPeso, idRegione, idProvincia);
+                        await this.SetPeso(campo, peso, idRegione, idProvincia);
 
                         foreach (DL.Entities.Fattore fatt in fattori)
                         {

@@ -81,10 +81,6 @@ namespace Rocks.BL
                 };
 
                 //Parte Tecnica
-                sito.ContaminantiAcqua.AddRange(sito.ContaminantiAcqua);
-                sito.ContaminantiTerreno.AddRange(sito.ContaminantiTerreno);
-                sito.ClassiContaminantiAcqua.AddRange(sito.ClassiContaminantiAcqua);
-                sito.ClassiContaminantiTerreno.AddRange(sito.ClassiContaminantiTerreno);
                 sito.FonteDatoSuperficieContaminazione = await Campo.GetFattoreAsync(CampoTypes.FonteDato, sitoDb.FonteDatoSuperficieContaminazione);
                 sito.FonteDatoEventoInquinante = await Campo.GetFattoreAsync(CampoTypes.FonteDato, sitoDb.FonteDatoEventoInquinante);
                 sito.FonteDatoUsoEffettivoSuolo = await Campo.GetFattoreAsync(CampoTypes.FonteDato, sitoDb.FonteDatoUsoEffettivoSuolo);

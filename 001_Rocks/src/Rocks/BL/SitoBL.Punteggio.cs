@@ -21,7 +21,6 @@ namespace Rocks.BL
                 {
                     foreach (int campoId in datiImpostazioni.ElencoCriteri.Where(r => r.CampoId != null).Select(r => (int)r.CampoId).Distinct())
                     {
-                        List<Fattore> lstFattori = await Campo.GetFattori((CampoTypes)campoId);
                         switch ((CampoTypes)campoId)
                         {
                             case CampoTypes.Mise:

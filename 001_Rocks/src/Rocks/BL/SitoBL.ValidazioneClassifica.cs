@@ -421,14 +421,14 @@ namespace Rocks.BL
                                        CampoTypes.DistanzaAreeProtette, CampoTypes.SitoDissestoIdrogeologico, CampoTypes.DiffusioneContaminazione, CampoTypes.UsoRisorsaIdrica, CampoTypes.DistanzaCentroAbitato };
             foreach (var campo in campiSingoli)
             {
-                var valori = (await Campo.GetFattori(campo)).Select(r => (double)(r.Peso * r.Punteggio)).DefaultIfEmpty(0).ToArray();
+                var valori = (await Campo.GetFattori(campo)).Select(r => r.Peso * r.Punteggio).DefaultIfEmpty(0).ToArray();
                 result.PminTecnica += valori.Min();
                 result.PmaxTecnica += valori.Max();
             }
             var campiSomma = new[] { (CampoTypes.RilascioInquinanti, true), (CampoTypes.MatriceContaminante, true), (CampoTypes.AltraMatrice, false), (CampoTypes.CriticitaAggiuntive, false) };
             foreach (var (campo, isObbligatorio) in campiSomma)
             {
-                var valori = (await Campo.GetFattori(campo)).Select(r => (double)(r.Peso * r.Punteggio)).DefaultIfEmpty(0).ToArray();
+                var valori = (await Campo.GetFattori(campo)).Select(r => r.Peso * r.Punteggio).DefaultIfEmpty(0).ToArray();
                 result.PminTecnica += isObbligatorio ? Math.Min(15, valori.Min()) : 0;
                 result.PmaxTecnica += Math.Min(15, valori.Where(r => r > 0).Sum());
             }

@@ -63,13 +63,12 @@ namespace Rocks.BL
         }
         public string GetDbFullPath()
         {
-            var cs = DbContext.Database.GetConnectionString() ?? null;
+            var cs = DbContext.Database.GetConnectionString();
             var match = _RxConnString.Match(cs);
 
             if (!match.Success) return null;
 
-            var dbName = match.Groups["name"].Value;
-            return dbName;
+            return match.Groups["name"].Value;
         }
 
         IIdentity Identity { get; set; }

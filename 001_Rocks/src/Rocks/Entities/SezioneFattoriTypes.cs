@@ -8,7 +8,7 @@ public static class SezioneTypes
     /// <summary>
     /// Sezione 2: caratteristiche amministrative, pesate dai criteri regionali
     /// </summary>
-    public const int Pendenza = 2;
+    public const int Amministrativa = 2;
 }
 
 /// <summary>

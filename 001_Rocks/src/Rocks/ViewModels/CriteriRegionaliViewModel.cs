@@ -1,5 +1,6 @@
 using DevExpress.Mvvm;
 using Rocks.BL;
+using Rocks.Entities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -196,7 +197,7 @@ namespace Rocks.ViewModels
 
             if (!CriteriAmministrativi.Any())
             {
-                var campi = await Campo.GetCampiSezione(2);
+                var campi = await Campo.GetCampiSezione(SezioneTypes.Amministrativa);
 
                 foreach (var item in campi)
                 {
