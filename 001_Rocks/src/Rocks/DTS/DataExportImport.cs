@@ -41,10 +41,10 @@ namespace Rocks.DTS
 
             string jsonText = JsonConvert.SerializeObject(exportedSites);
 
-            Utils.Compression compressor1 = new Compression();
-            byte[] zip1 = await compressor1.Zip(jsonText);
+            Utils.Compression compressor = new Compression();
+            byte[] zipped = await compressor.Zip(jsonText);
 
-            byte[] encrypted = Encryption.Current.Encrypt(zip1);
+            byte[] encrypted = Encryption.Current.Encrypt(zipped);
 
             if (sites != null)
             {
@@ -100,11 +100,11 @@ namespace Rocks.DTS
 
             byte[] encrypted = await File.ReadAllBytesAsync(fileName);
 
-            byte[] zip1 = Encryption.Current.Decrypt(encrypted);
+            byte[] zipped = Encryption.Current.Decrypt(encrypted);
 
             Utils.Compression compressor = new Compression();
 
-            string jsonText = await compressor.Unzip(zip1);
+            string jsonText = await compressor.Unzip(zipped);
 
             List<ExportSiteData> importedSites = JsonConvert.DeserializeObject<List<ExportSiteData>>(jsonText);
 

@@ -205,7 +205,7 @@ namespace Rocks.DTS
 
         private void ExportAddExtraValidation(ExcelWorksheet ws, int row, ColumnInfo columnInfo, int? minRowsWithValidation)
         {
-            // NB: Aggiungo a mano le righe di violazione, perchè altrimenti l'openxml di excel non le aggiunge
+            // NB: Aggiungo a mano le righe di validazione, perchè altrimenti l'openxml di excel non le aggiunge
             if (minRowsWithValidation != null && row > minRowsWithValidation)
             {
                 var columns = columnInfo.GetAllColumns();

@@ -26,21 +26,21 @@ namespace Rocks.DTS
             var package = new ExcelPackage(new FileInfo(fileName));
             var worksheet = package.Workbook.Worksheets.First(w => w.Name == "Siti");
 
-            int totalRows = 0;
+            int blankRows = 0;
             int lastRow = 0;
             int row = 1;
             do
             {
                 row++;
                 if (string.IsNullOrWhiteSpace(worksheet.Cells[$"A{row}"].Value as string))
-                    totalRows++;
+                    blankRows++;
                 else
                 {
-                    totalRows = 0;
+                    blankRows = 0;
                     lastRow = row;
                 }
 
-            } while (totalRows < 5);
+            } while (blankRows < 5);
 
             int numRow = 1;
             while (numRow <= lastRow)
@@ -51,8 +51,8 @@ namespace Rocks.DTS
 
                 if (!string.IsNullOrWhiteSpace(worksheet.Cells[$"A{numRow}"].Value as string))
                 {
-                    var row1 = new ImportResultData.ImportResultDataItem();
-                    row1.Validazione = new WarningErrorData();
+                    var resultDataItem = new ImportResultData.ImportResultDataItem();
+                    resultDataItem.Validazione = new WarningErrorData();
 
                     #region ---- importa anagrafica base sito
 
@@ -63,7 +63,7 @@ namespace Rocks.DTS
                     {
                         var regione = (await BL.Regione.GetRegioniAsync()).FirstOrDefault(r => r.Descrizione.Trim().Equals(val.ToString().Trim(), StringComparison.OrdinalIgnoreCase));
                         if (regione == null)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.Regione, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.Regione, true, $"Valore '{val.Header}' non valido.");
                         else
                             siteAnag.Regione = regione;
                     }
@@ -81,7 +81,7 @@ namespace Rocks.DTS
                         if (DateTime.TryParseExact(val.ToString(), "dd/MM/yyyy", _CultureItalian, System.Globalization.DateTimeStyles.None, out var dt) || DateTime.TryParseExact(val.ToString(), "dd/MM/yyyy", _CultureAmerican, System.Globalization.DateTimeStyles.None, out dt))
                             siteAnag.DataCompilazione = dt;
                         else
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DataCompilazione, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DataCompilazione, true, $"Valore '{val.Header}' non valido.");
                     }
 
                     var vals = ImportGetMultiColumnValues(worksheet, numRow, DataTypes.Comune);
@@ -89,7 +89,7 @@ namespace Rocks.DTS
                     {
                         var com = await BL.Comune.GetComuneByCodiceIstat(vals[1].ToString());
                         if (com == null)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.Comune, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.Comune, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.Comuni.Add(com);
                     }
@@ -97,7 +97,7 @@ namespace Rocks.DTS
                     {
                         var com = await BL.Comune.GetComuneByCodiceIstat(vals[3].ToString());
                         if (com == null)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.Comune, true, $"Valore '{vals[3].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.Comune, true, $"Valore '{vals[3].Header}' non valido.");
                         else
                             siteAnag.Comuni.Add(com);
                     }
@@ -105,7 +105,7 @@ namespace Rocks.DTS
                     {
                         var com = await BL.Comune.GetComuneByCodiceIstat(vals[5].ToString());
                         if (com == null)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.Comune, true, $"Valore '{vals[5].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.Comune, true, $"Valore '{vals[5].Header}' non valido.");
                         else
                             siteAnag.Comuni.Add(com);
                     }
@@ -122,7 +122,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(val?.ToString()))
                     {
                         if (!val.ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.SistemaRiferimentoCoordinate, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.SistemaRiferimentoCoordinate, true, $"Valore '{val.Header}' non valido.");
                         else
                             siteAnag.SistemaDiRiferimentoCoordinate = (Fattore)val.Item;
                     }
@@ -131,7 +131,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(val?.ToString()))
                     {
                         if (!val.ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.ProprietaSito, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.ProprietaSito, true, $"Valore '{val.Header}' non valido.");
                         else
                             siteAnag.ProprietaSito = (Fattore)val.Item;
                     }
@@ -140,7 +140,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(val?.ToString()))
                     {
                         if (!val.ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.TipoSoggetto, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.TipoSoggetto, true, $"Valore '{val.Header}' non valido.");
                         else
                             siteAnag.TipoDiSoggetto = (Fattore)val.Item;
                     }
@@ -149,7 +149,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(val?.ToString()))
                     {
                         if (!val.ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.RuoloSoggetto, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.RuoloSoggetto, true, $"Valore '{val.Header}' non valido.");
                         else
                             siteAnag.RuoloDiSoggetto = (Fattore)val.Item;
                     }
@@ -158,7 +158,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(val?.ToString()))
                     {
                         if (!val.ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.FonteFinanziamento, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.FonteFinanziamento, true, $"Valore '{val.Header}' non valido.");
                         else
                             siteAnag.FonteFinanziamento = (Fattore)val.Item;
                     }
@@ -167,7 +167,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(val?.ToString()))
                     {
                         if (!val.ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.TipologieAttivitaSemplificate, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.TipologieAttivitaSemplificate, true, $"Valore '{val.Header}' non valido.");
                         else
                             siteAnag.TipologiaAttivitaSemplificata = (Fattore)val.Item;
                     }
@@ -176,7 +176,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(val?.ToString()))
                     {
                         if (!val.ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.TipologieAttivitaComplete, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.TipologieAttivitaComplete, true, $"Valore '{val.Header}' non valido.");
                         else
                             siteAnag.TipologiaAttivitaCompleta = (Fattore)val.Item;
                     }
@@ -187,7 +187,7 @@ namespace Rocks.DTS
                         if (DateTime.TryParseExact(val.ToString(), "dd/MM/yyyy", _CultureItalian, System.Globalization.DateTimeStyles.None, out var dt) || DateTime.TryParseExact(val.ToString(), "dd/MM/yyyy", _CultureAmerican, System.Globalization.DateTimeStyles.None, out dt))
                             siteAnag.DataAggiornamentoSezioneIdentificativa = dt;
                         else
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DataAggiornamentoIdent, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DataAggiornamentoIdent, true, $"Valore '{val.Header}' non valido.");
                     }
 
                     val = ImportGetSimpleValue(worksheet, numRow, DataTypes.NoteIdentificativa);
@@ -195,12 +195,12 @@ namespace Rocks.DTS
                         siteAnag.NoteIdentificativa = val.ToString();
                     #endregion
 
-                    #region ---- importa sezione scheda sito
+                    #region ---- importa sezione amministrativa
                     vals = ImportGetMultiColumnValues(worksheet, numRow, DataTypes.Mise);
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.Mise, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.Mise, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.Mise = (Fattore)vals[0].Item;
                     }
@@ -209,7 +209,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.StatoProcedurale, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.StatoProcedurale, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.StatoProcedurale = (Fattore)vals[0].Item;
                     }
@@ -218,7 +218,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.AppartenenzaSIN, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.AppartenenzaSIN, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.AppartenenzaSin = (Fattore)vals[0].Item;
                     }
@@ -229,7 +229,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.AppartenenzaSIR, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.AppartenenzaSIR, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.AppartenenzaSir = (Fattore)vals[0].Item;
                     }
@@ -238,7 +238,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.SitoOrfano, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.SitoOrfano, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.SitoOrfano = (Fattore)vals[0].Item;
                     }
@@ -249,7 +249,7 @@ namespace Rocks.DTS
                         if (DateTime.TryParseExact(val.ToString(), "dd/MM/yyyy", _CultureItalian, System.Globalization.DateTimeStyles.None, out var dt) || DateTime.TryParseExact(val.ToString(), "dd/MM/yyyy", _CultureAmerican, System.Globalization.DateTimeStyles.None, out dt))
                             siteAnag.DataAggiornamentoSezioneAmministrativa = dt;
                         else
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DataAggiornamentoAmmin, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DataAggiornamentoAmmin, true, $"Valore '{val.Header}' non valido.");
                     }
 
                     val = ImportGetSimpleValue(worksheet, numRow, DataTypes.NoteAmministrativa);
@@ -257,19 +257,19 @@ namespace Rocks.DTS
                         siteAnag.NoteAmministrativa = val.ToString();
                     #endregion
 
-                    #region ---- importa sezione www
+                    #region ---- importa sezione caratteristiche sito
                     vals = ImportGetMultiColumnValues(worksheet, numRow, DataTypes.SuperficieContaminazione);
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.SuperficieContaminazione, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.SuperficieContaminazione, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.SuperficieContaminazione = (Fattore)vals[0].Item;
                     }
                     if (!string.IsNullOrWhiteSpace(vals[1]?.ToString()))
                     {
                         if (!vals[1].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.SuperficieContaminazione, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.SuperficieContaminazione, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.FonteDatoSuperficieContaminazione = (Fattore)vals[1].Item;
                     }
@@ -278,14 +278,14 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.EventoInquinante, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.EventoInquinante, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.EventoInquinante = (Fattore)vals[0].Item;
                     }
                     if (!string.IsNullOrWhiteSpace(vals[1]?.ToString()))
                     {
                         if (!vals[1].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.EventoInquinante, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.EventoInquinante, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.FonteDatoEventoInquinante = (Fattore)vals[1].Item;
                     }
@@ -294,14 +294,14 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.UsoEffettivoSuolo, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.UsoEffettivoSuolo, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.UsoEffettivoSuolo = (Fattore)vals[0].Item;
                     }
                     if (!string.IsNullOrWhiteSpace(vals[1]?.ToString()))
                     {
                         if (!vals[1].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.UsoEffettivoSuolo, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.UsoEffettivoSuolo, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.FonteDatoUsoEffettivoSuolo = (Fattore)vals[1].Item;
                     }
@@ -310,14 +310,14 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.AccessibilitaSito, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.AccessibilitaSito, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.AccessibilitaSito = (Fattore)vals[0].Item;
                     }
                     if (!string.IsNullOrWhiteSpace(vals[1]?.ToString()))
                     {
                         if (!vals[1].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.AccessibilitaSito, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.AccessibilitaSito, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.FonteDatoAccessibilitaSito = (Fattore)vals[1].Item;
                     }
@@ -326,14 +326,14 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.PotenzialeRecuperoSito, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.PotenzialeRecuperoSito, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.PotenzialeRecuperoSito = (Fattore)vals[0].Item;
                     }
                     if (!string.IsNullOrWhiteSpace(vals[1]?.ToString()))
                     {
                         if (!vals[1].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.PotenzialeRecuperoSito, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.PotenzialeRecuperoSito, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.FonteDatoPotenzialeRecuperoSito = (Fattore)vals[1].Item;
                     }
@@ -348,7 +348,7 @@ namespace Rocks.DTS
                         if (!string.IsNullOrWhiteSpace(vals[i]?.ToString()))
                         {
                             if (!vals[i].ID.HasValue)
-                                await row1.Validazione.AddErrorInfoOr(CampoTypes.RilascioInquinanti, true, $"Valore '{vals[i].Header}' non valido.");
+                                await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.RilascioInquinanti, true, $"Valore '{vals[i].Header}' non valido.");
                             else
                                 siteAnag.RilasciInquinanti.Add((Fattore)vals[i].Item);
                         }
@@ -356,7 +356,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals.Last()?.ToString()))
                     {
                         if (!vals.Last().ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.RilascioInquinanti, true, $"Valore '{vals.Last().Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.RilascioInquinanti, true, $"Valore '{vals.Last().Header}' non valido.");
                         else
                             siteAnag.FonteDatoRilascioInquinante = (Fattore)vals.Last().Item;
                     }
@@ -367,7 +367,7 @@ namespace Rocks.DTS
                         if (!string.IsNullOrWhiteSpace(vals[i]?.ToString()))
                         {
                             if (!vals[i].ID.HasValue)
-                                await row1.Validazione.AddErrorInfoOr(CampoTypes.MatriceContaminante, true, $"Valore '{vals[i].Header}' non valido.");
+                                await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.MatriceContaminante, true, $"Valore '{vals[i].Header}' non valido.");
                             else
                                 siteAnag.MatriciContaminante.Add((Fattore)vals[i].Item);
                         }
@@ -375,7 +375,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals.Last()?.ToString()))
                     {
                         if (!vals.Last().ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.MatriceContaminante, true, $"Valore '{vals.Last().Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.MatriceContaminante, true, $"Valore '{vals.Last().Header}' non valido.");
                         else
                             siteAnag.FonteDatoMatriceContaminante = (Fattore)vals.Last().Item;
                     }
@@ -386,7 +386,7 @@ namespace Rocks.DTS
                         if (!string.IsNullOrWhiteSpace(vals[i]?.ToString()))
                         {
                             if (!vals[i].ID.HasValue)
-                                await row1.Validazione.AddErrorInfoOr(CampoTypes.AltraMatrice, true, $"Valore '{vals[i].Header}' non valido.");
+                                await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.AltraMatrice, true, $"Valore '{vals[i].Header}' non valido.");
                             else
                                 siteAnag.AltreMatrici.Add((Fattore)vals[i].Item);
                         }
@@ -394,7 +394,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals.Last()?.ToString()))
                     {
                         if (!vals.Last().ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.AltraMatrice, true, $"Valore '{vals.Last().Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.AltraMatrice, true, $"Valore '{vals.Last().Header}' non valido.");
                         else
                             siteAnag.FonteDatoAltraMatrice = (Fattore)vals.Last().Item;
                     }
@@ -403,27 +403,27 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.ComplessitaContaminazione, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.ComplessitaContaminazione, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.ComplessitaContaminazione = (Fattore)vals[0].Item;
                     }
                     if (!string.IsNullOrWhiteSpace(vals[1]?.ToString()))
                     {
                         if (!vals[1].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.ComplessitaContaminazione, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.ComplessitaContaminazione, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.FonteDatoComplessitaContaminazione = (Fattore)vals[1].Item;
                     }
                     #endregion
 
-                    #region ---- importa sezione txf
+                    #region ---- importa sezione caratteristiche potenziale contaminazione
                     vals = ImportGetMultiColumnValues(worksheet, numRow, DataTypes.ClassiContaminantiTerreni);
                     for (int i = 0; i < vals.Length; i++)
                     {
                         if (!string.IsNullOrWhiteSpace(vals[i]?.ToString()))
                         {
                             if (!vals[i].ID.HasValue)
-                                await row1.Validazione.AddErrorInfoOr(CampoTypes.ContaminantiTerreni, true, $"Valore '{vals[i].Header}' non valido.");
+                                await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.ContaminantiTerreni, true, $"Valore '{vals[i].Header}' non valido.");
                             else
                                 siteAnag.ClassiContaminantiTerreno.Add((ClasseContaminante)vals[i].Item);
                         }
@@ -435,7 +435,7 @@ namespace Rocks.DTS
                         if (!string.IsNullOrWhiteSpace(vals[i]?.ToString()))
                         {
                             if (!vals[i].ID.HasValue)
-                                await row1.Validazione.AddErrorInfoOr(CampoTypes.ContaminantiTerreni, true, $"Valore '{vals[i].Header}' non valido.");
+                                await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.ContaminantiTerreni, true, $"Valore '{vals[i].Header}' non valido.");
                             else
                                 siteAnag.ContaminantiTerreno.Add((Contaminante)vals[i].Item);
                         }
@@ -447,7 +447,7 @@ namespace Rocks.DTS
                         if (!string.IsNullOrWhiteSpace(vals[i]?.ToString()))
                         {
                             if (!vals[i].ID.HasValue)
-                                await row1.Validazione.AddErrorInfoOr(CampoTypes.ContaminantiAcque, true, $"Valore '{vals[i].Header}' non valido.");
+                                await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.ContaminantiAcque, true, $"Valore '{vals[i].Header}' non valido.");
                             else
                                 siteAnag.ClassiContaminantiAcqua.Add((ClasseContaminante)vals[i].Item);
                         }
@@ -459,7 +459,7 @@ namespace Rocks.DTS
                         if (!string.IsNullOrWhiteSpace(vals[i]?.ToString()))
                         {
                             if (!vals[i].ID.HasValue)
-                                await row1.Validazione.AddErrorInfoOr(CampoTypes.ContaminantiAcque, true, $"Valore '{vals[i].Header}' non valido.");
+                                await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.ContaminantiAcque, true, $"Valore '{vals[i].Header}' non valido.");
                             else
                                 siteAnag.ContaminantiAcqua.Add((Contaminante)vals[i].Item);
                         }
@@ -471,7 +471,7 @@ namespace Rocks.DTS
                         if (DateTime.TryParseExact(val.ToString(), "dd/MM/yyyy", _CultureItalian, System.Globalization.DateTimeStyles.None, out var dt) || DateTime.TryParseExact(val.ToString(), "dd/MM/yyyy", _CultureAmerican, System.Globalization.DateTimeStyles.None, out dt))
                             siteAnag.DataAccertamentoMatriceSuolo = dt;
                         else
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DataAccertamentoMatriceSuolo, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DataAccertamentoMatriceSuolo, true, $"Valore '{val.Header}' non valido.");
                     }
                     val = ImportGetSimpleValue(worksheet, numRow, DataTypes.DataAccertamentoMatriceAcqua);
                     if (!string.IsNullOrWhiteSpace(val.ToString()))
@@ -479,7 +479,7 @@ namespace Rocks.DTS
                         if (DateTime.TryParseExact(val.ToString(), "dd/MM/yyyy", _CultureItalian, System.Globalization.DateTimeStyles.None, out var dt) || DateTime.TryParseExact(val.ToString(), "dd/MM/yyyy", _CultureAmerican, System.Globalization.DateTimeStyles.None, out dt))
                             siteAnag.DataAccertamentoMatriceAcqua = dt;
                         else
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DataAccertamentoMatriceAcqua, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DataAccertamentoMatriceAcqua, true, $"Valore '{val.Header}' non valido.");
                     }
                     val = ImportGetSimpleValue(worksheet, numRow, DataTypes.DataAccertamentoMaterialiRiporto);
                     if (!string.IsNullOrWhiteSpace(val.ToString()))
@@ -487,7 +487,7 @@ namespace Rocks.DTS
                         if (DateTime.TryParseExact(val.ToString(), "dd/MM/yyyy", _CultureItalian, System.Globalization.DateTimeStyles.None, out var dt) || DateTime.TryParseExact(val.ToString(), "dd/MM/yyyy", _CultureAmerican, System.Globalization.DateTimeStyles.None, out dt))
                             siteAnag.DataAccertamentoMaterialiRiporto = dt;
                         else
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DataAccertamentoMaterialiRiporto, true, $"Valore '{val.Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DataAccertamentoMaterialiRiporto, true, $"Valore '{val.Header}' non valido.");
                     }
 
                     val = ImportGetSimpleValue(worksheet, numRow, DataTypes.NoteCaratteristichePotenziale);
@@ -495,19 +495,19 @@ namespace Rocks.DTS
                         siteAnag.NoteCaratteristichePotenziale = val.ToString();
                     #endregion
 
-                    #region ---- importa sezione gws
+                    #region ---- importa sezione bersaglio falda
                     vals = ImportGetMultiColumnValues(worksheet, numRow, DataTypes.SoggiacenzaFalda);
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.SoggiacenzaFalda, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.SoggiacenzaFalda, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.SoggiacenzaFalda = (Fattore)vals[0].Item;
                     }
                     if (!string.IsNullOrWhiteSpace(vals[1]?.ToString()))
                     {
                         if (!vals[1].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.SoggiacenzaFalda, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.SoggiacenzaFalda, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.FonteDatoSoggiacenzaFalda = (Fattore)vals[1].Item;
                     }
@@ -516,14 +516,14 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.PresenzaImpermeabili, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.PresenzaImpermeabili, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.PresenzaImpermeabili = (Fattore)vals[0].Item;
                     }
                     if (!string.IsNullOrWhiteSpace(vals[1]?.ToString()))
                     {
                         if (!vals[1].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.PresenzaImpermeabili, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.PresenzaImpermeabili, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.FonteDatoPresenzaImpermeabili = (Fattore)vals[1].Item;
                     }
@@ -534,7 +534,7 @@ namespace Rocks.DTS
                         if (!string.IsNullOrWhiteSpace(vals[i]?.ToString()))
                         {
                             if (!vals[i].ID.HasValue)
-                                await row1.Validazione.AddErrorInfoOr(CampoTypes.UsoRisorsaIdrica, true, $"Valore '{vals[i].Header}' non valido.");
+                                await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.UsoRisorsaIdrica, true, $"Valore '{vals[i].Header}' non valido.");
                             else
                                 siteAnag.UsiRisorsaIdrica.Add((Fattore)vals[i].Item);
                         }
@@ -542,7 +542,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals.Last()?.ToString()))
                     {
                         if (!vals.Last().ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.UsoRisorsaIdrica, true, $"Valore '{vals.Last().Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.UsoRisorsaIdrica, true, $"Valore '{vals.Last().Header}' non valido.");
                         else
                             siteAnag.FonteDatoUsoRisorsaIdrica = (Fattore)vals.Last().Item;
                     }
@@ -551,14 +551,14 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DistanzaPozziSorgenti, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DistanzaPozziSorgenti, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.DistanzaPozziSorgenti = (Fattore)vals[0].Item;
                     }
                     if (!string.IsNullOrWhiteSpace(vals[1]?.ToString()))
                     {
                         if (!vals[1].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DistanzaPozziSorgenti, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DistanzaPozziSorgenti, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.FonteDatoDistanzaPozziSorgenti = (Fattore)vals[1].Item;
                     }
@@ -568,19 +568,19 @@ namespace Rocks.DTS
                         siteAnag.NoteBersaglioFalda = val.ToString();
                     #endregion
 
-                    #region ---- importa sezione srf
+                    #region ---- importa sezione altri bersagli
                     vals = ImportGetMultiColumnValues(worksheet, numRow, DataTypes.DistanzaMare);
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DistanzaMare, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DistanzaMare, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.DistanzaMare = (Fattore)vals[0].Item;
                     }
                     if (!string.IsNullOrWhiteSpace(vals[1]?.ToString()))
                     {
                         if (!vals[1].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DistanzaMare, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DistanzaMare, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.FonteDatoDistanzaMare = (Fattore)vals[1].Item;
                     }
@@ -591,7 +591,7 @@ namespace Rocks.DTS
                         if (!string.IsNullOrWhiteSpace(vals[i]?.ToString()))
                         {
                             if (!vals[i].ID.HasValue)
-                                await row1.Validazione.AddErrorInfoOr(CampoTypes.DistanzaCentroAbitato, true, $"Valore '{vals[i].Header}' non valido.");
+                                await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DistanzaCentroAbitato, true, $"Valore '{vals[i].Header}' non valido.");
                             else
                                 siteAnag.DistanzaCentroAbitato.Add((Fattore)vals[i].Item);
                         }
@@ -599,7 +599,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals.Last()?.ToString()))
                     {
                         if (!vals.Last().ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DistanzaCentroAbitato, true, $"Valore '{vals.Last().Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DistanzaCentroAbitato, true, $"Valore '{vals.Last().Header}' non valido.");
                         else
                             siteAnag.FonteDatoDistanzaCentroAbitato = (Fattore)vals.Last().Item;
                     }
@@ -608,14 +608,14 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DistanzaAreeProtette, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DistanzaAreeProtette, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.DistanzaAreeProtette = (Fattore)vals[0].Item;
                     }
                     if (!string.IsNullOrWhiteSpace(vals[1]?.ToString()))
                     {
                         if (!vals[1].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DistanzaAreeProtette, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DistanzaAreeProtette, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.FonteDatoDistanzaAreeProtette = (Fattore)vals[1].Item;
                     }
@@ -625,19 +625,19 @@ namespace Rocks.DTS
                         siteAnag.NoteAltriBersagli = val.ToString();
                     #endregion
 
-                    #region ---- importa sezione alt
+                    #region ---- importa sezione altre criticità
                     vals = ImportGetMultiColumnValues(worksheet, numRow, DataTypes.SitoDissestoIdrogeologico);
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.SitoDissestoIdrogeologico, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.SitoDissestoIdrogeologico, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.SitoDissestoIdrogeologico = (Fattore)vals[0].Item;
                     }
                     if (!string.IsNullOrWhiteSpace(vals[1]?.ToString()))
                     {
                         if (!vals[1].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.SitoDissestoIdrogeologico, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.SitoDissestoIdrogeologico, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.FonteDatoSitoDissestoIdrogeologico = (Fattore)vals[1].Item;
                     }
@@ -646,14 +646,14 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals[0]?.ToString()))
                     {
                         if (!vals[0].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DiffusioneContaminazione, true, $"Valore '{vals[0].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DiffusioneContaminazione, true, $"Valore '{vals[0].Header}' non valido.");
                         else
                             siteAnag.DiffusioneContaminazione = (Fattore)vals[0].Item;
                     }
                     if (!string.IsNullOrWhiteSpace(vals[1]?.ToString()))
                     {
                         if (!vals[1].ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.DiffusioneContaminazione, true, $"Valore '{vals[1].Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.DiffusioneContaminazione, true, $"Valore '{vals[1].Header}' non valido.");
                         else
                             siteAnag.FonteDatoDiffusioneContaminazione = (Fattore)vals[1].Item;
                     }
@@ -664,7 +664,7 @@ namespace Rocks.DTS
                         if (!string.IsNullOrWhiteSpace(vals[i]?.ToString()))
                         {
                             if (!vals[i].ID.HasValue)
-                                await row1.Validazione.AddErrorInfoOr(CampoTypes.CriticitaAggiuntive, true, $"Valore '{vals[i].Header}' non valido.");
+                                await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.CriticitaAggiuntive, true, $"Valore '{vals[i].Header}' non valido.");
                             else
                                 siteAnag.CriticitaAggiuntive.Add((Fattore)vals[i].Item);
                         }
@@ -672,7 +672,7 @@ namespace Rocks.DTS
                     if (!string.IsNullOrWhiteSpace(vals.Last()?.ToString()))
                     {
                         if (!vals.Last().ID.HasValue)
-                            await row1.Validazione.AddErrorInfoOr(CampoTypes.CriticitaAggiuntive, true, $"Valore '{vals.Last().Header}' non valido.");
+                            await resultDataItem.Validazione.AddErrorInfoOr(CampoTypes.CriticitaAggiuntive, true, $"Valore '{vals.Last().Header}' non valido.");
                         else
                             siteAnag.FonteDatoCriticitaAggiuntive = (Fattore)vals.Last().Item;
                     }
@@ -682,9 +682,9 @@ namespace Rocks.DTS
                         siteAnag.NoteAltreCriticita = val.ToString();
                     #endregion
 
-                    row1.Sito = siteAnag;
-                    row1.NumRow = numRow;
-                    result.Items.Add(row1);
+                    resultDataItem.Sito = siteAnag;
+                    resultDataItem.NumRow = numRow;
+                    result.Items.Add(resultDataItem);
                 }
             }
             OnRefreshProgress(Math.Max(1, lastRow), Math.Max(1, lastRow));

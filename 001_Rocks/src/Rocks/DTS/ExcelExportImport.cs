@@ -8,7 +8,6 @@ using Rocks.DTS.Models;
 using System.Data.Common;
 using System.Globalization;
 using System.Windows;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 
 namespace Rocks.DTS
 {
