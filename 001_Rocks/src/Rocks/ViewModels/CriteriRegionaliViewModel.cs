@@ -211,7 +211,7 @@ namespace Rocks.ViewModels
                         var datiFattore = new GridDataFattori();
                         datiFattore.FattoreObj = fattore;
                         datiFattore.FattoreNome = fattore.Descrizione;
-                        datiFattore.PunteggioMax = item.ID == 15 ? 10 : 5;
+                        datiFattore.PunteggioMax = item.ID == (int)CampoTypes.Mise ? 10 : 5;
                         datiCampo.Fattori.Add(datiFattore);
                     }
                     if (datiCampo.Fattori.Any())
@@ -228,7 +228,7 @@ namespace Rocks.ViewModels
 
                 foreach (var fattore in campo.Fattori)
                 {
-                    fattore.Punteggio = lst.FirstOrDefault(r => r.FattoreId == fattore.FattoreObj.ID)?.Punteggio ?? default(int);
+                    fattore.Punteggio = lst.FirstOrDefault(r => r.FattoreId == fattore.FattoreObj.ID)?.Punteggio ?? 0;
                 }
             }
 
@@ -344,7 +344,7 @@ namespace Rocks.ViewModels
 
                         foreach (var fattore in campo.Fattori)
                         {
-                            if (fattore.Punteggio < default(int) || fattore.Punteggio > fattore.PunteggioMax)
+                            if (fattore.Punteggio < 0 || fattore.Punteggio > fattore.PunteggioMax)
                             {
                                 MessageBoxService.Show("Attenzione: valore di punteggio non valido per '" + fattore.FattoreNome + "'.", "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                                 return;
@@ -352,7 +352,7 @@ namespace Rocks.ViewModels
                         }
                     }
 
-                    if (CriteriAmministrativi.Sum(r => r.Peso ?? default) == 0 || CriteriAmministrativi.SelectMany(r => r.Fattori).Sum(r=>r.Punteggio ?? default) == default(int))
+                    if (CriteriAmministrativi.Sum(r => r.Peso ?? 0) == 0 || CriteriAmministrativi.SelectMany(r => r.Fattori).Sum(r=>r.Punteggio ?? 0) == 0)
                     {
                         MessageBoxService.Show("Attenzione: sono stati impostati tutti i valori a 0. Per confermare questa impostazione, occorre selezionare la casella \"Non assegnare punteggio alla sezione amministrativa\".", "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                         return;

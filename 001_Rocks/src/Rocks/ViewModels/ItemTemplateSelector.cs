@@ -18,7 +18,7 @@ namespace Rocks.ViewModels
             if (item is not PageViewModel page)
                 return null;
 
-            switch ((item as PageViewModel).Type)
+            switch (page.Type)
             {
                 case PageType.Wiz01Identificativa:
                     return Wiz01Identificativa;

@@ -8,9 +8,7 @@ namespace Rocks.ViewModels
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            string result = value?.ToString();
-
-            return result ?? string.Empty;
+            return value?.ToString() ?? string.Empty;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

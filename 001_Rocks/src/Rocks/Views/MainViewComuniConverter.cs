@@ -12,14 +12,12 @@ using Microsoft.EntityFrameworkCore;
 using Rocks.BL;
 using Rocks.DL.Entities;
 using Rocks.ViewModels;
-using vSito = Rocks.DL.Entities.Sito;
+using Sito = Rocks.DL.Entities.Sito;
 using Comune = Rocks.BL.Comune;
 
 #endregion
 
 namespace Rocks.Views;
-
-#region Classi
 
 internal class MainViewComuniConverter : MarkupExtension, IValueConverter
 {
@@ -40,11 +38,9 @@ internal class MainViewComuniConverter : MarkupExtension, IValueConverter
 
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        if (value is ReadonlyThreadSafeProxyForObjectFromAnotherThread i)
+        if (value is ReadonlyThreadSafeProxyForObjectFromAnotherThread row)
         {
-            var rowVersion = i.OriginalRow;
-
-            if (rowVersion is vSito sito)
+            if (row.OriginalRow is Sito sito)
             {
                 List<ComuneClass> serieComuni = [];
 
@@ -79,5 +75,3 @@ internal class MainViewComuniConverter : MarkupExtension, IValueConverter
         return this;
     }
 }
-
-#endregion
