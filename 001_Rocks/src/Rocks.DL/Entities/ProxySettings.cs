@@ -72,7 +72,7 @@ namespace Rocks.Entities
             }
             catch (Exception ex)
             {
-                Logger.Current.Log("Entities.ProxySettings.Get", ex, Logger.LogTypes.Error);
+                Logger.Current.Log("Entities.ProxySettings.GetAsync", ex, Logger.LogTypes.Error);
                 throw;
             }
             //--->

@@ -109,7 +109,7 @@ namespace Rocks.Entities
         /// <summary>
         /// Aggiunge l-informazione al campo indicato
         /// </summary>
-        public async Task SetMissingInfo(CampoTypes campoType, bool isMissing, string? message = null)
+        public async Task AddMissingInfoOr(CampoTypes campoType, bool isMissing, string? message = null)
         {
             await CheckNewItem(campoType);
             var info = this.InfoWarningErrorCampi.Single(r => r.CampoType == campoType);

@@ -56,7 +56,7 @@ namespace Rocks.BL
                 if (isImport)
                     await result.SetErrorInfo(CampoTypes.CodiceRegionale, true, "Codice regionale non indicato");
                 else
-                    await result.SetMissingInfo(CampoTypes.CodiceRegionale, true, "Codice regionale non indicato");
+                    await result.AddMissingInfoOr(CampoTypes.CodiceRegionale, true, "Codice regionale non indicato");
             }
             else if (!isImport && regione != null)
             {
@@ -66,10 +66,10 @@ namespace Rocks.BL
             }
 
             if (string.IsNullOrWhiteSpace(sito.Denominazione))
-                await result.SetMissingInfo(CampoTypes.Denominazione, true, "Denominazione non indicata");
+                await result.AddMissingInfoOr(CampoTypes.Denominazione, true, "Denominazione non indicata");
 
             if (!sito.Comuni.Any())
-                await result.SetMissingInfo(CampoTypes.Comune, true, "Comune non indicato");
+                await result.AddMissingInfoOr(CampoTypes.Comune, true, "Comune non indicato");
             var comuni = new List<Comune>();
             foreach (var item in sito.Comuni)
             {
@@ -170,7 +170,7 @@ namespace Rocks.BL
             if (!valori.Any(r => r != null))
             {
                 if (isObbligatorio)
-                    await result.SetMissingInfo(campoType, true, $"{campo.Intestazione}: valore non indicato");
+                    await result.AddMissingInfoOr(campoType, true, $"{campo.Intestazione}: valore non indicato");
                 return;
             }
             foreach (var valore in valori.Where(r => r != null))

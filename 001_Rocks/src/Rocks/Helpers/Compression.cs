@@ -18,7 +18,7 @@ namespace Rocks.Helpers
 
         public static void CompressFile(string filePath, string compressedFile)
         {
-            //Archivio gi esistente, elimina il file
+            //Archivio già esistente, elimina il file
             if (File.Exists(compressedFile))
             {
                 File.Delete(compressedFile);

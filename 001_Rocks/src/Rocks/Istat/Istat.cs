@@ -203,8 +203,7 @@ namespace Rocks.Istat
             {
                 using var _ = new ProxyServerHandler(ProxySettings.Get());
 
-                DateTime? lastUpdate = tableClient.Query<Stats>(maxPerPage: 1, cancellationToken: cancellationToken).FirstOrDefault()?.LastUpdateRegioni?.DateTime;
-                return lastUpdate != null ? (DateTime)lastUpdate : DateTime.MinValue;
+                return tableClient.Query<Stats>(maxPerPage: 1, cancellationToken: cancellationToken).FirstOrDefault()?.LastUpdateRegioni?.DateTime ?? DateTime.MinValue;
             }
             catch (AggregateException ae)
             {
@@ -245,8 +244,7 @@ namespace Rocks.Istat
             {
                 using var _ = new ProxyServerHandler(ProxySettings.Get());
 
-                DateTime? lastUpdate = tableClient.Query<Stats>(maxPerPage: 1, cancellationToken: cancellationToken).FirstOrDefault()?.LastUpdateProvince?.DateTime;
-                return lastUpdate != null ? (DateTime)lastUpdate : DateTime.MinValue;
+                return tableClient.Query<Stats>(maxPerPage: 1, cancellationToken: cancellationToken).FirstOrDefault()?.LastUpdateProvince?.DateTime ?? DateTime.MinValue;
             }
             catch (AggregateException ae)
             {
@@ -287,8 +285,7 @@ namespace Rocks.Istat
             {
                 using var _ = new ProxyServerHandler(ProxySettings.Get());
 
-                DateTime? lastUpdate = tableClient.Query<Stats>(maxPerPage: 1, cancellationToken: cancellationToken).FirstOrDefault()?.LastUpdateComuni?.DateTime;
-                return lastUpdate != null ? (DateTime)lastUpdate : DateTime.MinValue;
+                return tableClient.Query<Stats>(maxPerPage: 1, cancellationToken: cancellationToken).FirstOrDefault()?.LastUpdateComuni?.DateTime ?? DateTime.MinValue;
             }
             catch (AggregateException ae)
             {
