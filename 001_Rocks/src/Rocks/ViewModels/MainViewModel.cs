@@ -431,8 +431,8 @@ namespace Rocks.ViewModels
                 Province = new ObservableCollection<RegioneProvinciaData>();
                 Comuni = new ObservableCollection<RegioneProvinciaData>();
 
-                var r2 = await Regione.GetRegioniAsync();
-                r2.OrderBy(r => r.Descrizione).ToList().ForEach(r => { Regioni.Add(new RegioneProvinciaData() { Id = r.Id, Nome = r.Descrizione }); });
+                var regioni = await Regione.GetRegioniAsync();
+                regioni.OrderBy(r => r.Descrizione).ToList().ForEach(r => { Regioni.Add(new RegioneProvinciaData() { Id = r.Id, Nome = r.Descrizione }); });
                 await RegioneSelected_Int(WorkingSession.Current?.Regione?.Id ?? -1, true, true);
                 await ProvinciaSelected_Int(WorkingSession.Current?.Provincia?.Id ?? -1, true, true);
                 await ComuneSelected_Int(WorkingSession.Current?.Comune?.Id ?? -1, true, true);
@@ -531,8 +531,8 @@ namespace Rocks.ViewModels
                     Regioni.First(r => r.Id == id).Selected = true;
                     Province.Clear();
                     Province.Add(new RegioneProvinciaData() { Id = -1, Nome = "(tutte)" });
-                    var r2 = await Provincia.GetProvinceAsync(id);
-                    r2.OrderBy(r => r.Descrizione).ToList().ForEach(r => { Province.Add(new RegioneProvinciaData() { Id = r.Id, Nome = r.Descrizione }); });
+                    var province = await Provincia.GetProvinceAsync(id);
+                    province.OrderBy(r => r.Descrizione).ToList().ForEach(r => { Province.Add(new RegioneProvinciaData() { Id = r.Id, Nome = r.Descrizione }); });
                     if (!isInitialize)
                     {
                         await ProvinciaSelected_Int(-1);
@@ -583,8 +583,8 @@ namespace Rocks.ViewModels
                     Province.First(r => r.Id == id).Selected = true;
                     Comuni.Clear();
                     Comuni.Add(new RegioneProvinciaData() { Id = -1, Nome = "(tutte)" });
-                    var r2 = await Comune.GetComuniAsync(id);
-                    r2.OrderBy(r => r.Descrizione).ToList().ForEach(r => { Comuni.Add(new RegioneProvinciaData() { Id = r.Id, Nome = r.Descrizione }); });
+                    var comuni = await Comune.GetComuniAsync(id);
+                    comuni.OrderBy(r => r.Descrizione).ToList().ForEach(r => { Comuni.Add(new RegioneProvinciaData() { Id = r.Id, Nome = r.Descrizione }); });
                     if (!isInitialize)
                     {
                         await ComuneSelected_Int(-1);
@@ -805,12 +805,12 @@ namespace Rocks.ViewModels
 
         private async Task EditSite2Async(object rowContext)
         {
-            if (rowContext is ReadonlyThreadSafeProxyForObjectFromAnotherThread r2)
+            if (rowContext is ReadonlyThreadSafeProxyForObjectFromAnotherThread row)
             {
-                var r = r2.OriginalRow as Sito;
-                if (r != null)
+                var sito = row.OriginalRow as Sito;
+                if (sito != null)
                 {
-                    await EditSiteAsync(r.ID);
+                    await EditSiteAsync(sito.ID);
                 }
             }
         }
@@ -833,12 +833,12 @@ namespace Rocks.ViewModels
 
         private async Task DeleteSite2Async(object rowContext)
         {
-            if (rowContext is ReadonlyThreadSafeProxyForObjectFromAnotherThread r2)
+            if (rowContext is ReadonlyThreadSafeProxyForObjectFromAnotherThread row)
             {
-                var r = r2.OriginalRow as Sito;
-                if (r != null)
+                var sito = row.OriginalRow as Sito;
+                if (sito != null)
                 {
-                    await DeleteSite_Int(r.ID);
+                    await DeleteSite_Int(sito.ID);
                 }
             }
         }
@@ -1617,8 +1617,8 @@ namespace Rocks.ViewModels
                                             Comuni.Clear();
                                             Province.Clear();
                                             Regioni.Clear();
-                                            var r2 = await Regione.GetRegioniAsync();
-                                            r2.OrderBy(r => r.Descrizione).ToList().ForEach(r => { Regioni.Add(new RegioneProvinciaData() { Id = r.Id, Nome = r.Descrizione }); });
+                                            var regioni = await Regione.GetRegioniAsync();
+                                            regioni.OrderBy(r => r.Descrizione).ToList().ForEach(r => { Regioni.Add(new RegioneProvinciaData() { Id = r.Id, Nome = r.Descrizione }); });
                                             await RegioneSelected_Int(WorkingSession.Current?.Regione?.Id ?? -1, true, true);
                                             await ProvinciaSelected_Int(WorkingSession.Current?.Provincia?.Id ?? -1, true, true);
                                             await ComuneSelected_Int(WorkingSession.Current?.Comune?.Id ?? -1, true, true);
