@@ -296,11 +296,6 @@ namespace Rocks.ViewModels
             {
                 if (value != _SelectedClassiContaminantiTerreni)
                 {
-                    if (_SelectedClassiContaminantiTerreni != null)
-                    {
-                        _SelectedClassiContaminantiTerreni.CollectionChanged -= ClassiContaminantiTerreni_CollectionChanged;
-                    }
-
                     IList<ClasseContaminante> oldItems = null;
                     IList<ClasseContaminante> newItems = null;
 
@@ -320,6 +315,10 @@ namespace Rocks.ViewModels
 
                     if (IsCollectionChanged(oldItems, newItems))
                     {
+                        if (_SelectedClassiContaminantiTerreni != null)
+                        {
+                            _SelectedClassiContaminantiTerreni.CollectionChanged -= ClassiContaminantiTerreni_CollectionChanged;
+                        }
                         SetProperty(ref _SelectedClassiContaminantiTerreni, value);
 
                         if (_SelectedClassiContaminantiTerreni != null)
@@ -410,11 +409,6 @@ namespace Rocks.ViewModels
             {
                 if (value != _SelectedContaminantiTerreni)
                 {
-                    if (_SelectedContaminantiTerreni != null)
-                    {
-                        _SelectedContaminantiTerreni.CollectionChanged -= ContaminantiTerreni_CollectionChanged;
-                    }
-
                     IList<Contaminante> oldItems = null;
                     IList<Contaminante> newItems = null;
 
@@ -434,6 +428,10 @@ namespace Rocks.ViewModels
 
                     if (IsCollectionChanged(oldItems, newItems))
                     {
+                        if (_SelectedContaminantiTerreni != null)
+                        {
+                            _SelectedContaminantiTerreni.CollectionChanged -= ContaminantiTerreni_CollectionChanged;
+                        }
                         SetProperty(ref _SelectedContaminantiTerreni, value);
 
                         if (_SelectedContaminantiTerreni != null)
@@ -466,11 +464,6 @@ namespace Rocks.ViewModels
             {
                 if (value != _SelectedRilascioInquinanti)
                 {
-                    if (_SelectedRilascioInquinanti != null)
-                    {
-                        _SelectedRilascioInquinanti.CollectionChanged -= RilascioInquinanti_CollectionChanged;
-                    }
-
                     IList<Fattore> oldItems = null;
                     IList<Fattore> newItems = null;
 
@@ -490,6 +483,10 @@ namespace Rocks.ViewModels
 
                     if (IsCollectionChanged(oldItems, newItems))
                     {
+                        if (_SelectedRilascioInquinanti != null)
+                        {
+                            _SelectedRilascioInquinanti.CollectionChanged -= RilascioInquinanti_CollectionChanged;
+                        }
                         SetProperty(ref _SelectedRilascioInquinanti, value);
 
                         if (_SelectedRilascioInquinanti != null)
@@ -521,10 +518,6 @@ namespace Rocks.ViewModels
             {
                 if (value != _SelectedMatriciContaminanti)
                 {
-                    if (_SelectedMatriciContaminanti != null)
-                    {
-                        _SelectedMatriciContaminanti.CollectionChanged -= MatriciContaminanti_CollectionChanged;
-                    }
                     IList<Fattore> oldItems = null;
                     IList<Fattore> newItems = null;
 
@@ -544,6 +537,10 @@ namespace Rocks.ViewModels
 
                     if (IsCollectionChanged(oldItems, newItems))
                     {
+                        if (_SelectedMatriciContaminanti != null)
+                        {
+                            _SelectedMatriciContaminanti.CollectionChanged -= MatriciContaminanti_CollectionChanged;
+                        }
                         SetProperty(ref _SelectedMatriciContaminanti, value);
 
                         if (_SelectedMatriciContaminanti != null)
@@ -575,11 +572,6 @@ namespace Rocks.ViewModels
             {
                 if (value != _SelectedAltreMatrici)
                 {
-                    if (_SelectedAltreMatrici != null)
-                    {
-                        _SelectedAltreMatrici.CollectionChanged -= AltreMatrici_CollectionChanged;
-                    }
-
                     IList<Fattore> oldItems = null;
                     IList<Fattore> newItems = null;
 
@@ -599,6 +591,10 @@ namespace Rocks.ViewModels
 
                     if (IsCollectionChanged(oldItems, newItems))
                     {
+                        if (_SelectedAltreMatrici != null)
+                        {
+                            _SelectedAltreMatrici.CollectionChanged -= AltreMatrici_CollectionChanged;
+                        }
                         SetProperty(ref _SelectedAltreMatrici, value);
 
                         if (_SelectedAltreMatrici != null)
@@ -639,11 +635,6 @@ namespace Rocks.ViewModels
             {
                 if (value != _SelectedClassiContaminantiAcque)
                 {
-                    if (_SelectedClassiContaminantiAcque != null)
-                    {
-                        _SelectedClassiContaminantiAcque.CollectionChanged -= ClassiContaminantiAcque_CollectionChanged;
-                    }
-
                     IList<ClasseContaminante> oldItems = null;
                     IList<ClasseContaminante> newItems = null;
 
@@ -663,6 +654,10 @@ namespace Rocks.ViewModels
 
                     if (IsCollectionChanged(oldItems, newItems))
                     {
+                        if (_SelectedClassiContaminantiAcque != null)
+                        {
+                            _SelectedClassiContaminantiAcque.CollectionChanged -= ClassiContaminantiAcque_CollectionChanged;
+                        }
                         SetProperty(ref _SelectedClassiContaminantiAcque, value);
 
                         if (_SelectedClassiContaminantiAcque != null)
@@ -754,11 +749,6 @@ namespace Rocks.ViewModels
             {
                 if (value != _SelectedContaminantiAcque)
                 {
-                    if (_SelectedContaminantiAcque != null)
-                    {
-                        _SelectedContaminantiAcque.CollectionChanged -= ContaminantiAcque_CollectionChanged;
-                    }
-
                     IList<Contaminante> oldItems = null;
                     IList<Contaminante> newItems = null;
 
@@ -778,6 +768,10 @@ namespace Rocks.ViewModels
 
                     if (IsCollectionChanged(oldItems, newItems))
                     {
+                        if (_SelectedContaminantiAcque != null)
+                        {
+                            _SelectedContaminantiAcque.CollectionChanged -= ContaminantiAcque_CollectionChanged;
+                        }
                         SetProperty(ref _SelectedContaminantiAcque, value);
 
                         if (_SelectedContaminantiAcque != null)

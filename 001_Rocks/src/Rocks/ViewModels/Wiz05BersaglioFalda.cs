@@ -94,10 +94,6 @@ namespace Rocks.ViewModels
       {
         if (value != _SelectedUsiRisorsaIdrica)
         {
-          if (_SelectedUsiRisorsaIdrica != null)
-          {
-            _SelectedUsiRisorsaIdrica.CollectionChanged -= UsiRisorsaIdrica_CollectionChanged;
-          }
           IList<Fattore>? oldItems = null;
           IList<Fattore>? newItems = null;
           if (_SelectedUsiRisorsaIdrica != null && value != null)
@@ -115,6 +111,10 @@ namespace Rocks.ViewModels
           }
           if (IsCollectionChanged(oldItems, newItems))
           {
+            if (_SelectedUsiRisorsaIdrica != null)
+            {
+              _SelectedUsiRisorsaIdrica.CollectionChanged -= UsiRisorsaIdrica_CollectionChanged;
+            }
             SetProperty(ref _SelectedUsiRisorsaIdrica, value);
             if (_SelectedUsiRisorsaIdrica != null)
             {

@@ -70,10 +70,6 @@ namespace Rocks.ViewModels
       {
         if (value != _SelectedDistanzeCentroAbitato)
         {
-          if (_SelectedDistanzeCentroAbitato != null)
-          {
-            _SelectedDistanzeCentroAbitato.CollectionChanged -= DistanzeCentroAbitato_CollectionChanged;
-          }
           IList<Fattore>? oldItems = null;
           IList<Fattore>? newItems = null;
           if (_SelectedDistanzeCentroAbitato != null && value != null)
@@ -91,6 +87,10 @@ namespace Rocks.ViewModels
           }
           if (IsCollectionChanged(oldItems, newItems))
           {
+            if (_SelectedDistanzeCentroAbitato != null)
+            {
+              _SelectedDistanzeCentroAbitato.CollectionChanged -= DistanzeCentroAbitato_CollectionChanged;
+            }
             SetProperty(ref _SelectedDistanzeCentroAbitato, value);
             if (_SelectedDistanzeCentroAbitato != null)
             {

@@ -139,11 +139,6 @@ namespace Rocks.ViewModels
             {
                 if (value != _SelectedCriticitaAggiuntive)
                 {
-                    if (_SelectedCriticitaAggiuntive != null)
-                    {
-                        _SelectedCriticitaAggiuntive.CollectionChanged -= CriticitaAggiuntive_CollectionChanged;                        
-                    }                
-                    
                     IList<Models.Fattore> oldItems = null;
                     IList<Models.Fattore> newItems = null;
                     if (_SelectedCriticitaAggiuntive != null && value != null)
@@ -162,6 +157,10 @@ namespace Rocks.ViewModels
 
                     if (this.IsCollectionChanged(oldItems, newItems))
                     {
+                        if (_SelectedCriticitaAggiuntive != null)
+                        {
+                            _SelectedCriticitaAggiuntive.CollectionChanged -= CriticitaAggiuntive_CollectionChanged;
+                        }
                         SetProperty(ref _SelectedCriticitaAggiuntive, value);
 
                         if (_SelectedCriticitaAggiuntive != null)
