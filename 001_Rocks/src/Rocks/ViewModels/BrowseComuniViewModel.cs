@@ -75,7 +75,7 @@ namespace Rocks.ViewModels
                     SetProperty(ref _Regione, value, nameof(Regione));
                     Provincia = null;
                     Comune = null;
-                    ReloadProvince();
+                    TaskUtilities.FireAndForgetSafeAsync(ReloadProvince(), this);
                     IsExportPerRegione = _Regione != null;
                 }
             }
@@ -90,7 +90,7 @@ namespace Rocks.ViewModels
                 {
                     SetProperty(ref _Provincia, value, nameof(Provincia));
                     Comune = null;
-                    ReloadComuni();
+                    TaskUtilities.FireAndForgetSafeAsync(ReloadComuni(), this);
                     IsExportPerProvincia = _Provincia != null;
                 }
             }
@@ -142,7 +142,13 @@ namespace Rocks.ViewModels
             Comuni.Clear();
 
             if (Regione != null)
-                (await Provincia.GetProvinceAsync(_Regione.Id)).Where(r => !r.IsDisabled).OrderBy(r => r.Descrizione).ToList().ForEach(r => Province.Add(r));
+            {
+                var regione = _Regione;
+                var province = await Provincia.GetProvinceAsync(regione.Id);
+                if (regione != _Regione) return;
+                Province.Clear();
+                province.Where(r => !r.IsDisabled).OrderBy(r => r.Descrizione).ToList().ForEach(r => Province.Add(r));
+            }
         }
 
         private async Task ReloadComuni()
@@ -150,7 +156,13 @@ namespace Rocks.ViewModels
             Comuni.Clear();
 
             if (Provincia != null)
-                (await BL.Comune.GetComuniAsync(_Provincia.Id)).Where(r => !r.IsDisabled).OrderBy(r => r.Descrizione).ToList().ForEach(r => Comuni.Add(r));
+            {
+                var provincia = _Provincia;
+                var comuni = await BL.Comune.GetComuniAsync(provincia.Id);
+                if (provincia != _Provincia) return;
+                Comuni.Clear();
+                comuni.Where(r => !r.IsDisabled).OrderBy(r => r.Descrizione).ToList().ForEach(r => Comuni.Add(r));
+            }
         }
 
         #endregion
@@ -232,12 +244,12 @@ namespace Rocks.ViewModels
 
                 SetProgress(true, 0, 1);
 
-                List<Comune> comuni = new List<Comune>();
-                foreach (int idProvincia in provinceId)
-                    comuni.AddRange((await Rocks.BL.Comune.GetComuniAsync(idProvincia)).Where(r => !r.IsDisabled).OrderBy(r => r.Descrizione));
-
                 try
                 {
+                    List<Comune> comuni = new List<Comune>();
+                    foreach (int idProvincia in provinceId)
+                        comuni.AddRange((await Rocks.BL.Comune.GetComuniAsync(idProvincia)).Where(r => !r.IsDisabled).OrderBy(r => r.Descrizione));
+
                     ExcelExportImport importer = new ExcelExportImport();
                     importer.RefreshProgress += Importer_RefreshProgress;
 

@@ -105,10 +105,10 @@ namespace Rocks.ViewModels
             {
                 SetProgress(true, 0, 1);
 
-                IList<Sin> sins = (await SitoBL.Current.GetSin()).OrderBy(r => r.Denominazione).ToList();
-
                 try
                 {
+                    IList<Sin> sins = (await SitoBL.Current.GetSin()).OrderBy(r => r.Denominazione).ToList();
+
                     ExcelExportImport importer = new ExcelExportImport();
                     importer.RefreshProgress += Importer_RefreshProgress;
 

@@ -2,6 +2,7 @@ using DevExpress.Mvvm;
 using Rocks.BL;
 using Rocks.DL.Entities;
 using Rocks.Entities;
+using Rocks.Utils;
 using Rocks.Views;
 using System;
 using System.Collections.Generic;
@@ -128,7 +129,7 @@ namespace Rocks.ViewModels
                     Provincia = null;
 
                     ComuniSito.Where(r => !r.Provincia.Regione.Equals(value)).ToList().ForEach(r => ComuniSito.Remove(r));
-                    _ = ReloadProvince();
+                    _ = TaskUtilities.FireAndForgetSafeAsync(ReloadProvince(), this);
                 }
             }
         }
@@ -141,7 +142,11 @@ namespace Rocks.ViewModels
 
             if (Regione != null)
             {
-                (await Provincia.GetProvinceAsync(Regione.Id)).OrderBy(r => r.Descrizione)
+                var regione = Regione;
+                var province = await Provincia.GetProvinceAsync(regione.Id);
+                if (regione != Regione) return;
+                Province.Clear();
+                province.OrderBy(r => r.Descrizione)
                     .ToList().ForEach(r => Province.Add(r));
             }
 
@@ -181,7 +186,7 @@ namespace Rocks.ViewModels
                 {
                     SetProperty(ref _Provincia, value, () => Provincia);
                     Comune = null;
-                    _ = ReloadComuni();
+                    _ = TaskUtilities.FireAndForgetSafeAsync(ReloadComuni(), this);
                 }
             }
         }
@@ -194,7 +199,10 @@ namespace Rocks.ViewModels
             if (_Provincia != null)
             {
 
-                var comuni = await Comune.GetComuniAsync(_Provincia.Id);
+                var provincia = _Provincia;
+                var comuni = await Comune.GetComuniAsync(provincia.Id);
+                if (provincia != _Provincia) return;
+                Comuni.Clear();
                 comuni.OrderBy(r => r.Descrizione).ToList().ForEach(r => Comuni.Add(r));
             }
 
