@@ -397,6 +397,8 @@ namespace Rocks.ViewModels
         {
             try
             {
+                this.AllowFinish = false;
+
                 // Aggiornamento barra di avanzamento
                 await SetProgress(0, 1);
 
@@ -428,6 +430,7 @@ namespace Rocks.ViewModels
             catch(System.IO.IOException)
             {
                 await SetProgress(0, 0);
+                this.AllowFinish = true;
 
                 if (this.DataType == DataTypes.Excel)
                     this.MessageBoxService.Show("Si è verificato un errore durante il salvataggio del file Excel. Verificare se il file Excel è già utilizzato da un'altra applicazione.", "", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -438,6 +441,7 @@ namespace Rocks.ViewModels
             catch(Exception)
             {
                 await SetProgress(0, 0);
+                this.AllowFinish = true;
 
                 if (this.DataType == DataTypes.Excel)
                     this.MessageBoxService.Show("Si è verificato un errore durante il salvataggio del file Excel.", "", MessageBoxButton.OK, MessageBoxImage.Error);

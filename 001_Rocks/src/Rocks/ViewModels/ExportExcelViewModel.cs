@@ -364,6 +364,8 @@ namespace Rocks.ViewModels
         {
             try
             {
+                this.AllowFinish = false;
+
                 // Aggiornamento barra di avanzamento
                 await SetProgress(0, 1);
 
@@ -392,6 +394,7 @@ namespace Rocks.ViewModels
             catch(System.IO.IOException)
             {
                 await SetProgress(0, 0);
+                this.AllowFinish = true;
                 
                 this.MessageBoxService.Show("Si è verificato un errore durante il salvataggio del file Excel. Verificare se il file Excel è già utilizzato da un'altra applicazione.", "", MessageBoxButton.OK, MessageBoxImage.Error);
 
@@ -399,6 +402,7 @@ namespace Rocks.ViewModels
             catch(Exception)
             {
                 await SetProgress(0, 0);
+                this.AllowFinish = true;
                 
                 this.MessageBoxService.Show("Si è verificato un errore durante il salvataggio del file Excel.", "", MessageBoxButton.OK, MessageBoxImage.Error);
             }

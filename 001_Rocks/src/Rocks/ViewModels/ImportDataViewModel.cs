@@ -485,6 +485,7 @@ namespace Rocks.ViewModels
         {
             try
             {
+                AllowFinish = false;
                 WorkingSession.Current.ResetDbContext();
 
                 var sites = ImportResultDataItems.Where(r => !(r.Validazione?.IsError ?? false)).ToArray();
@@ -541,6 +542,7 @@ namespace Rocks.ViewModels
             {
                 WorkingSession.Current.ResetDbContext();
                 await SetProgress(0, 0);
+                AllowFinish = true;
                 _ = MessageBoxService.Show($"Errore nel caricamento del file selezionato.", "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
         }
