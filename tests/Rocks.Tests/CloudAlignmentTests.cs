@@ -81,6 +81,40 @@ public class CloudAlignmentTests
     }
 
     [Fact]
+    public async Task StartupAlignment_OnlyRemovals_CountAsChange_AndTheirSitesAreRescored()
+    {
+        using var db = await TestDb.CreateAsync();
+        var ctx = db.DbContext;
+        var settings = await CloudStandIns.SaveAsync();
+        var onRemovedComune = Site(3, 17, 17029, null);
+        var onRemovedSin = Site(12, 58, 58091, 2);
+        ctx.Siti.AddRange(onRemovedComune, onRemovedSin);
+        await ctx.SaveChangesAsync();
+
+        // the cloud holds the local geography and SIN but the comune of Brescia and SIN-15, nothing else changed
+        var istat = RocksServiceClient.SourceTypes.Istat;
+        foreach (var r in await ctx.Regioni.ToListAsync())
+            await Table(istat, settings.IstatTableRegioni).AddEntityAsync(Entity("R", r.CloudId, ("Descrizione", r.Nome), ("IsHasActingProvinces", r.IsHasActingProvinces)));
+        foreach (var p in await ctx.Province.ToListAsync())
+            await Table(istat, settings.IstatTableProvince).AddEntityAsync(Entity("P", p.CloudId, ("Descrizione", p.Nome), ("codProvincia", p.Sigla), ("IsActsAsRegion", p.IsActsAsRegion), ("IdRegione", p.IdRegione)));
+        foreach (var c in await ctx.Comuni.Where(c => c.CodiceIstat != "017029").ToListAsync())
+            await Table(istat, settings.IstatTableComuni).AddEntityAsync(Entity("C", c.CloudId, ("Descrizione", c.Nome), ("codIstat", c.CodiceIstat), ("IdProvincia", c.IdProvincia)));
+        await Table(istat, settings.IstatTableStats).AddEntityAsync(new TableEntity("S", "1")
+            { ["LastUpdateRegioni"] = DateTimeOffset.Now, ["LastUpdateProvince"] = DateTimeOffset.Now, ["LastUpdateComuni"] = DateTimeOffset.Now });
+        foreach (var s in await ctx.Sin.Where(s => s.Codice != "SIN-15").ToListAsync())
+            await Table(RocksServiceClient.SourceTypes.Sin, settings.SinTableSin).AddEntityAsync(new TableEntity("SIN", s.Codice) { ["Codice"] = s.Codice, ["Denominazione"] = s.Denominazione });
+
+        var changed = false;
+        await new CloudAlignment().StartupAlignment(async () => changed = true);
+
+        Assert.True(changed);
+        Assert.True(db.Session.ReloadDataAfterSyncFromCloud);
+        using var check = db.NewContext();
+        Assert.True((await check.Siti.SingleAsync(s => s.ID == onRemovedComune.ID)).IsDraft);
+        Assert.True((await check.Siti.SingleAsync(s => s.ID == onRemovedSin.ID)).IsDraft);
+    }
+
+    [Fact]
     public async Task AlignRegioniProvinceComuni_TablesMissing_ThrowsAndLeavesLocalDataAsItWas()
     {
         using var db = await TestDb.CreateAsync();

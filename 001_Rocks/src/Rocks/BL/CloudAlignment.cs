@@ -118,7 +118,7 @@ namespace Rocks.BL
                     }
 
                     disabled_idsReg.AddRange((await WorkingSession.Current.DbContext.Regioni.Where(r => !r.IsDisabled).Select(r => r.ID).ToListAsync()).Except(synced_idsReg));
-                    (await WorkingSession.Current.DbContext.Regioni.Where(r => !r.IsDisabled && disabled_idsReg.Contains(r.ID)).ToListAsync()).ForEach(r => { r.IsDisabled = true; });
+                    (await WorkingSession.Current.DbContext.Regioni.Where(r => !r.IsDisabled && disabled_idsReg.Contains(r.ID)).ToListAsync()).ForEach(r => { r.IsDisabled = true; isDataChanged = true; });
 
                     if (isDataChanged)
                     {
@@ -213,7 +213,7 @@ namespace Rocks.BL
                     }
 
                     disabled_idsProv.AddRange((await WorkingSession.Current.DbContext.Province.Where(r => !r.IsDisabled).Select(r => r.ID).ToListAsync()).Except(synced_idsProv));
-                    (await WorkingSession.Current.DbContext.Province.Where(r => !r.IsDisabled && disabled_idsProv.Contains(r.ID)).ToListAsync()).ForEach(r => { r.IsDisabled = true; });
+                    (await WorkingSession.Current.DbContext.Province.Where(r => !r.IsDisabled && disabled_idsProv.Contains(r.ID)).ToListAsync()).ForEach(r => { r.IsDisabled = true; isDataChanged = true; });
 
                     if (isDataChanged)
                     {
@@ -305,7 +305,7 @@ namespace Rocks.BL
                     }
 
                     disabled_idsCom.AddRange((await WorkingSession.Current.DbContext.Comuni.Where(r => !r.IsDisabled).Select(r => r.ID).ToListAsync()).Except(synced_idsCom));
-                    (await WorkingSession.Current.DbContext.Comuni.Where(r => !r.IsDisabled && disabled_idsCom.Contains(r.ID)).ToListAsync()).ForEach(r => { r.IsDisabled = true; });
+                    (await WorkingSession.Current.DbContext.Comuni.Where(r => !r.IsDisabled && disabled_idsCom.Contains(r.ID)).ToListAsync()).ForEach(r => { r.IsDisabled = true; isDataChanged = true; });
 
                     if (isDataChanged)
                     {
@@ -465,7 +465,7 @@ namespace Rocks.BL
                 }
 
                 disabled_ids.AddRange((await WorkingSession.Current.DbContext.Sin.Where(r => !r.IsDisabled).Select(r => r.ID).ToListAsync()).Except(synced_ids));
-                (await WorkingSession.Current.DbContext.Sin.Where(r => !r.IsDisabled && disabled_ids.Contains(r.ID)).ToListAsync()).ForEach(r => { r.IsDisabled = true; });
+                (await WorkingSession.Current.DbContext.Sin.Where(r => !r.IsDisabled && disabled_ids.Contains(r.ID)).ToListAsync()).ForEach(r => { r.IsDisabled = true; isDataChanged = true; });
 
                 if (isDataChanged)
                 {
