@@ -554,6 +554,7 @@ namespace Rocks.ViewModels
             // Se richiesto, chiudo la maschera
             if (closeWizard)
             {
+                OnSitiListChanged();
                 OnCloseWizard();
             }
         }
