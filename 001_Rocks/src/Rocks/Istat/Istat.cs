@@ -90,11 +90,11 @@ namespace Rocks.Istat
                 Pageable<Provincia> result;
                 if (idProvincia != null)
                 {
-                    result = tableClient.Query<Provincia>(r => r.Id == (int)idProvincia);
+                    result = tableClient.Query<Provincia>(r => r.Id == (int)idProvincia, cancellationToken: cancellationToken);
                 }
                 else if (idRegione != null)
                 {
-                    result = tableClient.Query<Provincia>(r => r.IdRegione == (int)idRegione);
+                    result = tableClient.Query<Provincia>(r => r.IdRegione == (int)idRegione, cancellationToken: cancellationToken);
                 }
                 else
                 {
@@ -146,15 +146,15 @@ namespace Rocks.Istat
                 Pageable<Comune> result;
                 if (idComune != null)
                 {
-                    result = tableClient.Query<Comune>(r => r.Id == (int)idComune);
+                    result = tableClient.Query<Comune>(r => r.Id == (int)idComune, cancellationToken: cancellationToken);
                 }
                 else if (!string.IsNullOrWhiteSpace(codIstat))
                 {
-                    result = tableClient.Query<Comune>(r => r.codIstat == codIstat.Trim());
+                    result = tableClient.Query<Comune>(r => r.codIstat == codIstat.Trim(), cancellationToken: cancellationToken);
                 }
                 else if (idProvincia != null)
                 {
-                    result = tableClient.Query<Comune>(r => r.IdProvincia == (int)idProvincia);
+                    result = tableClient.Query<Comune>(r => r.IdProvincia == (int)idProvincia, cancellationToken: cancellationToken);
                 }
                 else
                 {
