@@ -22,7 +22,7 @@ namespace Rocks.DTS
 			OnRefreshProgress(0, (sites?.Count() ?? 0) + 2);
 			await Task.Delay(1);
 
-			ExcelPackage ep = new ExcelPackage();
+			using ExcelPackage ep = new ExcelPackage();
 			ExcelWorksheet ws = null;
 
 			#region Validation

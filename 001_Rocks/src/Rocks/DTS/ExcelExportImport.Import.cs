@@ -23,7 +23,7 @@ namespace Rocks.DTS
             OnRefreshProgress(0, 1);
             await Task.Delay(5);
 
-            var package = new ExcelPackage(new FileInfo(fileName));
+            using var package = new ExcelPackage(new FileInfo(fileName));
             var worksheet = package.Workbook.Worksheets.First(w => w.Name == "Siti");
 
             int blankRows = 0;

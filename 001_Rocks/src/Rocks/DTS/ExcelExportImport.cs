@@ -144,18 +144,28 @@ End Function
         #region Statics
         private static List<ColumnInfo> ColumnInfos { get; set; }
 
+        private static readonly SemaphoreSlim _InitializeStaticLock = new SemaphoreSlim(1, 1);
+
         private static async Task InitializeStatic()
         {
-            if (IsInitializedStatic == false)
+            await _InitializeStaticLock.WaitAsync();
+            try
             {
-                // Inizializza liste statiche
+                if (IsInitializedStatic == false)
+                {
+                    // Inizializza liste statiche
 
-                IsInitializedStatic = true;
+                    _CultureItalian = CultureInfo.GetCultureInfo("it-IT");
+                    _CultureAmerican = CultureInfo.GetCultureInfo("en-US");
 
-                _CultureItalian = CultureInfo.GetCultureInfo("it-IT");
-                _CultureAmerican = CultureInfo.GetCultureInfo("en-US");
+                    await InitializeColumnInfos();
 
-                await InitializeColumnInfos();
+                    IsInitializedStatic = true;
+                }
+            }
+            finally
+            {
+                _InitializeStaticLock.Release();
             }
         }
 

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -281,18 +282,28 @@ End Function
         #region Statics
         private static List<ColumnInfo> ColumnInfos { get; set; }
 
+        private static readonly SemaphoreSlim _InitializeStaticLock = new SemaphoreSlim(1, 1);
+
         private static async Task InitializeStatic()
         {
-            if (IsInitializedStatic == false)
+            await _InitializeStaticLock.WaitAsync();
+            try
             {
-                // Inizializza liste statiche
+                if (IsInitializedStatic == false)
+                {
+                    // Inizializza liste statiche
 
-                IsInitializedStatic = true;
+                    _CultureItalian = CultureInfo.GetCultureInfo("it-IT");
+                    _CultureAmerican = CultureInfo.GetCultureInfo("en-US");
 
-                _CultureItalian = CultureInfo.GetCultureInfo("it-IT");
-                _CultureAmerican = CultureInfo.GetCultureInfo("en-US");
+                    await InitializeColumnInfos();
 
-                await InitializeColumnInfos();
+                    IsInitializedStatic = true;
+                }
+            }
+            finally
+            {
+                _InitializeStaticLock.Release();
             }
         }
 
@@ -430,7 +441,7 @@ End Function
             OnRefreshProgress(0, (sites != null ? sites.Count() : 0) + 2);
             await Task.Delay(1);
 
-            var pc = new ExcelPackage();
+            using var pc = new ExcelPackage();
             ExcelWorksheet ws = null;
             if (pc.Workbook.Worksheets.Count == 0)
                 pc.Workbook.Worksheets.Add("Siti");
@@ -711,7 +722,7 @@ End Function
             OnRefreshProgress(0, 1);
             await Task.Delay(5);
 
-            var pc = new ExcelPackage(new FileInfo(fileName));
+            using var pc = new ExcelPackage(new FileInfo(fileName));
             var ws = pc.Workbook.Worksheets.First(w => w.Name == "Siti");
 
             int maxRow = 0;
@@ -1371,7 +1382,7 @@ End Function
             OnRefreshProgress(0, (comuni != null ? comuni.Count() : 0) + 2);
             await Task.Delay(5);
 
-            var pc = new ExcelPackage();
+            using var pc = new ExcelPackage();
             if (pc.Workbook.Worksheets.Count == 0)
                 pc.Workbook.Worksheets.Add("Comuni");
             var ws = pc.Workbook.Worksheets[0];
@@ -1431,7 +1442,7 @@ End Function
             OnRefreshProgress(0, (sin != null ? sin.Count() : 0) + 2);
             await Task.Delay(5);
 
-            var pc = new ExcelPackage();
+            using var pc = new ExcelPackage();
             if (pc.Workbook.Worksheets.Count == 0)
                 pc.Workbook.Worksheets.Add("Sin");
             var ws = pc.Workbook.Worksheets[0];
