@@ -157,7 +157,7 @@ namespace Rocks.ViewModels
                     proxy = new WebProxy(HttpUrl, true);
                 }
 
-                var httpClient1 = new HttpClient(new HttpClientHandler() { Proxy = proxy }, true);
+                using var httpClient1 = new HttpClient(new HttpClientHandler() { Proxy = proxy }, true);
                 _ = await httpClient1.GetStringAsync("http://web.archive.org/", cts1.Token);
 
                 var cts2 = new CancellationTokenSource();
@@ -173,7 +173,7 @@ namespace Rocks.ViewModels
                     proxy = new WebProxy(HttpsUrl, true);
                 }
 
-                var httpClient2 = new HttpClient(new HttpClientHandler() { Proxy = proxy }, true);
+                using var httpClient2 = new HttpClient(new HttpClientHandler() { Proxy = proxy }, true);
                 _ = await httpClient2.GetStringAsync("https://it.wikipedia.org/", cts2.Token);
             }
             catch (Exception ex)
