@@ -80,4 +80,15 @@ public class CloudTests
         Assert.True(await RocksServiceClient.Current.TestConnection(read, CloudStandIns.ClientSecret, new Entities.ProxySettings()));
         Assert.False(await RocksServiceClient.Current.TestConnection(read, "wrong-secret", new Entities.ProxySettings()));
     }
+
+    [Fact]
+    public void ProxyServerHandler_OverlappingHandlersDisposedInOrder_RestoreTheOriginalProxy()
+    {
+        var original = System.Net.Http.HttpClient.DefaultProxy;
+        var first = new ProxyServerHandler(new Entities.ProxySettings { ProxyHttp = "http://127.0.0.1:3128" });
+        var second = new ProxyServerHandler(new Entities.ProxySettings { ProxyHttp = "http://127.0.0.1:3129" });
+        first.Dispose();
+        second.Dispose();
+        Assert.Same(original, System.Net.Http.HttpClient.DefaultProxy);
+    }
 }

@@ -5,12 +5,13 @@ namespace Rocks.RocksServices
 {
     /// <summary>
     /// Applica il proxy salvato (ProxySettings) alle chiamate verso il cloud fatte finché l'oggetto è in vita;
-    /// al Dispose ripristina il proxy precedente
+    /// al Dispose dell'ultimo gestore ancora in vita ripristina il proxy che c'era prima del primo
     /// </summary>
     public class ProxyServerHandler : IDisposable
     {
         private static readonly object _LockObject = new object();
-        private readonly IWebProxy _PreviousProxy;
+        private static IWebProxy _PreviousProxy;
+        private static int _ActiveCount;
         private readonly bool _IsApplied;
 
         public ProxyServerHandler(ProxySettings settings)
@@ -20,7 +21,8 @@ namespace Rocks.RocksServices
 
             lock (_LockObject)
             {
-                _PreviousProxy = HttpClient.DefaultProxy;
+                if (_ActiveCount++ == 0)
+                    _PreviousProxy = HttpClient.DefaultProxy;
                 HttpClient.DefaultProxy = new SettingsProxy(settings);
                 _IsApplied = true;
             }
@@ -33,7 +35,8 @@ namespace Rocks.RocksServices
 
             lock (_LockObject)
             {
-                HttpClient.DefaultProxy = _PreviousProxy;
+                if (--_ActiveCount == 0)
+                    HttpClient.DefaultProxy = _PreviousProxy;
             }
         }
 
