@@ -15,7 +15,7 @@ namespace Rocks.Tests;
 public class ReportTests
 {
     [Fact]
-    public async Task ExportPdf_SitesInRankOrder_OnlyVisibleSectionsHeaded()
+    public async Task ExportPdf_SitesInRankOrder_OnlyVisibleSectionsHeaded_NoColumnsStillWrites()
     {
         using var db = await TestDb.CreateAsync();
         db.Session.Regione = Regione.GetRegione(12);
@@ -31,7 +31,7 @@ public class ReportTests
         string file = Path.Combine(Path.GetTempPath(), "rocks-report-" + Guid.NewGuid().ToString("N") + ".pdf");
         try
         {
-            await new ReportManager().Export(file, sites, new ColumnsVisibility(RankingTypes.Regionale) { SezioneBase = true, Sezione2 = true });
+            await new ReportManager().Export(file, sites, new ColumnsVisibility(RankingTypes.Regionale) { SezioneBase = true, Sezione2 = true, FontiDato = true });
 
             var document = PdfReader.Open(file, PdfDocumentOpenMode.Import);
             Assert.True(document.Pages[0].Width.Point > document.Pages[0].Height.Point);
@@ -53,6 +53,9 @@ public class ReportTests
                 Assert.Contains(campo.IntestazioneBreve, text);
             foreach (var campo in await Campo.GetCampiSezione(3))
                 Assert.DoesNotContain(campo.IntestazioneBreve, text);
+
+            await new ReportManager().Export(file, sites, new ColumnsVisibility(RankingTypes.Regionale));
+            Assert.Equal(1, PdfReader.Open(file, PdfDocumentOpenMode.Import).PageCount);
         }
         finally
         {

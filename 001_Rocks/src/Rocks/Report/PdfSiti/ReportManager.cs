@@ -98,6 +98,8 @@ namespace Rocks.Report.PdfSiti
                 var fonteDato = await BL.Campo.Get(CampoTypes.FonteDato);
                 for (int sezione = 1; sezione <= sezioni.Length; sezione++)
                 {
+                    if (!sezioni[sezione - 1])
+                        continue;
                     foreach (var campo in (await BL.Campo.GetCampiSezione(sezione)).Where(r => r.IsFonteDatoRequired))
                     {
                         var campoType = (CampoTypes)campo.ID;
@@ -252,7 +254,7 @@ namespace Rocks.Report.PdfSiti
 
         private static double AltezzaRiga(XGraphics gfx, IEnumerable<string?> celle, XFont font)
         {
-            return celle.Max(r => Righe(gfx, r, font).Count) * font.GetHeight() + 2 * Spaziatura;
+            return celle.Select(r => Righe(gfx, r, font).Count).DefaultIfEmpty().Max() * font.GetHeight() + 2 * Spaziatura;
         }
 
         private static double ScriviRiga(XGraphics gfx, IEnumerable<string?> celle, XFont font, double y)
